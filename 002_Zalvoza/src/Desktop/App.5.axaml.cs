@@ -1,0 +1,7 @@
+using Avalonia;
+
+namespace Zalvoza.Desktop;
+
+public partial class App : Avalonia.Application
+{
+}
