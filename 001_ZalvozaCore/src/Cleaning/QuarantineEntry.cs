@@ -33,15 +33,14 @@ public sealed class QuarantineEntry
     public string? Payload { get; set; }
 
     /// <summary>
-    /// Derived from Kind and not serialized. True only for the six startup-related kinds listed.
+    /// Derived from Kind and not serialized. True only for the five startup-related kinds listed.
     /// </summary>
     [JsonIgnore]
-    public bool IsStartup => Kind is QuarantineKind.RunEntry
-        or QuarantineKind.StartupFile
-        or QuarantineKind.Service
-        or QuarantineKind.ScheduledTask
-        or QuarantineKind.ComObjectReg
-        or QuarantineKind.AppInitEntry;
+    public bool IsStartup => Kind is QuarantineKind.StartupShortcut
+        or QuarantineKind.StartupApproved
+        or QuarantineKind.PackagedStartup
+        or QuarantineKind.AutostartDesktop
+        or QuarantineKind.SystemdUserUnit;
 }
 
 public sealed class QuarantineManifest

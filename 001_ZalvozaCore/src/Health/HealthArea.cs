@@ -1,19 +1,14 @@
 namespace Zalvoza.Core.Health;
 
-/// <summary>Which part of the machine a health result is about.</summary>
+/// <summary>
+/// This is the area a health check reports under.
+/// </summary>
 public enum HealthArea
 {
-    /// <summary>
-    /// HealthReport.ByArea groups results by these values, in first-seen order.
-    /// </summary>
     Disk,
     Memory,
-    Processor,
-    GraphicsCard,
-    NetworkAdapter,
-    Battery,
-    StartupPrograms,
-    Temperature,
-    HumanTuning,
-    ApplyHistory
+    Stability,
+    Firmware,
+    Startup,
+    System,
 }

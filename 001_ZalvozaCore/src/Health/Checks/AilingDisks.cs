@@ -62,7 +62,7 @@ public static class AilingDisks
                         int.Parse(m.Groups[1].Value),
                         (ev.TimeCreated ?? DateTime.Now).ToUniversalTime());
                     if (!modul.Known) continue;
-                    for (int i = 0; i < modul.Letters.Length; i++)
+                    for (int i = 0; i < modul.Letters.Count; i++)
                         if (!caught.ContainsKey(modul.Letters[i]))
                             caught[modul.Letters[i]] = modul.Model;
                 }
@@ -76,7 +76,7 @@ public static class AilingDisks
             // found.
             foreach (var sick in DiskLedger.LoadAndUpdate().MarodsToday())
             {
-                for (int i = 0; i < sick.Letters.Length; i++)
+                for (int i = 0; i < sick.Letters.Count; i++)
                     if (!caught.ContainsKey(sick.Letters[i]))
                         caught[sick.Letters[i]] = sick.Model;
             }

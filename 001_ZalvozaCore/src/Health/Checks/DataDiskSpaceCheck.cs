@@ -24,7 +24,7 @@ public sealed class DataDiskSpaceCheck : IHealthCheck
                 // Per-drive try, so one unreadable drive does not abort the whole list.
                 try
                 {
-                    if (d.Kind != DriveKind.Local)      continue; // jen lokální úložiště
+                    if (d.Kind != Drives.Kind.Fixed)      continue; // jen lokální úložiště
                     if (d.IsSystem) continue; // systémový disk vynech
                     // Sizes of a drive that is not ready would throw, for example an empty card
                     // reader.

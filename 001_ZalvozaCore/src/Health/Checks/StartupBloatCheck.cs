@@ -61,7 +61,7 @@ public sealed class StartupBloatCheck : IHealthCheck
                 Id = Id,
                 Area = Area,
                 Severity = severity,
-                Action = safeToDisable > 0 ? HealthAction.Fixable : HealthAction.UserMustDo,
+                Action = safeToDisable > 0 ? HealthAction.ZalvozaCanFix : HealthAction.UserMustDo,
                 Title = total > 10 ? Strings.StartupBloatTitle : Strings.StartupBloatTitleSome,
                 Finding = Strings.StartupBloatFinding(total, preview),
                 Advice = advice.TrimEnd(),

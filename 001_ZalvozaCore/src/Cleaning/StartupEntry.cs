@@ -2,7 +2,7 @@ using System.Security;
 using System.Text.Json;
 using Microsoft.Win32;
 
-namespace Zalvoza.Core.Startup;
+namespace Zalvoza.Core.Cleaning;
 
 /// <summary>
 /// One application that starts with Windows, and what is known about turning it off.
@@ -29,7 +29,8 @@ public sealed class StartupEntry
     public bool Disabled { get; init; }
 
     /// <summary>Writing the HKLM value or the shared startup folder needs elevation.</summary>
-    public bool RequiresAdmin => Location is StartupLocation.LocalMachine
+    public bool RequiresAdmin => Location is StartupLocation.HklmRun
+                                      or StartupLocation.HklmRunWow6432
                                       or StartupLocation.CommonStartupFolder;
 
     /// <summary>Package family behind a <see cref="StartupLocation.PackagedTask"/> row.</summary>

@@ -1,0 +1,27 @@
+using System.Text;
+using Zalvoza.Core.Resources;
+
+namespace Zalvoza.Cli;
+
+/// <summary>
+/// The `zalvoza` start: sets up the console, then hands the whole args array to the command
+/// that args[0] names and returns its exit code. Nothing is printed before that, since `mcp`
+/// and `--json` own stdout.
+/// </summary>
+internal static class Program
+{
+    internal static int Main(string[] args)
+    {
+        Console.OutputEncoding = new UTF8Encoding(false);
+        Console.InputEncoding = new UTF8Encoding(false);
+        Localization.ApplyStartupCulture();
+        bool isAdmin = Environment.IsPrivilegedProcess;
+
+        if (args.Length == 0) return HelpCommand.Run();
+        return args[0].ToLowerInvariant() switch
+        {
+            "--help" or "-h" or "/?" => HelpCommand.Run(),
+            _ => HelpCommand.Unknown(args[0]),
+        };
+    }
+}
