@@ -302,7 +302,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (!Update.UpdateInstaller.LaunchInstaller(path, silent: true))
+            if (!Update.UpdateInstaller.LaunchInstaller(path, restartApp: true))
                 return; // instalátor se nespustil — okno zůstává otevřené
 
             UpdateLinkBtn.Content = Strings.GuiUpdateInstalling;
