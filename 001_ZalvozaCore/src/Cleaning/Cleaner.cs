@@ -1,6 +1,5 @@
 using System.IO;
 using System.Threading;
-using Zalvoza.Core.Native;
 
 namespace Zalvoza.Core.Cleaning;
 

@@ -51,7 +51,7 @@ public static class RecycleBin
     // ---------- Roots ----------
 
     /// <summary>The directories that hold items: the running user's own SID under each drive's
-    /// <c>$Recycle.Bin</c>, or the shared folder on FAT volumes.</summary>
+    /// <c>$Recycle.Bin</c>, or the shared folder on FAT volumes; elsewhere the user's trash.</summary>
     /// <param name="overrides">Test roots — matching item tests run against a temp dir on any OS.</param>
     public static IEnumerable<string> Roots(IReadOnlyList<string>? overrides)
     {
@@ -63,9 +63,14 @@ public static class RecycleBin
 
     private static IEnumerable<string> DefaultRoots()
     {
+        // Off Windows the bin is the XDG trash, $XDG_DATA_HOME/Trash or ~/.local/share/Trash: that is
+        // the folder .NET gives for LocalApplicationData there.
+        if (!OperatingSystem.IsWindows())
+            return [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trash")];
+
         // The running user's SID. A machine with no resolvable user has no session bin to find.
         string? sid;
-        // GetCurrent is Windows-only and throws elsewhere, which yields no roots on other systems.
+        // GetCurrent is Windows-only and throws elsewhere.
         try { sid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value; }
         catch { sid = null; }
         if (string.IsNullOrEmpty(sid)) return [];

@@ -55,9 +55,9 @@ internal static class Payloads
     {
         var ruleSet = RuleProvider.Load();
         var report = new Scanner(ruleSet, isAdmin).Scan();
-        // Every non-Advisory, enabled-by-default rule, operable or not.
+        // Every non-ReportOnly, enabled-by-default rule, operable or not.
         var actionable = report.Results
-            .Where(r => r.Rule.Category != CleanupCategory.Advisory && r.Rule.EnabledByDefault)
+            .Where(r => r.Rule.Category != CleanupCategory.ReportOnly && r.Rule.EnabledByDefault)
             .ToList();
         // For example, actionable results of 700 non-reversible bytes and 300 reversible bytes
         // give totalBytes 700 and reversibleBytes 300.
@@ -77,7 +77,7 @@ internal static class Payloads
                 files = r.FileCount,
                 reversible = r.Rule.Reversible,
                 requiresAdmin = r.Rule.RequiresAdmin,
-                changesBehavior = r.Rule.Category == CleanupCategory.Advisory,
+                changesBehavior = r.Rule.Category == CleanupCategory.ReportOnly,
                 offByDefault = !r.Rule.EnabledByDefault,
                 why = r.Rule.WhySafe,
             }).ToList(),

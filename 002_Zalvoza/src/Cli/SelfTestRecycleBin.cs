@@ -56,23 +56,23 @@ internal static class SelfTestRecycleBin
         var koshSet = new RuleSet { Rules = { new CleanupRule { Id = "volitelne", Name = "v", Category = default,
             Paths = { optin }, EnabledByDefault = false } } };
         var koshQuar = new QuarantineStore(Path.Combine(baseDir, "quar_optin"));
-        var koshScan = new Scanner(koshSet, includeHidden: false).Scan();
+        var koshScan = new Scanner(koshSet, isAdmin: false).Scan();
         // The rule has EnabledByDefault = false, so its 1500 bytes show in Results but add nothing
         // to TotalBytes.
         Check("koš/volitelné: sken ho změří, ale do „můžu uklidit“ (TotalBytes) se nepočítá", koshScan.Results[0].Bytes == 1500 && koshScan.TotalBytes == 0);
         // Bez výběru (clean --yes) ho úklid NEtkne…
-        var koshCleanNo = new Cleaner(koshSet, includeHidden: false, quarantine: koshQuar).Clean(filter: null, progress: null);
+        var koshCleanNo = new Cleaner(koshSet, isAdmin: false, store: koshQuar).Clean(ruleFilter: null, progress: null);
         Check("koš/volitelné: úklid BEZ výběru (clean --yes) volitelné pravidlo nechá být",
             koshCleanNo.FilesHandled == 0 && File.Exists(Path.Combine(optin, "a.tmp")));
         // …a vybrané se uklidí normálně.
-        var koshCleanYes = new Cleaner(koshSet, includeHidden: false, quarantine: koshQuar).Clean(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "volitelne" }, progress: null);
+        var koshCleanYes = new Cleaner(koshSet, isAdmin: false, store: koshQuar).Clean(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "volitelne" }, progress: null);
         Check("koš/volitelné: když ho uživatel vybere, OPRAVDU se uklidí", koshCleanYes.BytesFreed == 1500 && !File.Exists(Path.Combine(optin, "a.tmp")));
         // Vestavěné pravidlo koše: volitelné, nevratné a bez předvyplněných cest.
         var srcRs = RuleProvider.Load(null);
         string binId = OperatingSystem.IsWindows() ? "recycle-bin" : "linux-trash";
         var binRule = srcRs.Rules.FirstOrDefault(r => r.Id == binId);
         Check($"koš: pravidlo {binId} je v pravidlech, volitelné, cesty si hledá samo",
-            binRule is { Category: CleanupCategory.System, EnabledByDefault: false, Paths: { Count: 0 }, Reversible: false });
+            binRule is { Category: CleanupCategory.RecycleBin, EnabledByDefault: false, Paths: { Count: 0 }, Reversible: false });
         // 5L << 30 is 5 GiB and 200L << 20 is 200 MiB. Preselection must depend on the rule
         // itself, never on its size.
         Check("koš: v okně se NEzaškrtne ani 5 GB (jen volba), běžné velké pravidlo ano",
@@ -102,9 +102,9 @@ internal static class SelfTestRecycleBin
 
         var binSet = new RuleSet { Rules = { new CleanupRule
         {
-            Id = binId, Name = "Koš", Category = CleanupCategory.System, EnabledByDefault = false, Paths = { root },
+            Id = binId, Name = "Koš", Category = CleanupCategory.RecycleBin, EnabledByDefault = false, Paths = { root },
         } } };
-        var s1 = new Scanner(binSet, includeHidden: false).Scan();
+        var s1 = new Scanner(binSet, isAdmin: false).Scan();
         var binHit = s1.Results[0];
         // $I a .trashinfo se NEpočítají, obsah odkazu taky ne: 1000 + 2500 + 300 = 3800 B.
         Check("koš: sken = 3 položky, 3800 B (odkaz dovnitř nepočítá, osiřelý záznam vynechá)",
@@ -113,12 +113,12 @@ internal static class SelfTestRecycleBin
 
         // Bez výběru se nevysype ANI BAJT.
         var quar = new QuarantineStore(Path.Combine(baseDir, "quar_kos"));
-        var noYes = new Cleaner(binSet, includeHidden: false, quarantine: quar).Clean(filter: null, progress: null);
+        var noYes = new Cleaner(binSet, isAdmin: false, store: quar).Clean(ruleFilter: null, progress: null);
         // Items still sees all 3 entries, which proves nothing was removed by a clean without
         // selection.
         Check("koš: bez výběru se nevysype ani bajt", noYes.FilesHandled == 0 && RecycleBin.Items(new[] { root }).Count == 3);
 
-        var cleanRep = new Cleaner(binSet, includeHidden: false, quarantine: quar).Clean(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { binId }, progress: null);
+        var cleanRep = new Cleaner(binSet, isAdmin: false, store: quar).Clean(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { binId }, progress: null);
         // Co po vysypání v koši zbyde: osiřelé záznamy a pomocné soubory.
         var leftover = Directory.EnumerateFileSystemEntries(root, "*", SearchOption.AllDirectories)
             .Select(p => Path.GetRelativePath(root, p)).OrderBy(p => p, StringComparer.Ordinal).ToList();
@@ -150,14 +150,14 @@ internal static class SelfTestRecycleBin
 
             var lockSet = new RuleSet { Rules = { new CleanupRule
             {
-                Id = binId, Name = "Koš", Category = CleanupCategory.System, EnabledByDefault = false, Paths = { lockBin },
+                Id = binId, Name = "Koš", Category = CleanupCategory.RecycleBin, EnabledByDefault = false, Paths = { lockBin },
             } } };
             CleanReport lockRep;
             // The stream is held open with FileShare.None for the whole Clean call and released
             // only afterwards. The expectation is that the item is skipped as a unit: volny.bin
             // counts too, so FilesHandled stays 0.
             using (new FileStream(held, FileMode.Open, FileAccess.Read, FileShare.None))
-                lockRep = new Cleaner(lockSet, includeHidden: false, quarantine: quar)
+                lockRep = new Cleaner(lockSet, isAdmin: false, store: quar)
                     .Clean(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { binId }, progress: null);
             Check("koš: zamčený soubor uvnitř → položka zůstane v koši i se záznamem, počítá se jako přeskočená",
                 lockRep.Skipped == 1 && lockRep.FilesHandled == 0 && File.Exists(lockI) && File.Exists(held));

@@ -36,7 +36,7 @@ public partial class CleanWindow : Window
         {
             var report = new Scanner(RuleProvider.Load(), _isAdmin).Scan(null);
             var rows = report.Results
-                .Where(r => r.Rule.Category != CleanupCategory.Autostart && r.Bytes > 0)  // autostart se jen hlásí, neuklízí se
+                .Where(r => r.Rule.Category != CleanupCategory.ReportOnly && r.Bytes > 0)  // ReportOnly se jen hlásí, neuklízí se
                 .OrderByDescending(r => r.Bytes)
                 .Select(r =>
                 {
@@ -62,8 +62,8 @@ public partial class CleanWindow : Window
                     };
                 })
                 .ToList();
-            // Autostart bytes never become rows; they appear only in the note as report-only.
-            long unsorted = report.Results.Where(static r => r.Rule.Category == CleanupCategory.Autostart).Sum(static r => r.Bytes);
+            // ReportOnly bytes never become rows; they appear only in the note as report-only.
+            long unsorted = report.Results.Where(static r => r.Rule.Category == CleanupCategory.ReportOnly).Sum(static r => r.Bytes);
             int protectedCount = report.Results.Sum(static r => r.BlockedBySafety.Count);
             return (rows, unsorted, protectedCount, report.SkippedNeedsAdmin.Count);
         });
