@@ -15,7 +15,12 @@ public enum QuarantineKind
     /// A packaged-app startup task whose State DWORDs Zalvoza rewrote (Enabled → DisabledByUser).
     /// </summary>
     PackagedStartup,
+    /// <summary>
+    /// An XDG autostart file given Hidden=true: Payload holds the file's original bytes as base64,
+    /// or is absent when Zalvoza added the file as a copy of a system entry.
+    /// </summary>
     AutostartDesktop,
+    /// <summary>A systemd user unit's link in default.target.wants, moved into the store.</summary>
     SystemdUserUnit,
 }
 

@@ -38,7 +38,7 @@ public sealed class QuarantineStore
     public QuarantineStore(string? root = null)
     {
         Root = root ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "Zalvoza", "Quarantine");
         _filesDir = Path.Combine(Root, "files");
         _manifestPath = Path.Combine(Root, "manifest.json");
@@ -113,12 +113,14 @@ public sealed class QuarantineStore
         var e = m.Entries.FirstOrDefault(x => x.Id == entryId);
         if (e is null) return new RestoreOutcome(false, RestoreFailure.NotFound);
 
-        // Any kind not listed, File included, falls through to a file restore.
+        // Any kind not listed, File included, falls through to a file restore. A systemd unit's
+        // link was moved into the store like a file, so it goes back the same way.
         var outcome = e.Kind switch
         {
             QuarantineKind.RegistryValue => RestoreRegistry(e),
             QuarantineKind.StartupApproved => RestoreStartupApproved(e),
             QuarantineKind.PackagedStartup => RestorePackagedStartup(e),
+            QuarantineKind.AutostartDesktop => RestoreAutostart(e),
             _ => RestoreFile(e),
         };
 
@@ -161,6 +163,23 @@ public sealed class QuarantineStore
             File.Move(e.StoredPath, e.OriginalPath, overwrite: false);
             return RestoreOutcome.Success;
         }
+        catch (Exception ex) { return Klasifikuj(ex); }
+    }
+
+    /// <summary>
+    /// An autostart file Zalvoza rewrote gets its original bytes back; a copy Zalvoza added (no
+    /// Payload) is removed, so the system file it hid is in effect again.
+    /// </summary>
+    private static RestoreOutcome RestoreAutostart(QuarantineEntry e)
+    {
+        if (string.IsNullOrEmpty(e.OriginalPath)) return new RestoreOutcome(false, RestoreFailure.Incomplete);
+        try
+        {
+            if (e.Payload is null) File.Delete(e.OriginalPath);
+            else File.WriteAllBytes(e.OriginalPath, Convert.FromBase64String(e.Payload));
+            return RestoreOutcome.Success;
+        }
+        catch (FormatException) { return new RestoreOutcome(false, RestoreFailure.Incomplete); }
         catch (Exception ex) { return Klasifikuj(ex); }
     }
 

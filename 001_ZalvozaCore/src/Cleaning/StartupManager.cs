@@ -9,7 +9,10 @@ using Microsoft.Win32;
 namespace Zalvoza.Core.Cleaning;
 
 /// <summary>Startup apps. List / disable (reversible).</summary>
-[SupportedOSPlatform("windows")]
+/// <remarks>
+/// Windows reads the registry, the startup folders and packaged tasks; elsewhere, and whenever the
+/// XDG constructor is used, the XDG autostart folders and the systemd user units.
+/// </remarks>
 public sealed class StartupManager
 {
     /// <summary>
@@ -33,12 +36,41 @@ public sealed class StartupManager
     const int StateEnabled = 2;
     const int StateEnabledByPolicy = 4;
     readonly string _packagedBase;
+    // Set only for the XDG listing: the user's config home and the folders searched after it.
+    readonly string? _configHome;
+    readonly string[] _xdgConfigDirs = [];
+    readonly string[] _systemdDirs = [];
+    readonly string _desktop = "";
 
     /// <summary>
     /// A null argument selects the real per-user registry location. Tests pass another base key so
-    /// they touch no live app state.
+    /// they touch no live app state. Off Windows the session's own XDG and systemd folders are read.
     /// </summary>
-    public StartupManager(string? packagedBase = null) => _packagedBase = packagedBase ?? PackagedBaseDefault;
+    public StartupManager(string? packagedBase = null)
+    {
+        _packagedBase = packagedBase ?? PackagedBaseDefault;
+        if (OperatingSystem.IsWindows()) return;
+        // Empty variables count as unset, as the XDG base directory spec says.
+        static string? Env(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : null;
+        _configHome = Env("XDG_CONFIG_HOME")
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
+        _xdgConfigDirs = (Env("XDG_CONFIG_DIRS") ?? "/etc/xdg").Split(':', StringSplitOptions.RemoveEmptyEntries);
+        // The user-unit folders systemd itself searches, the administrator's before the vendor's.
+        _systemdDirs = ["/etc/systemd/user", "/usr/local/lib/systemd/user", "/usr/lib/systemd/user"];
+        _desktop = Env("XDG_CURRENT_DESKTOP") ?? "";
+    }
+
+    /// <summary>
+    /// The XDG listing over given folders: <paramref name="configHome"/> as $XDG_CONFIG_HOME,
+    /// <paramref name="xdgConfigDirs"/> as $XDG_CONFIG_DIRS (each with an autostart folder),
+    /// <paramref name="systemdDirs"/> as the systemd user-unit folders, and
+    /// <paramref name="desktop"/> as $XDG_CURRENT_DESKTOP (names separated by ':').
+    /// </summary>
+    public StartupManager(string configHome, string[] xdgConfigDirs, string[] systemdDirs, string desktop)
+    {
+        _packagedBase = PackagedBaseDefault;
+        (_configHome, _xdgConfigDirs, _systemdDirs, _desktop) = (configHome, xdgConfigDirs, systemdDirs, desktop);
+    }
 
     /// <summary>
     /// The order is fixed: HKCU Run, the HKLM Run keys, the two startup folders, then packaged
@@ -47,6 +79,7 @@ public sealed class StartupManager
     /// </summary>
     public List<StartupEntry> List()
     {
+        if (_configHome is not null || !OperatingSystem.IsWindows()) return ListXdg();
         var list = new List<StartupEntry>();
         ReadRunKey(Registry.CurrentUser, RunSubKey, StartupLocation.HkcuRun, list);
         ReadRunKey(Registry.LocalMachine, RunSubKey, StartupLocation.HklmRun, list);
@@ -60,6 +93,7 @@ public sealed class StartupManager
     /// <returns>false if nothing changed (e.g. HKLM entry but process not elevated).</returns>
     public bool Disable(StartupEntry entry, QuarantineStore store)
     {
+        if (_configHome is not null || !OperatingSystem.IsWindows()) return DisableXdg(entry, store);
         // Entries flagged as not disablable are refused before any registry write, so no store
         // record is made for them.
         if (entry.ZalvozaCannotDisable) return false;
@@ -97,6 +131,7 @@ public sealed class StartupManager
     }
 
     /// <summary>Rewrite the packaged app's StartupTask entries from Enabled to DisabledByUser.</summary>
+    [SupportedOSPlatform("windows")]
     bool DisablePackaged(StartupEntry entry, QuarantineStore store)
     {
         var family = entry.PackageFamily;
@@ -163,6 +198,7 @@ public sealed class StartupManager
         return b;
     }
 
+    [SupportedOSPlatform("windows")]
     static (RegistryKey hive, string hiveName, string subKey, string valueName)? MapApproved(
         StartupLocation loc, string name, string? shortcutPath)
     {
@@ -183,9 +219,10 @@ public sealed class StartupManager
         var valueName = loc is StartupLocation.UserStartupFolder or StartupLocation.CommonStartupFolder
             ? Path.GetFileName(shortcutPath ?? name)
             : name; // Run-key entries are keyed by name in StartupApproved
-        return (hive, hiveName, ApprovedBase + Path.DirectorySeparatorChar + sub, valueName);
+        return (hive, hiveName, ApprovedBase + @"\" + sub, valueName);
     }
 
+    [SupportedOSPlatform("windows")]
     static bool ReadDisabled(StartupLocation loc, string name, string? shortcutPath)
     {
         var map = MapApproved(loc, name, shortcutPath);
@@ -200,6 +237,7 @@ public sealed class StartupManager
         return false;
     }
 
+    [SupportedOSPlatform("windows")]
     static void ReadRunKey(RegistryKey hive, string subKey, StartupLocation loc, List<StartupEntry> into)
     {
         try
@@ -224,6 +262,7 @@ public sealed class StartupManager
         catch { }
     }
 
+    [SupportedOSPlatform("windows")]
     static void ReadStartupFolder(Environment.SpecialFolder folder, StartupLocation loc, List<StartupEntry> into)
     {
         try
@@ -249,6 +288,7 @@ public sealed class StartupManager
     }
 
     /// <summary>Enumerate packaged-app startup tasks from the StartupTask state machine.</summary>
+    [SupportedOSPlatform("windows")]
     void ReadPackagedTasks(List<StartupEntry> into)
     {
         try
@@ -339,7 +379,7 @@ public sealed class StartupManager
         "secur", "defender", "bitdefender", "bdagent", "bitdef", "antivir", "avast", "avg",
         "kaspersky", "norton", "eset", "malware", "vanguard", "veeam", "backup", "anydesk",
         "rustdesk", "teamviewer", "onedrive", "realtek", "audio", "nahimic", "synaptics",
-        "elan", "touchpad", "intel(r) graphics",
+        "elan", "touchpad", "intel(r) graphics", "keyring",
     };
 
     // Publisher OR entry-name vendors whose tools commonly touch THINGS OTHER THAN this
@@ -353,7 +393,7 @@ public sealed class StartupManager
         "motu", "antelope audio", "universal audio", "m-audio", "arturia", "korg",
         "logitech", "logicool", "razer", "corsair", "steelseries",
         "wacom", "elgato", "xp-pen", "huion",
-        "micro-star", "nvidia", "radeon", "advanced micro devices",
+        "micro-star", "nvidia", "radeon", "advanced micro devices", "corectrl",
     };
 
     // Short vendor tokens that false-positive INSIDE other words if matched as substrings —
@@ -381,7 +421,7 @@ public sealed class StartupManager
     }
 
     /// <summary>Cloud-sync client.</summary>
-    public static bool IsSync(string name, string publisher)
+    public static bool IsSync(string name, string? publisher)
     {
         // Name and publisher are joined with a space, so a fragment can span the two, e.g. name
         // "google" + publisher "drive".
@@ -390,7 +430,7 @@ public sealed class StartupManager
         return false;
     }
 
-    public static bool IsCaution(string name, string publisher)
+    public static bool IsCaution(string name, string? publisher)
     {
         if (IsSync(name, publisher)) return true; // sync clients are the caution class too
         var hay = (name + " " + publisher).ToLowerInvariant();
@@ -434,7 +474,7 @@ public sealed class StartupManager
     }
 
     static string? ResolveExe(StartupEntry e) => e.Location is StartupLocation.UserStartupFolder or StartupLocation.CommonStartupFolder
-        ? (e.ShortcutPath is null ? null : ResolveShortcutTarget(e.ShortcutPath))
+        ? (e.ShortcutPath is null || !OperatingSystem.IsWindows() ? null : ResolveShortcutTarget(e.ShortcutPath))
         : ExtractExePath(e.Command);
 
     /// <summary>"C:\Path\app.exe" -arg  →  C:\Path\app.exe (unquoted commands split at .exe or first space).</summary>
@@ -461,6 +501,7 @@ public sealed class StartupManager
     }
 
     /// <summary>Resolve a .lnk target via WScript.Shell COM. Returns null on any failure.</summary>
+    [SupportedOSPlatform("windows")]
     static string? ResolveShortcutTarget(string lnkPath)
     {
         object? shell = null;
@@ -477,5 +518,215 @@ public sealed class StartupManager
         }
         catch { return null; }
         finally { if (shell is not null) { try { Marshal.ReleaseComObject(shell); } catch { } } }
+    }
+
+    // ── XDG autostart and systemd user units ─────────────────────────────────
+
+    /// <summary>
+    /// User autostart files first, then the system ones, then the systemd user units enabled in
+    /// default.target.wants. A user file overrides the system file of the same name (the first
+    /// system folder wins among those); the row keeps the system location then, so a Hidden copy
+    /// reads as that system entry switched off. Each reader swallows its own errors.
+    /// </summary>
+    List<StartupEntry> ListXdg()
+    {
+        var list = new List<StartupEntry>();
+        var user = DesktopFiles([Path.Combine(_configHome!, "autostart")]);
+        var system = DesktopFiles(_xdgConfigDirs.Select(d => Path.Combine(d, "autostart")));
+        foreach (var (file, path) in user.Where(u => !system.ContainsKey(u.Key)))
+            AddAutostart(path, StartupLocation.XdgAutostart, list);
+        foreach (var (file, path) in system)
+            AddAutostart(user.GetValueOrDefault(file) ?? path, StartupLocation.XdgAutostartSystem, list);
+        ReadSystemdUnits(list);
+        return list;
+    }
+
+    /// <summary>File name → path of the .desktop files in the folders, the first folder winning.</summary>
+    static Dictionary<string, string> DesktopFiles(IEnumerable<string> dirs)
+    {
+        var files = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var dir in dirs)
+        {
+            try
+            {
+                if (!Directory.Exists(dir)) continue;
+                foreach (var f in Directory.EnumerateFiles(dir, "*.desktop").Order(StringComparer.Ordinal))
+                    files.TryAdd(Path.GetFileName(f), f);
+            }
+            catch { }
+        }
+        return files;
+    }
+
+    void AddAutostart(string path, StartupLocation loc, List<StartupEntry> into)
+    {
+        var d = ReadDesktopEntry(path);
+        // Another desktop's entry, or one whose program is no longer installed, never starts here
+        // and is not listed at all.
+        if (!ShownHere(d)) return;
+        if (d.TryGetValue("TryExec", out var tryExec) && !OnPath(tryExec)) return;
+        var name = d.GetValueOrDefault("Name") is { Length: > 0 } n ? n : Path.GetFileNameWithoutExtension(path);
+        var cmd = d.TryGetValue("Exec", out var exec) ? FieldCodes.Replace(exec, m => m.Value == "%%" ? "%" : "").Trim() : null;
+        into.Add(new StartupEntry
+        {
+            Name = name,
+            Location = loc,
+            Command = cmd,
+            ShortcutPath = path,
+            // A start phase means the entry is a piece of the desktop session itself.
+            Sensitive = IsSensitive(name) || IsSensitive(cmd ?? "") || d.ContainsKey("X-GNOME-Autostart-Phase"),
+            // GLib reads "1" as true as well.
+            Disabled = d.GetValueOrDefault("Hidden") is "true" or "1",
+        });
+    }
+
+    /// <summary>
+    /// The Exec field codes (%f, %U, …) that a launcher fills in; at login they stay empty. "%%" is
+    /// matched as one token, a literal %.
+    /// </summary>
+    static readonly Regex FieldCodes = new(@"%%|\s*%[fFuUdDnNickvm]", RegexOptions.CultureInvariant);
+
+    /// <summary>OnlyShowIn / NotShowIn against the desktop names of this session.</summary>
+    bool ShownHere(Dictionary<string, string> d)
+    {
+        var mine = _desktop.Split(':', StringSplitOptions.RemoveEmptyEntries);
+        bool Listed(string key) => d.TryGetValue(key, out var v)
+            && v.Split(';', StringSplitOptions.RemoveEmptyEntries).Intersect(mine).Any();
+        return (!d.ContainsKey("OnlyShowIn") || Listed("OnlyShowIn")) && !Listed("NotShowIn");
+    }
+
+    /// <summary>TryExec: an absolute path, or a program name looked up in $PATH.</summary>
+    static bool OnPath(string program) => Path.IsPathRooted(program)
+        ? File.Exists(program)
+        : (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':', StringSplitOptions.RemoveEmptyEntries)
+            .Any(dir => File.Exists(Path.Combine(dir, program)));
+
+    /// <summary>
+    /// Units enabled in a default.target.wants folder. The system folders come first, so a unit
+    /// the distribution enables counts as sensitive even when the user enabled it too. Name is the
+    /// unit's Description, Command its ExecStart, ShortcutPath the unit file name.
+    /// </summary>
+    void ReadSystemdUnits(List<StartupEntry> into)
+    {
+        var userUnits = Path.Combine(_configHome!, "systemd", "user");
+        // The unit file is searched for the way systemd does: the user's folder before the system ones.
+        string[] unitDirs = [userUnits, .. _systemdDirs];
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var dir in _systemdDirs.Append(userUnits))
+        {
+            try
+            {
+                var wants = Path.Combine(dir, "default.target.wants");
+                if (!Directory.Exists(wants)) continue;
+                foreach (var link in Directory.EnumerateFiles(wants).Order(StringComparer.Ordinal))
+                {
+                    var unit = Path.GetFileName(link);
+                    if (!seen.Add(unit)) continue;
+                    // The wants entry is normally a link to the unit file; a plain one falls back
+                    // to the unit folders.
+                    var keys = unitDirs.Select(d => Path.Combine(d, unit)).Prepend(link)
+                        .Select(f => ReadKeys(f, null)).FirstOrDefault(k => k.Count > 0) ?? [];
+                    var name = keys.GetValueOrDefault("Description") is { Length: > 0 } n ? n : unit;
+                    var cmd = keys.GetValueOrDefault("ExecStart");
+                    into.Add(new StartupEntry
+                    {
+                        Name = name,
+                        Location = StartupLocation.SystemdUser,
+                        Command = cmd,
+                        ShortcutPath = unit,
+                        Sensitive = dir != userUnits || IsSensitive(name) || IsSensitive(cmd ?? ""),
+                    });
+                }
+            }
+            catch { }
+        }
+    }
+
+    /// <summary>
+    /// An autostart entry gets Hidden=true in the user's autostart folder: in place when the user
+    /// has that file, else in a new copy of the system file, so the system folder stays untouched.
+    /// The record keeps the user file's original bytes (base64 in Payload), or no Payload when the
+    /// copy was added. A systemd unit loses its link in the user's default.target.wants, which is
+    /// moved into the quarantine; a unit only the system enables is left alone.
+    /// </summary>
+    /// <returns>false if nothing changed, e.g. the entry is already hidden.</returns>
+    bool DisableXdg(StartupEntry entry, QuarantineStore store)
+    {
+        if (string.IsNullOrEmpty(entry.ShortcutPath)) return false;
+        try
+        {
+            if (entry.Location == StartupLocation.SystemdUser)
+            {
+                var link = Path.Combine(_configHome!, "systemd", "user", "default.target.wants", entry.ShortcutPath);
+                if (!File.Exists(link)) return false;
+                var moved = store.MoveFileToQuarantine(link, QuarantineKind.SystemdUserUnit);
+                moved.Label = $"Startup: {entry.Name}";
+                store.Append(moved);
+                return true;
+            }
+            var target = Path.Combine(_configHome!, "autostart", Path.GetFileName(entry.ShortcutPath));
+            var original = File.Exists(target) ? File.ReadAllBytes(target) : null;
+            var text = File.ReadAllText(original is null ? entry.ShortcutPath : target);
+            var hidden = SetDesktopKey(text, "Hidden", "true");
+            if (hidden == text) return false;
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.WriteAllText(target, hidden);
+            store.Append(new QuarantineEntry
+            {
+                Kind = QuarantineKind.AutostartDesktop,
+                Label = $"Startup: {entry.Name}",
+                OriginalPath = target,
+                Payload = original is null ? null : Convert.ToBase64String(original),
+            });
+            return true;
+        }
+        catch { return false; }
+    }
+
+    /// <summary>The keys of the [Desktop Entry] group; an unreadable file gives none.</summary>
+    public static Dictionary<string, string> ReadDesktopEntry(string path) => ReadKeys(path, "Desktop Entry");
+
+    /// <summary>Key=value lines of one group, or of every group when null; the first value of a key wins.</summary>
+    static Dictionary<string, string> ReadKeys(string path, string? group)
+    {
+        var keys = new Dictionary<string, string>(StringComparer.Ordinal);
+        try
+        {
+            string? current = null;
+            foreach (var raw in File.ReadLines(path))
+            {
+                var line = raw.Trim();
+                if (line.StartsWith('[') && line.EndsWith(']')) { current = line[1..^1]; continue; }
+                if (line.Length == 0 || line[0] is '#' or ';' || (group is not null && current != group)) continue;
+                var eq = line.IndexOf('=');
+                if (eq > 0) keys.TryAdd(line[..eq].Trim(), line[(eq + 1)..].Trim());
+            }
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+        return keys;
+    }
+
+    /// <summary>
+    /// Sets <paramref name="key"/> in the [Desktop Entry] group: an existing line is rewritten,
+    /// never doubled; a new one goes right under the header, which is added when the text has
+    /// none. Lines are joined with \n.
+    /// </summary>
+    public static string SetDesktopKey(string text, string key, string value)
+    {
+        var lines = text.Split('\n').ToList();
+        var header = lines.FindIndex(l => l.Trim() == "[Desktop Entry]");
+        if (header < 0) lines.Insert(header = 0, "[Desktop Entry]");
+        for (var i = header + 1; i < lines.Count && !lines[i].TrimStart().StartsWith('['); i++)
+        {
+            var eq = lines[i].IndexOf('=');
+            if (eq > 0 && lines[i][..eq].Trim() == key)
+            {
+                lines[i] = $"{key}={value}";
+                return string.Join('\n', lines);
+            }
+        }
+        lines.Insert(header + 1, $"{key}={value}");
+        return string.Join('\n', lines);
     }
 }

@@ -119,6 +119,6 @@ public sealed class UserSettings
     }
 
     private static string DefaultPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                      "Zalvoza", "settings.json");
 }

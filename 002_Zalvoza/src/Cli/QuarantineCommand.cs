@@ -49,7 +49,7 @@ internal static class QuarantineCommand
                     failed++;
                     // Any one elevation failure is enough to print the admin hint, and it is
                     // printed once.
-                    if (r.Reason == RestoreFailure.NeedsElevation) needsElevation = true;
+                    if (r.Reason == RestoreFailure.AccessDenied) needsElevation = true;
                 }
             }
             Ui.Line("");

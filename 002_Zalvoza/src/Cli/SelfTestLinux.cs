@@ -141,7 +141,7 @@ internal static class SelfTestLinux
 
         var list = Mgr().List();
         var sysApp = Find(list, StartupLocation.XdgAutostartSystem, "sysapp.desktop");
-        var userApp = Find(list, StartupLocation.XdgAutostartUser, "myapp.desktop");
+        var userApp = Find(list, StartupLocation.XdgAutostart, "myapp.desktop");
         Check("autostart: systémová i vlastní položka jsou vidět, zapnuté a vypnout je jde",
             sysApp != null && !sysApp.Sensitive && !sysApp.Disabled
             && userApp != null && !userApp.Sensitive && !userApp.Disabled && userApp.Name == "My App"
@@ -151,8 +151,8 @@ internal static class SelfTestLinux
             && list.Any(e => e.Name == "Panel Helper" && e.Sensitive));
         Check("autostart: položka jen pro KDE se v GNOME neukazuje, odinstalovaný program (TryExec) taky ne",
             !list.Any(e => e.Name is "KDE Only" or "Gone"));
-        var units = list.FirstOrDefault(e => e.Location == StartupLocation.Systemd && e.ShortcutPath == "syncthing.service");
-        var distroUnit = list.FirstOrDefault(e => e.Location == StartupLocation.Systemd && e.ShortcutPath == "distro-helper.service");
+        var units = list.FirstOrDefault(e => e.Location == StartupLocation.SystemdUser && e.ShortcutPath == "syncthing.service");
+        var distroUnit = list.FirstOrDefault(e => e.Location == StartupLocation.SystemdUser && e.ShortcutPath == "distro-helper.service");
         Check("systemd: služba zapnutá uživatelem jde vypnout, zapnutá distribucí je citlivá",
             units != null && units.Name == "Syncthing" && !units.Sensitive
             && units.Command == "/usr/bin/syncthing serve" && distroUnit != null && distroUnit.Sensitive);
@@ -188,7 +188,7 @@ internal static class SelfTestLinux
         var entries = store.List();
         // Even a zero age must not purge startup entries, because they are kept until restored.
         Check("autostart: v Díře jsou dva trvalé záznamy a purge je nesmaže",
-            entries.Count == 2 && entries.All(e => e.Kind == QuarantineKind.DisabledAutostart && e.IsStartup)
+            entries.Count == 2 && entries.All(e => e.Kind == QuarantineKind.AutostartDesktop && e.IsStartup)
             && store.PurgeOlderThan(TimeSpan.Zero) == 0 && store.List().Count == 2);
         var again = Find(Mgr().List(), StartupLocation.XdgAutostartSystem, "sysapp.desktop");
         // Disabling an already disabled entry must return false and add no second quarantine
@@ -205,7 +205,7 @@ internal static class SelfTestLinux
             restored == 2 && !File.Exists(sysFile)
             && File.ReadAllText(Path.Combine(cfg, "autostart", "myapp.desktop")) == userOrig
             && Find(final, StartupLocation.XdgAutostartSystem, "sysapp.desktop")?.Disabled == false
-            && Find(final, StartupLocation.XdgAutostartUser, "myapp.desktop")?.Disabled == false
+            && Find(final, StartupLocation.XdgAutostart, "myapp.desktop")?.Disabled == false
             && store.List().Count == 0);
         Check("autostart: Hidden se přepíše, ne zdvojí; bez hlavičky se [Desktop Entry] doplní",
             StartupManager.SetDesktopKey("[Desktop Entry]\nHidden=false\nName=A", "Hidden", "true")
@@ -218,7 +218,7 @@ internal static class SelfTestLinux
         // The three counted entries are sysapp, myapp and syncthing. Sensitive entries such as the
         // SSH agent go only into the separate protected-items advice.
         Check("startup-bloat: počítá jen vlastní položky (3), součásti systému zmíní zvlášť",
-            boat != null && !boat.IsUnknown && boat.Action == HealthAction.OpenTool
+            boat != null && !boat.IsUnknown && boat.Action == HealthAction.UserMustDo
             && boat.Finding.Contains('3') && !boat.Finding.Contains("SSH Key Agent")
             && boat.Advice.Contains(Strings.StartupBloatAdviceProtectedLinux(3)));
 

@@ -73,7 +73,7 @@ public partial class QuarantineWindow : Window
     private async Task OznamNeuspechAsync(int ok, int selhalo, bool chybiPrava)
     {
         // The admin prompt appears only on Windows in a non-elevated process, and only if some
-        // failure reported AdminNeeded; otherwise a plain failure count is shown.
+        // failure reported AccessDenied; otherwise a plain failure count is shown.
         if (chybiPrava && OperatingSystem.IsWindows() && !Environment.IsPrivilegedProcess)
         {
             var chce = await NoirDialog.ConfirmAsync(
@@ -99,7 +99,7 @@ public partial class QuarantineWindow : Window
         // message is open.
         Refresh();
         if (!outcome.Ok)
-            await OznamNeuspechAsync(0, 1, outcome.Reason == RestoreFailure.AdminNeeded);
+            await OznamNeuspechAsync(0, 1, outcome.Reason == RestoreFailure.AccessDenied);
     }
 
     private async void RestoreAll_Click(object sender, RoutedEventArgs e)
@@ -114,7 +114,7 @@ public partial class QuarantineWindow : Window
             else
             {
                 selhalo++;
-                if (o.Reason == RestoreFailure.AdminNeeded) chybiPrava = true;
+                if (o.Reason == RestoreFailure.AccessDenied) chybiPrava = true;
             }
         }
         Refresh();

@@ -249,7 +249,7 @@ public partial class StartupWindow : Window
         StartupLocation.HklmRunWow6432 => Strings.CliLocHklmRunWow,
         StartupLocation.UserStartupFolder => Strings.CliLocUserStartup,
         StartupLocation.CommonStartupFolder => Strings.CliLocCommonStartup,
-        StartupLocation.StoreAppInstalled => Strings.CliLocStore,
+        StartupLocation.PackagedTask => Strings.CliLocStore,
         StartupLocation.XdgAutostart          => Strings.CliLocXdgAutostart,
         StartupLocation.XdgAutostartSystem    => Strings.CliLocXdgAutostartSystem,
         StartupLocation.SystemdUser           => Strings.CliLocSystemdUser,
