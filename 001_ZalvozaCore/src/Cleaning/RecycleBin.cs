@@ -66,7 +66,7 @@ public static class RecycleBin
         // Off Windows the bin is the XDG trash, $XDG_DATA_HOME/Trash or ~/.local/share/Trash: that is
         // the folder .NET gives for LocalApplicationData there.
         if (!OperatingSystem.IsWindows())
-            return [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Trash")];
+            return [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Trash")];
 
         // The running user's SID. A machine with no resolvable user has no session bin to find.
         string? sid;

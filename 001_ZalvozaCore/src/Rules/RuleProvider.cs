@@ -18,7 +18,7 @@ public static class RuleProvider
 
     /// <summary>The overlay read when none is named: <c>&lt;LocalAppData&gt;/Zalvoza/rules.json</c>.</summary>
     public static string DefaultOverlayPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalvoza", "rules.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Zalvoza", "rules.json");
 
     /// <summary>
     /// Throws when the shipped file is missing or either file is not valid JSON. An overlay rule
