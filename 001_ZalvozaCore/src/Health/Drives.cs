@@ -8,9 +8,9 @@ namespace Zalvoza.Core.Health;
 /// memory card and a network share under DriveType.Fixed, so that enum alone nominates them as purge
 /// targets — one DISM on a share is a network round trip that can hang a live box, and emptying a
 /// camera card's Recycle Bin is deleting the photos. Removable is labelled once, here, and every
-/// caller that walks volumes asks here first.
+/// caller that walks volumes asks here first. On Linux the mount point and the filesystem type
+/// decide instead (<see cref="Classify"/>).
 /// </summary>
-[SupportedOSPlatform("windows")]
 public static class Drives
 {
     // Partition→volume pairs live in the storage provider: the plain CIM model names a partition's disk
@@ -24,6 +24,7 @@ public static class Drives
     /// Only letters that sit on a partition known to the storage provider; a Fixed letter outside
     /// this set is what All and KindOfRoot call Virtual.
     /// </summary>
+    [SupportedOSPlatform("windows")]
     static HashSet<char> LettersWithPhysicalDisk()
     {
         var set = new HashSet<char>();
@@ -44,13 +45,15 @@ public static class Drives
     /// <summary>Every drive, classified once. Unreadable drives are skipped.</summary>
     public static IReadOnlyList<DriveClass> All()
     {
-        var physical = LettersWithPhysicalDisk();
+        var physical = OperatingSystem.IsWindows() ? LettersWithPhysicalDisk() : [];
         // An empty set means the provider gave nothing. No drive is then called Virtual, instead
         // of every one.
         var providerReadable = physical.Count > 0;
-        // The system volume is the root of the Windows folder, such as "C:\"; IsSystem compares
-        // against it.
-        var root = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\";
+        // The system volume is the root of the Windows folder, such as "C:\", and "/" on Linux;
+        // IsSystem compares against it.
+        var root = OperatingSystem.IsWindows()
+            ? Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\"
+            : "/";
         var list = new List<DriveClass>();
         foreach (var d in DriveInfo.GetDrives())
         {
@@ -59,7 +62,8 @@ public static class Drives
                 var letter = char.ToUpperInvariant(d.Name.Length > 0 ? d.Name[0] : ' ');
                 // Order matters: Removable and every non-Fixed type are settled first, so only a
                 // Fixed drive can become Virtual.
-                var kind = d.DriveType == DriveType.Removable ? Kind.Removable
+                var kind = !OperatingSystem.IsWindows() ? Classify(d.Name, d.DriveFormat)
+                         : d.DriveType == DriveType.Removable ? Kind.Removable
                          : d.DriveType != DriveType.Fixed ? Kind.Other
                          : providerReadable && !physical.Contains(letter) ? Kind.Virtual
                          : Kind.Fixed;
@@ -78,6 +82,14 @@ public static class Drives
     {
         try
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // A Linux path lives on the longest mount point that is a prefix of it.
+                var mount = DriveInfo.GetDrives()
+                    .Where(m => root == m.Name || root.StartsWith(m.Name.TrimEnd('/') + "/"))
+                    .MaxBy(m => m.Name.Length);
+                return mount is null ? Kind.Fixed : Classify(mount.Name, mount.DriveFormat);
+            }
             var letter = char.ToUpperInvariant(root.Length > 0 ? root[0] : ' ');
             // Only the first character counts, so "D:\Photos\a.jpg" is classified as D:.
             var d = new DriveInfo(letter + ":\\");
@@ -89,6 +101,30 @@ public static class Drives
                  : Kind.Fixed;
         }
         catch { return Kind.Fixed; }
+    }
+
+    /// <summary>
+    /// Filesystems that hold a local disk's space. Anything else — proc, tmpfs, squashfs snap
+    /// images, overlay, WSL's 9p bridge to Windows drives, network shares — is Other.
+    /// </summary>
+    static readonly HashSet<string> DiskFilesystems = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "ext2", "ext3", "ext4", "btrfs", "xfs", "zfs", "f2fs", "bcachefs", "jfs", "reiserfs",
+        "vfat", "exfat", "ntfs", "ntfs3", "fuseblk", "hfsplus",
+    };
+
+    /// <summary>The class of one Linux mount, from its mount point and filesystem type.</summary>
+    public static Kind Classify(string mountPoint, string fsType)
+    {
+        // A FUSE mount such as rclone shows a remote's space, not a disk's (fuseblk, the FUSE NTFS
+        // and exFAT drivers, is a real disk and has no dot).
+        if (fsType.StartsWith("fuse.", StringComparison.OrdinalIgnoreCase)) return Kind.Virtual;
+        if (!DiskFilesystems.Contains(fsType)) return Kind.Other;
+        // The boot and EFI partitions belong to the boot loader.
+        if (mountPoint == "/boot" || mountPoint.StartsWith("/boot/")) return Kind.Other;
+        // udisks mounts plugged-in media under /media/<user> or /run/media/<user>.
+        if (mountPoint.StartsWith("/media/") || mountPoint.StartsWith("/run/media/")) return Kind.Removable;
+        return Kind.Fixed;
     }
 
     public enum Kind { Fixed, Removable, Virtual, Other }

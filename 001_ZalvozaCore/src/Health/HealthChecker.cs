@@ -13,9 +13,22 @@ public sealed class HealthChecker
     /// </summary>
     public HealthChecker(IEnumerable<IHealthCheck>? checks = null) => _checks = [.. checks ?? Default()];
 
-    /// <summary>The checks shipped with the tool.</summary>
+    /// <summary>The checks shipped with the tool, for the system it runs on.</summary>
     public static IEnumerable<IHealthCheck> Default()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // Linux has no WMI, event log or powercfg; its own sources are /proc, systemctl and
+            // the package caches.
+            yield return new Zalvoza.Core.Health.Checks.DiskSpaceCheck();
+            yield return new Zalvoza.Core.Health.Checks.DataDiskSpaceCheck();
+            yield return new Zalvoza.Core.Health.Checks.MemoryPressureCheck();
+            yield return new Zalvoza.Core.Health.Checks.FailedUnitsCheck();
+            yield return new Zalvoza.Core.Health.Checks.SystemLeftoversCheck();
+            yield return new Zalvoza.Core.Health.Checks.StartupBloatCheck();
+            yield return new Zalvoza.Core.Health.Checks.QuarantineExpiryCheck();
+            yield break;
+        }
         // This order is both run order and the order results land in the report. HealthGroups, not
         // this list, decides how Performance cards sort.
         yield return new Zalvoza.Core.Health.Checks.DiskSpaceCheck();

@@ -93,12 +93,12 @@ internal static class HealthCommand
                 foreach (var meter in r.Meters) Meter(meter);
                 if (!string.IsNullOrWhiteSpace(r.Advice))
                 {
-                    // Only disk-space gets the "fix" tag under Clean; other Clean findings are
-                    // "tune". Any action besides Clean or Act gets no tag prefix.
+                    // Only disk-space gets the "fix" tag under ZalvozaCanFix; other ZalvozaCanFix findings are
+                    // "tune". Any action besides ZalvozaCanFix or UserMustDo gets no tag prefix.
                     string tag = r.Action switch
                     {
-                        HealthAction.Clean => r.Id == "disk-space" ? Strings.CliHealthTagFix : Strings.CliHealthTagTune,
-                        HealthAction.Act => Strings.CliHealthTagAdvise,
+                        HealthAction.ZalvozaCanFix => r.Id == "disk-space" ? Strings.CliHealthTagFix : Strings.CliHealthTagTune,
+                        HealthAction.UserMustDo => Strings.CliHealthTagAdvise,
                         _ => ""
                     };
                     Dim("         ↳ " + (tag.Length > 0 ? tag + ": " : "") + r.Advice);
@@ -161,16 +161,16 @@ internal static class HealthCommand
     private static ConsoleColor SeverityColor(HealthSeverity s) => s switch
     {
         HealthSeverity.Critical => ConsoleColor.Red,
-        HealthSeverity.Warn     => ConsoleColor.Yellow,
-        HealthSeverity.Notice   => ConsoleColor.Cyan,
+        HealthSeverity.Warning  => ConsoleColor.Yellow,
+        HealthSeverity.Info     => ConsoleColor.Cyan,
         _                       => ConsoleColor.Green,
     };
 
     private static string SeverityGlyph(HealthSeverity s) => s switch
     {
         HealthSeverity.Critical => "✖",
-        HealthSeverity.Warn     => "▲",
-        HealthSeverity.Notice   => "ℹ",
+        HealthSeverity.Warning  => "▲",
+        HealthSeverity.Info     => "ℹ",
         _                       => "✓",
     };
 

@@ -49,11 +49,11 @@ internal static class SelfTestCommand
         HealthSeverity sev, bool mimoSkore = false, bool neznamy = false, string id = "t")
     {
         if (neznamy)
-            return HealthResult.Unknown(id, HealthArea.Winsock, "t", "t");
+            return HealthResult.Unknown(id, HealthArea.System, "t", "t");
         return new HealthResult
         {
-            Id = id, Area = HealthArea.Winsock, Severity = sev,
-            Action = HealthAction.Explain, Title = "t", Finding = "t",
+            Id = id, Area = HealthArea.System, Severity = sev,
+            Action = HealthAction.None, Title = "t", Finding = "t",
             ExcludeFromScore = mimoSkore
         };
     }

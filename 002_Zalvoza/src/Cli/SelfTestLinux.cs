@@ -218,7 +218,7 @@ internal static class SelfTestLinux
         // The three counted entries are sysapp, myapp and syncthing. Sensitive entries such as the
         // SSH agent go only into the separate protected-items advice.
         Check("startup-bloat: počítá jen vlastní položky (3), součásti systému zmíní zvlášť",
-            boat != null && !boat.IsUnknown && boat.Action == HealthAction.OpenTool
+            boat != null && !boat.IsUnknown && boat.Action == HealthAction.UserMustDo
             && boat.Finding.Contains('3') && !boat.Finding.Contains("SSH Key Agent")
             && boat.Advice.Contains(Strings.StartupBloatAdviceProtectedLinux(3)));
 
@@ -328,7 +328,7 @@ internal static class SelfTestLinux
         // and the advice must carry the same command text.
         Check("zbytky: nad 500 MB = informace s příkazy ke zkopírování, skóre nesráží, Zalvoza nic nemaže",
             leftovers != null && leftovers.Severity == HealthSeverity.Info
-            && leftovers.Action == HealthAction.CopyCommands && leftovers.ExcludeFromScore
+            && leftovers.Action == HealthAction.UserMustDo && leftovers.ExcludeFromScore
             && commands.Contains("sudo apt clean") && commands.Contains("journalctl --vacuum-size=")
             && commands.Contains("sudo apt autoremove --purge")
             && commands.Contains("sudo snap remove firefox --revision=4173")
@@ -368,7 +368,7 @@ internal static class SelfTestLinux
         // ── Spadlé systemd služby ───────────────────────────────────────────────
         var failed = new FailedUnitsCheck(Failed).Run();
         Check("služby: spadlé se vypíšou jménem a rada řekne, jak zjistit proč",
-            failed != null && failed.Severity == HealthSeverity.Info && failed.Action == HealthAction.CopyCommands
+            failed != null && failed.Severity == HealthSeverity.Info && failed.Action == HealthAction.UserMustDo
             && failed.Finding.Contains("foo.service") && failed.Finding.Contains("bar.mount")
             && failed.Advice.Contains("systemctl status foo.service")
             && failed.Facts.GetValueOrDefault("units") == "foo.service,bar.mount");

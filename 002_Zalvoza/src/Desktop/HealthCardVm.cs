@@ -84,7 +84,7 @@ public sealed class HealthCardVm
         var (glyph, color) = r.Severity switch
         {
             HealthSeverity.Critical => ("✖", Color.FromRgb(0xC8, 0x10, 0x2E)),
-            HealthSeverity.Warn => ("▲", Color.FromRgb(0xE0, 0xA5, 0x2F)),
+            HealthSeverity.Warning => ("▲", Color.FromRgb(0xE0, 0xA5, 0x2F)),
             HealthSeverity.Info => ("ℹ", Color.FromRgb(0x4F, 0xC3, 0xD9)),
             _ => ("✓", Color.FromRgb(0x2F, 0xE0, 0x6A)),
         };
@@ -103,7 +103,7 @@ public sealed class HealthCardVm
         var actionTag = r.Action switch
         {
             HealthAction.ZalvozaCanFix   => diskCleanup ? Strings.TagZalvozaCanClean : Strings.TagZalvozaCanFix,
-            HealthAction.UserMustAct => Strings.TagUserMustDo,
+            HealthAction.UserMustDo => Strings.TagUserMustDo,
             _                        => "",
         };
 

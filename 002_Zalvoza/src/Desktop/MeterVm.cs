@@ -129,7 +129,7 @@ public sealed class MeterVm
     /// critical finding, green otherwise.</summary>
     private static IBrush BarBrushFor(HealthMeter m) => m.Severity switch
     {
-        HealthSeverity.Warn => Amber,
+        HealthSeverity.Warning => Amber,
         HealthSeverity.Critical => Red,
         _ => Green,
     };

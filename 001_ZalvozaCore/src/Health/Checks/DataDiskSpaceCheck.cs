@@ -8,7 +8,6 @@ using Zalvoza.Core.Resources;
 namespace Zalvoza.Core.Health.Checks;
 
 /// Volné místo na lokálních datových (nesystémových) discích.
-[SupportedOSPlatform("windows")]
 public sealed class DataDiskSpaceCheck : IHealthCheck
 {
     public string Id => "data-disk-space";
@@ -42,7 +41,8 @@ public sealed class DataDiskSpaceCheck : IHealthCheck
         catch (Exception e) { return HealthResult.Unknown(Id, Area, Strings.DataDiskTitleNeutral, e.Message); }
         if (disks.Count == 0) return HealthResult.Unknown(Id, Area, Strings.DataDiskTitleNeutral, "žádný datový disk");
         // Nemocné disky dostanou v popisku název modelu a příznak
-        var ailing = AilingDisks.Load();
+        // The ailing-disk sources (storage provider, event log) exist only on Windows.
+        var ailing = OperatingSystem.IsWindows() ? AilingDisks.Load() : new Dictionary<string, string>();
         var meters = disks.Select(d => {
             bool isAiling = ailing.TryGetValue(d.Letter, out var model);
             string caption = (isAiling && !string.IsNullOrEmpty(model)) ? d.Letter + " · " + model : d.Letter;
