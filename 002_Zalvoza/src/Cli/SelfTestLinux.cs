@@ -328,7 +328,7 @@ internal static class SelfTestLinux
         // and the advice must carry the same command text.
         Check("zbytky: nad 500 MB = informace s příkazy ke zkopírování, skóre nesráží, Zalvoza nic nemaže",
             leftovers != null && leftovers.Severity == HealthSeverity.Info
-            && leftovers.Action == HealthAction.CopyCommands && leftovers.ExcludeFromScore
+            && leftovers.Action == HealthAction.UserMustDo && leftovers.ExcludeFromScore
             && commands.Contains("sudo apt clean") && commands.Contains("journalctl --vacuum-size=")
             && commands.Contains("sudo apt autoremove --purge")
             && commands.Contains("sudo snap remove firefox --revision=4173")
@@ -368,7 +368,7 @@ internal static class SelfTestLinux
         // ── Spadlé systemd služby ───────────────────────────────────────────────
         var failed = new FailedUnitsCheck(Failed).Run();
         Check("služby: spadlé se vypíšou jménem a rada řekne, jak zjistit proč",
-            failed != null && failed.Severity == HealthSeverity.Info && failed.Action == HealthAction.CopyCommands
+            failed != null && failed.Severity == HealthSeverity.Info && failed.Action == HealthAction.UserMustDo
             && failed.Finding.Contains("foo.service") && failed.Finding.Contains("bar.mount")
             && failed.Advice.Contains("systemctl status foo.service")
             && failed.Facts.GetValueOrDefault("units") == "foo.service,bar.mount");
