@@ -16,6 +16,7 @@ public class CliStartTests
     {
         var (code, output) = CliRun.Run("frobnicate");
         Assert.Equal(1, code);
+        Assert.Contains("frobnicate", output);
         Assert.Contains("diskmap", output);
     }
 }

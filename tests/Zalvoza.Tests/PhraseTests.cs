@@ -1,0 +1,47 @@
+using System.Globalization;
+using System.Reflection;
+using Zalvoza.Core.Resources;
+
+namespace Zalvoza.Tests;
+
+public class PhraseTests
+{
+    /// <summary>
+    /// Every phrase member of Strings, in the neutral (English) resources: none may fall back to
+    /// "[Key]", and no Format phrase may use a slot its accessor does not fill. Each member runs
+    /// with ints 1..QuipCount so Quip covers every pin and int-chosen keys (DataDiskAiling) both
+    /// forms; enums cycle through their values.
+    /// </summary>
+    [Fact]
+    public void EveryPhraseExistsAndFillsOnlyItsSlots()
+    {
+        string[] skip = ["Get", "Format", "GetOrNull", "KeysFor", "RuleName", "RuleWhySafe", "DiskMapNote"];
+        var old = CultureInfo.CurrentUICulture;
+        CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
+        try
+        {
+            var members = typeof(Strings).GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .Where(m => m.ReturnType == typeof(string) && !skip.Contains(m.Name)).ToList();
+            Assert.True(members.Count > 500);
+            foreach (var m in members)
+                for (int n = 1; n <= Strings.QuipCount; n++)
+                {
+                    var args = m.GetParameters().Select(p => Arg(p.ParameterType, n)).ToArray();
+                    string text;
+                    try { text = (string)m.Invoke(null, args)!; }
+                    catch (TargetInvocationException e) { throw new Xunit.Sdk.XunitException($"{m.Name}: {e.InnerException!.Message}"); }
+                    Assert.False(string.IsNullOrWhiteSpace(text), m.Name);
+                    Assert.DoesNotMatch(@"^\[\w+\]$", text);
+                }
+        }
+        finally { CultureInfo.CurrentUICulture = old; }
+    }
+
+    private static object Arg(Type t, int n) =>
+        t == typeof(int) ? n
+        : t == typeof(uint) ? (uint)n
+        : t == typeof(DateTime) ? DateTime.Now
+        : t.IsEnum ? Enum.GetValues(t).GetValue(n % Enum.GetValues(t).Length)!
+        : t == typeof(string) ? "x"
+        : throw new NotSupportedException(t.Name);
+}
