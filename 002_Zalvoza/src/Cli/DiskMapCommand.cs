@@ -48,10 +48,10 @@ internal static class DiskMapCommand
         }
 
         Ui.Dim("  " + Strings.CliDiskMapScanning(target) + "\n");
-        // On a data drive, duplicate detection is turned off. Passing null leaves the scanner on
-        // its default options.
+        // On the system drive, duplicate detection is turned off, as in Payloads.DiskMap. Passing
+        // null leaves the scanner on its default options.
         var scanner = new DiskMapScanner(
-            Drives.KindOfRoot(target) == Drives.Kind.DataDrive ? new DiskMapOptions { DetectDuplicates = false } : null);
+            OnSystemDrive(target) ? new DiskMapOptions { DetectDuplicates = false } : null);
         var progress = new Progress<string>(name => Console.Write($"\r  • {Ui.Fit(name, 50)}"));
         var map = scanner.Scan(target, progress);
         // Blanks the progress line that the \r writes kept overwriting. The 60 spaces cover the
@@ -80,9 +80,9 @@ internal static class DiskMapCommand
         Ui.Dim("  " + Strings.CliDiskMapScannedTotal(Ui.Human(map.ScannedBytes)));
         var sure = map.RegenerableSureBytes;
         var verify = map.RegenerableVerifyBytes;
-        // Duplicate bytes are the Clearable bucket total. Each group's listed size is its extra
+        // Duplicate bytes are the Duplicate bucket total. Each group's listed size is its extra
         // copies ("+"), not the full group size.
-        var dup = map.BucketBytes(SpaceBucket.Clearable);
+        var dup = map.BucketBytes(SpaceBucket.Duplicate);
         Console.WriteLine();
         Ui.Accent("  " + Strings.CliDiskMapSummary(
             Ui.Human(sure), Ui.Human(verify), Ui.Human(dup)));
@@ -130,7 +130,7 @@ internal static class DiskMapCommand
         Console.ForegroundColor = ConsoleColor.DarkYellow;
         Console.WriteLine("  🟠 " + Strings.CliDiskMapSecDuplicates(Ui.Human(dup)));
         Console.ResetColor();
-        var dups = map.ByBucket(SpaceBucket.Clearable).ToList();
+        var dups = map.ByBucket(SpaceBucket.Duplicate).ToList();
         if (dups.Count == 0) Ui.Dim("       " + Strings.CliDiskMapNone);
         foreach (var f in dups)
         {
@@ -169,7 +169,7 @@ internal static class DiskMapCommand
         // List only, each nest with its extension breakdown beside the count.
         Console.WriteLine();
         Console.ForegroundColor = ConsoleColor.DarkYellow;
-        var nests = map.ByBucket(SpaceBucket.Nest).ToList();
+        var nests = map.ByBucket(SpaceBucket.FileNest).ToList();
         Console.WriteLine("  🟠 " + Strings.CliDiskMapSecFileNests(nests.Count));
         Console.ResetColor();
         if (nests.Count == 0) Ui.Dim("       " + Strings.CliDiskMapNone);
@@ -220,6 +220,20 @@ internal static class DiskMapCommand
         path.StartsWith(root, StringComparison.OrdinalIgnoreCase)
             ? path[root.Length..].TrimStart('\\', '/') is { Length: > 0 } r ? r : path
             : path;
+
+    /// <summary>
+    /// True when the target lies on the system drive (Drives' IsSystem): the deepest drive root
+    /// holding it, so on Linux a folder on a "/home" mount is not on "/".
+    /// </summary>
+    internal static bool OnSystemDrive(string target)
+    {
+        var full = System.IO.Path.GetFullPath(target).TrimEnd('/', '\\');
+        return Drives.All()
+            .Select(c => (c.IsSystem, Root: c.Info.RootDirectory.FullName.TrimEnd('/', '\\')))
+            .Where(c => full.Equals(c.Root, StringComparison.OrdinalIgnoreCase)
+                || full.StartsWith(c.Root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            .MaxBy(c => c.Root.Length).IsSystem;
+    }
 
     /// <summary>Busiest fixed drive by used space, or null.</summary>
     internal static string? PickBusiestFixedDrive()

@@ -231,7 +231,7 @@ internal static class Payloads
         // A null target means no fixed drive was found to scan.
         if (target is null) { errorCode = "no-fixed-drive"; return null; }
 
-        bool systemDrive = Drives.KindOfRoot(target) == Drives.Kind.Os;
+        bool systemDrive = DiskMapCommand.OnSystemDrive(target);
         // Other drives get null options and are marked browseOnly.
         var opts = systemDrive ? new DiskMapOptions { DetectDuplicates = false } : null;
         var report = new DiskMapScanner(opts).Scan(target);             // progress-free snapshot
@@ -255,10 +255,10 @@ internal static class Payloads
             {
                 regenerableSure = report.RegenerableSureBytes,
                 regenerableVerify = report.RegenerableVerifyBytes,
-                r343 = report.BucketBytes(SpaceBucket.R343),
-                rPresent = report.BucketBytes(SpaceBucket.RPresent),
-                rKey = report.BucketBytes(SpaceBucket.RKey),
-                rUnrecog = report.BucketBytes(SpaceBucket.RUnrecog),
+                duplicates = report.BucketBytes(SpaceBucket.Duplicate),
+                bigOld = report.BucketBytes(SpaceBucket.BigOld),
+                fileNests = report.BucketBytes(SpaceBucket.FileNest),
+                knownHogs = report.BucketBytes(SpaceBucket.KnownHog),
             },
             topFolders = report.TopFolders.Select(f => new { path = f.Path, bytes = f.Bytes }).ToList(),
             largestFiles = report.LargestFiles.Select(f => new
