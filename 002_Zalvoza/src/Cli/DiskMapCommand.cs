@@ -48,10 +48,10 @@ internal static class DiskMapCommand
         }
 
         Ui.Dim("  " + Strings.CliDiskMapScanning(target) + "\n");
-        // On the system drive, duplicate detection is turned off, as in Payloads.DiskMap. Passing
+        // On the whole system drive, duplicate detection is turned off, as in Payloads.DiskMap. Passing
         // null leaves the scanner on its default options.
         var scanner = new DiskMapScanner(
-            OnSystemDrive(target) ? new DiskMapOptions { DetectDuplicates = false } : null);
+            IsSystemDrive(target) ? new DiskMapOptions { DetectDuplicates = false } : null);
         var progress = new Progress<string>(name => Console.Write($"\r  • {Ui.Fit(name, 50)}"));
         var map = scanner.Scan(target, progress);
         // Blanks the progress line that the \r writes kept overwriting. The 60 spaces cover the
@@ -222,17 +222,14 @@ internal static class DiskMapCommand
             : path;
 
     /// <summary>
-    /// True when the target lies on the system drive (Drives' IsSystem): the deepest drive root
-    /// holding it, so on Linux a folder on a "/home" mount is not on "/".
+    /// True when the target is the system drive itself ("C:\", "/"), not a folder on it: a whole
+    /// system drive is scanned without the duplicate check.
     /// </summary>
-    internal static bool OnSystemDrive(string target)
+    internal static bool IsSystemDrive(string target)
     {
         var full = System.IO.Path.GetFullPath(target).TrimEnd('/', '\\');
-        return Drives.All()
-            .Select(c => (c.IsSystem, Root: c.Info.RootDirectory.FullName.TrimEnd('/', '\\')))
-            .Where(c => full.Equals(c.Root, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(c.Root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-            .MaxBy(c => c.Root.Length).IsSystem;
+        return Drives.All().Any(c => c.IsSystem
+            && full.Equals(c.Info.RootDirectory.FullName.TrimEnd('/', '\\'), StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Busiest fixed drive by used space, or null.</summary>

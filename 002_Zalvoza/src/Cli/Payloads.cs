@@ -231,7 +231,7 @@ internal static class Payloads
         // A null target means no fixed drive was found to scan.
         if (target is null) { errorCode = "no-fixed-drive"; return null; }
 
-        bool systemDrive = DiskMapCommand.OnSystemDrive(target);
+        bool systemDrive = DiskMapCommand.IsSystemDrive(target);
         // Other drives get null options and are marked browseOnly.
         var opts = systemDrive ? new DiskMapOptions { DetectDuplicates = false } : null;
         var report = new DiskMapScanner(opts).Scan(target);             // progress-free snapshot
