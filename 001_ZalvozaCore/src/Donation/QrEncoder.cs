@@ -113,13 +113,13 @@ public static class QrEncoder
         // Each char is encoded separately. For example, "Kč" gives 4B, then C4 8D.
         foreach (char c in text)
         {
-            if (c > 0x800)
+            if (c >= 0x800)
             {
                 bytes.Add((byte)(0xe0 | ((c & 0xf000) >> 12)));
                 bytes.Add((byte)(0x80 | ((c & 0x0fc0) >> 6)));
                 bytes.Add((byte)(0x80 | (c & 0x3f)));
             }
-            else if (c > 0x80)
+            else if (c >= 0x80)
             {
                 bytes.Add((byte)(0xc0 | ((c & 0x07c0) >> 6)));
                 bytes.Add((byte)(0x80 | (c & 0x3f)));

@@ -76,13 +76,19 @@ public sealed class DiskMapScanner
     private PriorityQueue<FileUsage, long> _largest = null!;
     private Dictionary<long, List<Candidate>> _dupCandidates = null!;
     private IProgress<string>? _progress;
+    private CancellationToken _cancel;
     private long _nextReport;
     private long _cluster;
     private DateTime _oldBefore;
 
     public DiskMapScanner(DiskMapOptions? options = null) => _o = options ?? new DiskMapOptions();
 
-    public DiskMapReport Scan(string root, IProgress<string>? progress = null)
+    /// <param name="cancel">Stops the scan between two folders or two files with an OperationCanceledException.</param>
+    /// <param name="skipVerify">Once set, the duplicate groups not yet read whole are reported as
+    /// checked by sample only.</param>
+    /// <param name="dupProgress">(0, 0) when the sample check starts, then the bytes read whole out of the total.</param>
+    public DiskMapReport Scan(string root, IProgress<string>? progress = null, CancellationToken cancel = default,
+        CancellationToken skipVerify = default, IProgress<DupCheckProgress>? dupProgress = null)
     {
         if (!Directory.Exists(root)) return new DiskMapReport { Root = root, Error = "not-found" };
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
@@ -108,6 +114,7 @@ public sealed class DiskMapScanner
         _largest = new PriorityQueue<FileUsage, long>();
         _dupCandidates = new Dictionary<long, List<Candidate>>();
         _progress = progress;
+        _cancel = cancel;
         _nextReport = 0;
         _oldBefore = DateTime.Now.AddDays(-_o.BigOldDays);
         _cluster = OperatingSystem.IsWindows() && GetDiskFreeSpaceW(Path.GetPathRoot(full) ?? full, out var spc, out var bps, out _, out _)
@@ -124,13 +131,14 @@ public sealed class DiskMapScanner
         while (_largest.TryDequeue(out var f, out _)) largest.Add(f);
         largest.Reverse();
         _report.LargestFiles.AddRange(largest);
-        if (_o.DetectDuplicates) FindDuplicates();
+        if (_o.DetectDuplicates) FindDuplicates(skipVerify, dupProgress);
         return _report;
     }
 
     private FolderNode Walk(DirectoryInfo dir, string rel, string name, bool inRegen, bool inHog, out Nest nest)
     {
         Report(dir.FullName);
+        _cancel.ThrowIfCancellationRequested();
         var node = new FolderNode { Path = rel, Name = name };
         nest = new Nest();
         List<FileSystemInfo> entries;
@@ -260,17 +268,35 @@ public sealed class DiskMapScanner
     /// Candidates of one length are first split by a hash of both ends, then every survivor is read
     /// whole. A group whose whole read failed for any copy is reported as only sample-checked.
     /// </summary>
-    private void FindDuplicates()
+    private void FindDuplicates(CancellationToken skipVerify, IProgress<DupCheckProgress>? dupProgress)
     {
-        foreach (var same in _dupCandidates.Values.Where(l => l.Count > 1))
-            foreach (var sample in same.Select(c => (c, h: Hash(c.Path, true))).Where(x => x.h is not null).GroupBy(x => x.h!))
+        dupProgress?.Report(default);
+        // The sample check runs first over all lengths, so the whole reads have a known total.
+        var groups = new List<(long Length, List<Candidate> Copies)>();
+        foreach (var (length, same) in _dupCandidates.Where(l => l.Value.Count > 1))
+            foreach (var sample in same.Select(c => { _cancel.ThrowIfCancellationRequested(); return (c, h: Hash(c.Path, true)); })
+                         .Where(x => x.h is not null).GroupBy(x => x.h!))
             {
                 var copies = sample.Select(x => x.c).ToList();
-                if (copies.Count < 2) continue;
-                var whole = copies.Select(c => { _progress?.Report(c.Path); return (c, h: Hash(c.Path, false)); }).ToList();
-                if (whole.Any(x => x.h is null)) Duplicate(copies, true);
-                else foreach (var g in whole.GroupBy(x => x.h!).Where(g => g.Count() > 1)) Duplicate(g.Select(x => x.c).ToList(), false);
+                if (copies.Count >= 2) groups.Add((length, copies));
             }
+        long total = groups.Sum(g => g.Length * g.Copies.Count), done = 0;
+        foreach (var (length, copies) in groups)
+        {
+            if (skipVerify.IsCancellationRequested) { Duplicate(copies, true); continue; }
+            dupProgress?.Report(new DupCheckProgress(done, total));
+            var whole = copies.Select(c =>
+            {
+                _cancel.ThrowIfCancellationRequested();
+                _progress?.Report(c.Path);
+                var h = skipVerify.IsCancellationRequested ? null : Hash(c.Path, false);
+                done += length;
+                return (c, h);
+            }).ToList();
+            if (whole.Any(x => x.h is null)) Duplicate(copies, true);
+            else foreach (var g in whole.GroupBy(x => x.h!).Where(g => g.Count() > 1)) Duplicate(g.Select(x => x.c).ToList(), false);
+        }
+        dupProgress?.Report(new DupCheckProgress(done, total));
     }
 
     /// <summary>One group; Bytes is what deleting all copies but one would free.</summary>

@@ -22,7 +22,8 @@ public partial class App : Application
     {
         AvaloniaXamlLoader.Load(this);
         // Must follow the XAML load, otherwise the loaded resources would overwrite this font.
-        if (!OperatingSystem.IsWindows())
+        // Selawik is taken only when its files ship in Assets/Fonts; without them the XAML list stays.
+        if (!OperatingSystem.IsWindows() && AssetLoader.GetAssets(new Uri("avares://Zalvoza/Assets/Fonts"), null).Any())
             Resources["NoirFont"] = new FontFamily("avares://Zalvoza/Assets/Fonts#Selawik");
         InputElement.KeyDownEvent.AddClassHandler<ScrollViewer>(ScrollKeys, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
     }

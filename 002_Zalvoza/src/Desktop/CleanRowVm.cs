@@ -8,8 +8,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Themes.Fluent;
 using Zalvoza.Core;
-using Zalvoza.Core.Rules;
-using Zalvoza.Core.Services;
 
 namespace Zalvoza.Desktop;
 

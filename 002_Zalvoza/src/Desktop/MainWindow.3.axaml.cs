@@ -13,10 +13,20 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Zalvoza.Core.Resources;
+using Path = Avalonia.Controls.Shapes.Path;
 namespace Zalvoza.Desktop
 {
     public partial class MainWindow : Window
     {
+        // The named controls the rest of the window reads; InitializeComponent sets each where it
+        // builds it.
+        private Border ScoreBadge = null!;
+        private TextBlock ScoreText = null!, SummaryText = null!, QuarantineNote = null!, VersionText = null!;
+        private ScrollViewer PinnedScroll = null!, Scroller = null!;
+        private ItemsControl PinnedCards = null!, Cards = null!;
+        private NoirLoadingView LoadingView = null!;
+        private Button FeedbackBtn = null!, LangBtn = null!, UpdateLinkBtn = null!, UpdateModeBtn = null!;
+
         /// <summary>
         /// Builds the window in code. Named elements are registered in a local scope that is
         /// attached and completed only after EndInit, so lookups by name work only once the whole
@@ -80,6 +90,7 @@ namespace Zalvoza.Desktop
                 VerticalAlignment = VerticalAlignment.Center
             };
             nameScope.Register("ScoreBadge", scoreBadge);
+            ScoreBadge = scoreBadge;
             Grid.SetColumn(scoreBadge, 0);
             scoreGrid.Children.Add(scoreBadge);
 
@@ -94,6 +105,7 @@ namespace Zalvoza.Desktop
                 VerticalAlignment = VerticalAlignment.Center
             };
             nameScope.Register("ScoreText", scoreText);
+            ScoreText = scoreText;
             scoreBadge.Child = scoreText;
 
             var scoreInfo = new StackPanel
@@ -122,6 +134,7 @@ namespace Zalvoza.Desktop
                 TextWrapping = TextWrapping.Wrap
             };
             nameScope.Register("SummaryText", summaryText);
+            SummaryText = summaryText;
             scoreInfo.Children.Add(summaryText);
 
             var brand = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -172,6 +185,7 @@ namespace Zalvoza.Desktop
                 Margin = new Thickness(0, 0, 10, 0)
             };
             nameScope.Register("PinnedScroll", pinnedScroll);
+            PinnedScroll = pinnedScroll;
             Grid.SetColumn(pinnedScroll, 0);
             body.Children.Add(pinnedScroll);
 
@@ -181,6 +195,7 @@ namespace Zalvoza.Desktop
                 VerticalAlignment = VerticalAlignment.Top
             };
             nameScope.Register("PinnedCards", pinnedCards);
+            PinnedCards = pinnedCards;
             pinnedScroll.Content = pinnedCards;
 
             var scroller = new ScrollViewer
@@ -191,15 +206,18 @@ namespace Zalvoza.Desktop
                 Focusable = true
             };
             nameScope.Register("Scroller", scroller);
+            Scroller = scroller;
             Grid.SetColumn(scroller, 1);
             body.Children.Add(scroller);
 
             var cards = new ItemsControl { Name = "Cards" };
             nameScope.Register("Cards", cards);
+            Cards = cards;
             scroller.Content = cards;
 
             var loadingView = new NoirLoadingView { Name = "LoadingView" };
             nameScope.Register("LoadingView", loadingView);
+            LoadingView = loadingView;
             Grid.SetRow(loadingView, 1);
             root.Children.Add(loadingView);
 
@@ -315,6 +333,7 @@ namespace Zalvoza.Desktop
                 IsVisible = false
             };
             nameScope.Register("QuarantineNote", quarantineNote);
+            QuarantineNote = quarantineNote;
             DockPanel.SetDock(quarantineNote, Dock.Left);
             quarantineNote.Bind(ToolTip.TipProperty, new Binding("Text") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
             actions.Children.Add(quarantineNote);
@@ -337,6 +356,7 @@ namespace Zalvoza.Desktop
                 IsVisible = false
             };
             nameScope.Register("FeedbackBtn", feedbackBtn);
+            FeedbackBtn = feedbackBtn;
             DockPanel.SetDock(feedbackBtn, Dock.Right);
             feedbackBtn.Click += Feedback_Click;
             ToolTip.SetTip(feedbackBtn, Strings.GuiTipFeedback);
@@ -382,6 +402,7 @@ namespace Zalvoza.Desktop
                 Margin = new Thickness(0, 0, 10, 0)
             };
             nameScope.Register("LangBtn", langBtn);
+            LangBtn = langBtn;
             DockPanel.SetDock(langBtn, Dock.Right);
             langBtn.Click += Lang_Click;
             ToolTip.SetTip(langBtn, Strings.GuiTipLanguage);
@@ -451,12 +472,14 @@ namespace Zalvoza.Desktop
                 Margin = new Thickness(0, 0, 14, 0)
             };
             nameScope.Register("UpdateLinkBtn", updateLinkBtn);
+            UpdateLinkBtn = updateLinkBtn;
             updateLinkBtn.Click += UpdateLink_Click;
             footerLinks.Children.Add(updateLinkBtn);
 
             var versionText = FooterText(null);
             versionText.Name = "VersionText";
             nameScope.Register("VersionText", versionText);
+            VersionText = versionText;
             footerLinks.Children.Add(versionText);
 
             footerLinks.Children.Add(FooterText(" · "));
@@ -481,6 +504,7 @@ namespace Zalvoza.Desktop
                 Theme = Resource<ControlTheme>("FooterLink")
             };
             nameScope.Register("UpdateModeBtn", updateModeBtn);
+            UpdateModeBtn = updateModeBtn;
             updateModeBtn.Click += UpdateMode_Click;
             ToolTip.SetTip(updateModeBtn, Strings.GuiTipUpdate);
             footerLinks.Children.Add(updateModeBtn);

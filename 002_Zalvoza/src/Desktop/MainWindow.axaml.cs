@@ -341,7 +341,7 @@ public partial class MainWindow : Window
 
     private void Lang_Click(object? sender, RoutedEventArgs e)
     {
-        string current = UserSettings.Load().Language;
+        string current = UserSettings.Load().Language ?? "";
         var menu = new ContextMenu { Placement = PlacementMode.TopEdgeAlignedRight };
 
         void Add(string? code, string label)
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
         // Karanténa není karta, ale poznámka — zobrazí se, jen když není v pořádku.
         var karanteni = vms.FirstOrDefault(v =>
             Zalvoza.Core.Health.HealthGroups.IsOperational(v.Source.Id)
-            && v.Source.Severity != Severity.Ok);
+            && v.Source.Severity != HealthSeverity.Ok);
         QuarantineNote.Text = karanteni?.Finding ?? "";
         QuarantineNote.IsVisible = karanteni != null;
 

@@ -9,15 +9,10 @@ using Zalvoza.Core.Health;
 namespace Zalvoza.Desktop;
 
 /// <summary>
-/// Main shell window. Its chrome is declared in XAML (MainWindow.axaml).
+/// Main shell window. Its chrome is built in code (MainWindow.3).
 /// </summary>
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>True when the presenter shows the memory-pressure health card.</summary>
     private static bool IsMemoryPressureCard(ContentPresenter presenter) =>
         presenter.DataContext is HealthCardVm { Source.Id: "memory-pressure" };
@@ -46,9 +41,12 @@ public partial class MainWindow : Window
             Foreground = this.FindResource("DimBrush") as IBrush,
             Margin = new Thickness(2, 4, 0, 8),
         };
-        // The heading sets no text itself; it binds to "Title" on whatever DataContext it
-        // inherits, so it shows nothing until placed under an object with a Title property.
-        header.Bind(TextBlock.TextProperty, new Binding("Title"));
+        // The heading sets no text itself; it binds to "Name" on whatever DataContext it
+        // inherits, the GroupHeaderVm it is the template of.
+        header.Bind(TextBlock.TextProperty, new Binding("Name"));
         return header;
     }
+
+    /// <summary>The view of one group heading in the card list.</summary>
+    private Control CreateGroupHeaderView() => BuildSectionHeader();
 }

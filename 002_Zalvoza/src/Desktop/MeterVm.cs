@@ -1,5 +1,6 @@
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Media.Immutable;
 using Zalvoza.Core.Health;
 using Zalvoza.Core.Resources;
 

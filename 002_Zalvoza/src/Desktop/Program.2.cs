@@ -25,8 +25,10 @@ internal static class Program
             .With(new X11PlatformOptions // G-V108 universal close buttons
             {
                 // Force our own minimise/maximise/close
-                // instead of the WM's bare X-only decorations.
+                // instead of the WM's bare X-only decorations (experimental in Avalonia 12.1).
+#pragma warning disable AVALONIA_X11_FORCE_CSD
                 ForceDrawnDecorations = true
+#pragma warning restore AVALONIA_X11_FORCE_CSD
             })
             .LogToTrace(Avalonia.Logging.LogEventLevel.Warning);
 }
