@@ -346,8 +346,12 @@ internal static class McpCommand
     private static object Result(JsonNode? id, object result) =>
         new { jsonrpc = "2.0", id = IdValue(id), result };
 
+    /// <summary>
+    /// A dictionary, so that a null id is still written ("id": null): the options leave out null
+    /// properties, not dictionary values.
+    /// </summary>
     private static object Error(JsonNode? id, int code, string message) =>
-        new { jsonrpc = "2.0", id = IdValue(id), error = new { code, message } };
+        new Dictionary<string, object?> { ["jsonrpc"] = "2.0", ["id"] = IdValue(id), ["error"] = new { code, message } };
 
     /// <summary>
     /// A numeric id is echoed as a number and any other id as a string, so the client gets back the

@@ -66,7 +66,7 @@ internal static class Payloads
             ok = false,
             totalBytes = actionable.Where(r => !r.Rule.Reversible).Sum(r => r.Bytes),
             reversibleBytes = actionable.Where(r => r.Rule.Reversible).Sum(r => r.Bytes),
-            requiresAdminBytes = actionable.Sum(r => r.Bytes),
+            requiresAdminBytes = actionable.Where(r => r.Rule.RequiresAdmin).Sum(r => r.Bytes),
             blockedCount = report.Results.Sum(r => r.BlockedBySafety.Count),
             categories = report.Results.Select(r => new
             {

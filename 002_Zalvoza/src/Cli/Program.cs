@@ -17,10 +17,18 @@ internal static class Program
         Localization.ApplyStartupCulture();
         bool isAdmin = Environment.IsPrivilegedProcess;
 
-        if (args.Length == 0) return HelpCommand.Run();
+        if (args.Length == 0) return CleanCommand.Report(args, isAdmin);
         return args[0].ToLowerInvariant() switch
         {
+            "health" => HealthCommand.Run(args),
+            "clean" => CleanCommand.Run(args, isAdmin),
+            "quarantine" => QuarantineCommand.Run(args),
+            "startup" => StartupCommand.Run(args, isAdmin),
+            "diskmap" => DiskMapCommand.Run(args),
+            "mcp" => McpCommand.Run(args, isAdmin),
+            "coverage" => CoverageCommand.Run(args),
             "--help" or "-h" or "/?" => HelpCommand.Run(),
+            "--json" => CleanCommand.Report(args, isAdmin),
             _ => HelpCommand.Unknown(args[0]),
         };
     }

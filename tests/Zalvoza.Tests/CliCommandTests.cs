@@ -1,0 +1,103 @@
+using System.Text.Json;
+using Zalvoza.Cli;
+using Zalvoza.Core.Resources;
+
+namespace Zalvoza.Tests;
+
+/// <summary>The commands a user types, run through `zalvoza`'s own start on a home of their own.</summary>
+public sealed class CliCommandTests : IDisposable
+{
+    private readonly TempHome _home = new();
+
+    public void Dispose() => _home.Dispose();
+
+    private static JsonElement Data(string json) => JsonDocument.Parse(json).RootElement.GetProperty("data");
+
+    [Fact]
+    public void NoArgsReportsWhatCanBeCleanedAndDeletesNothing()
+    {
+        var thumb = _home.Put(".cache/thumbnails/large/a.png", 4000);
+
+        var (code, output) = CliRun.Run();
+        Assert.Equal(0, code);
+        Assert.Contains(Strings.RuleName("linux-thumbnails", "?"), output);
+        Assert.Contains(Strings.CliDryRunNote, output);
+        Assert.True(File.Exists(thumb));
+
+        var data = Data(CliRun.Run("--json").Out);
+        Assert.False(data.GetProperty("ok").GetBoolean());
+        Assert.Equal(4000, data.GetProperty("totalBytes").GetInt64());
+    }
+
+    [Fact]
+    public void CleanPreviewsThenCleansAndTheQuarantineUndoesIt()
+    {
+        string dir = Path.Combine(_home.Root, "junk");
+        _home.Rules(
+            $"{{\"Id\":\"t-cache\",\"Category\":\"Cache\",\"Paths\":[\"{dir}/cache\"]}}",
+            $"{{\"Id\":\"t-logs\",\"Category\":\"Logs\",\"Reversible\":true,\"Paths\":[\"{dir}/logs\"]}}");
+        var cache = _home.Put("junk/cache/c.bin", 3000);
+        var log = _home.Put("junk/logs/l.log", 1000);
+        var trashed = _home.Put(".local/share/Trash/files/t.bin", 500);
+
+        Assert.Contains(Strings.CliCleanConfirmHint, CliRun.Run("clean").Out);
+        Assert.True(File.Exists(cache) && File.Exists(log));
+
+        var (code, output) = CliRun.Run("clean", "--yes");
+        Assert.Equal(0, code);
+        Assert.Contains(Strings.CliCleanQuarantined(Ui.Human(1000)), output);
+        Assert.False(File.Exists(cache) || File.Exists(log));
+        Assert.True(File.Exists(trashed));
+
+        var held = Data(CliRun.Run("quarantine", "--json").Out).GetProperty("entries");
+        Assert.Equal(0, CliRun.Run("quarantine", "--restore", held[0].GetProperty("id").GetString()!).Code);
+        Assert.True(File.Exists(log));
+
+        CliRun.Run("clean", "--yes", "--recycle-bin");
+        Assert.False(File.Exists(trashed));
+        Assert.Contains(Strings.CliQuarEmptied(1), CliRun.Run("quarantine", "--empty").Out);
+    }
+
+    [Fact]
+    public void PreviewCountsOnlyTheAdminRulesAsNeedingAdmin()
+    {
+        string dir = Path.Combine(_home.Root, "junk");
+        _home.Rules(
+            $"{{\"Id\":\"t-cache\",\"Category\":\"Cache\",\"Paths\":[\"{dir}/cache\"]}}",
+            $"{{\"Id\":\"t-admin\",\"Category\":\"Logs\",\"RequiresAdmin\":true,\"Paths\":[\"{dir}/admin\"]}}");
+        _home.Put("junk/cache/c.bin", 3000);
+        _home.Put("junk/admin/a.bin", 200);
+
+        var data = Data(JsonSerializer.Serialize(new { data = Payloads.CleanPreview(isAdmin: true) }));
+        Assert.Equal(3200, data.GetProperty("totalBytes").GetInt64());
+        Assert.Equal(200, data.GetProperty("requiresAdminBytes").GetInt64());
+    }
+
+    [Fact]
+    public void McpAnswersAReadOnlySessionAndAParseErrorWithANullId()
+    {
+        // Straight to the command: the start sets the input encoding, which replaces Console.In.
+        var oldIn = Console.In;
+        var oldOut = Console.Out;
+        var output = new StringWriter();
+        Console.SetIn(new StringReader(string.Join("\n",
+            "not json",
+            """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}""",
+            """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
+            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"cleanup_execute","arguments":{}}}""")));
+        try
+        {
+            Console.SetOut(output);
+            McpCommand.Run(["mcp"], isAdmin: false);
+            Console.SetOut(oldOut);
+            var replies = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                .Select(l => JsonDocument.Parse(l).RootElement).ToList();
+            Assert.Equal(JsonValueKind.Null, replies[0].GetProperty("id").ValueKind);
+            Assert.Equal(-32700, replies[0].GetProperty("error").GetProperty("code").GetInt32());
+            Assert.Equal("zalvoza-the-cleaner", replies[1].GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString());
+            Assert.Equal(5, replies[2].GetProperty("result").GetProperty("tools").GetArrayLength());
+            Assert.True(replies[3].GetProperty("result").GetProperty("isError").GetBoolean());
+        }
+        finally { Console.SetIn(oldIn); Console.SetOut(oldOut); }
+    }
+}
