@@ -74,6 +74,20 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
+    public void CoverageListsOnlyBigFoldersThatNoRuleCovers()
+    {
+        string share = Path.Combine(_home.Root, ".local/share");
+        _home.Rules($"{{\"Id\":\"t-covered\",\"Paths\":[\"{share}/covered\"]}}");
+        _home.Put(".local/share/covered/c.bin", 5000);
+        _home.Put(".local/share/loose/l.bin", 5000);
+
+        var paths = Data(CliRun.Run("coverage", "--min", "0", "--top", "10000", "--json").Out)
+            .GetProperty("uncovered").EnumerateArray().Select(h => h.GetProperty("path").GetString()).ToList();
+        Assert.Contains(Path.Combine(share, "loose"), paths);
+        Assert.DoesNotContain(Path.Combine(share, "covered"), paths);
+    }
+
+    [Fact]
     public void McpAnswersAReadOnlySessionAndAParseErrorWithANullId()
     {
         // Straight to the command: the start sets the input encoding, which replaces Console.In.

@@ -210,7 +210,7 @@ public sealed class CoverageScanner
         // The appended separator keeps a covered C:\Foo from also covering C:\FooBar.
         foreach (var c in _covered)
             if (n.Equals(c, StringComparison.OrdinalIgnoreCase) ||
-                n.StartsWith(c + "\\", StringComparison.OrdinalIgnoreCase)) return true;
+                n.StartsWith(c + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
 
@@ -219,7 +219,7 @@ public sealed class CoverageScanner
     {
         // The trailing separator means only true descendants match, never the folder itself or a
         // sibling sharing its prefix.
-        var n = Norm(dir) + "\\";
+        var n = Norm(dir) + Path.DirectorySeparatorChar;
         foreach (var c in _covered)
             if (c.StartsWith(n, StringComparison.OrdinalIgnoreCase)) return true;
         return false;

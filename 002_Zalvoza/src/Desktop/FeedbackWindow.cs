@@ -193,7 +193,7 @@ internal sealed class FeedbackWindow : Window
             // The scan and report build run on the thread pool; the code after the await resumes
             // on the UI context and touches controls directly.
             var report = await Task.Run(() => Zalvoza.Core.Insight.CoverageScanner.ToAnonymousReport(
-                new Zalvoza.Core.Insight.CoverageScanner().Scan(token: token), appVer, lang, os), token);
+                new Zalvoza.Core.Insight.CoverageScanner().Scan(100L * 1024 * 1024, cancel: token), appVer, lang, os), token);
             // Closing the window between the scan finishing and this check drops the result
             // instead of updating hidden controls.
             if (token.IsCancellationRequested) return;
