@@ -76,15 +76,17 @@ public sealed class CliCommandTests : IDisposable
     [Fact]
     public void CoverageListsOnlyBigFoldersThatNoRuleCovers()
     {
-        string share = Path.Combine(_home.Root, ".local/share");
-        _home.Rules($"{{\"Id\":\"t-covered\",\"Paths\":[\"{share}/covered\"]}}");
-        _home.Put(".local/share/covered/c.bin", 5000);
-        _home.Put(".local/share/loose/l.bin", 5000);
+        string app = Path.Combine(_home.Root, ".local/share/app");
+        _home.Rules($"{{\"Id\":\"t-covered\",\"Paths\":[\"{app}/cache\"]}}");
+        _home.Put(".local/share/app/cache/c.bin", 5000);
+        _home.Put(".local/share/app/data/d.bin", 5000);
 
+        // The folder holding a covered one is opened, and only its uncovered part is listed.
         var paths = Data(CliRun.Run("coverage", "--min", "0", "--top", "10000", "--json").Out)
             .GetProperty("uncovered").EnumerateArray().Select(h => h.GetProperty("path").GetString()).ToList();
-        Assert.Contains(Path.Combine(share, "loose"), paths);
-        Assert.DoesNotContain(Path.Combine(share, "covered"), paths);
+        Assert.Contains(Path.Combine(app, "data"), paths);
+        Assert.DoesNotContain(app, paths);
+        Assert.DoesNotContain(Path.Combine(app, "cache"), paths);
     }
 
     [Fact]
