@@ -19,4 +19,12 @@ public class CliStartTests
         Assert.Contains("frobnicate", output);
         Assert.Contains("diskmap", output);
     }
+
+    [Fact]
+    public void SelfTestRunsEveryCheckAndPasses()
+    {
+        var (code, output) = CliRun.Run("selftest");
+        Assert.DoesNotContain("✗", output);
+        Assert.Equal(0, code);
+    }
 }

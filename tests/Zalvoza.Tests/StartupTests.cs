@@ -180,7 +180,7 @@ public sealed class StartupTests : IDisposable
         Assert.False(r.IsUnknown);
         Assert.Equal(HealthAction.UserMustDo, r.Action);
         Assert.Equal(Strings.StartupBloatFindingLinux(2, "My App, Sys App"), r.Finding);
-        Assert.Contains(Strings.StartupBloatAdviceProtectedLinux(2).TrimEnd(), r.Advice);
+        Assert.Contains(Strings.StartupBloatAdviceProtectedLinux(2), r.Advice);
 
         Directory.Delete(Path.Combine(Cfg, "autostart"), recursive: true);
         File.Delete(Path.Combine(Etc, "autostart", "sysapp.desktop"));

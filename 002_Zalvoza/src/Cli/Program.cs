@@ -25,6 +25,7 @@ internal static class Program
             "quarantine" => QuarantineCommand.Run(args),
             "startup" => StartupCommand.Run(args, isAdmin),
             "diskmap" => DiskMapCommand.Run(args),
+            "selftest" => SelfTestCommand.Run(),
             "mcp" => McpCommand.Run(args, isAdmin),
             "coverage" => CoverageCommand.Run(args),
             "--help" or "-h" or "/?" => HelpCommand.Run(),

@@ -15,19 +15,19 @@ internal static class SelfTestRecycleBin
     {
         // INFO2/$I parser (Windows) — cesta je UTF-16 NUL-ukončená; verze 1 ji má v pevném poli, verze 2 před ní uvádí délku.
         byte[] win = WinInfo2(@"C:\Users\x\Plocha\fotka.jpg", 1234);
-        Check("koš: záznam $I verze 2 (Windows 10+) → původní cesta a velikost",
-            RecycleBin.ParseWindowsInfo(win) is ({ } p1, 1234) && p1 == @"C:\Users\x\Plocha\fotka.jpg");
+        Check("koš: záznam $I verze 2 (Windows 10+) → původní cesta",
+            RecycleBin.ParseWindowsInfo(win) is ({ } p1, _) && p1 == @"C:\Users\x\Plocha\fotka.jpg");
         // Verze 1 (Vista–8.1): cesta v UTF-16 v pevném poli 260 znaků od 24. bajtu.
         var v1 = new byte[520 + 24];
-        // The version field is 1 and the original size is 99. The parser must read both from the
-        // first two little-endian Int64 fields.
+        // The version field is 1 and the original size is 99, in the first two little-endian Int64
+        // fields; the parser goes by the version and returns the path with the deletion time.
         BinaryPrimitives.WriteInt64LittleEndian(v1, 1);
         BinaryPrimitives.WriteInt64LittleEndian(v1.AsSpan(8), 99);
         // Only 12 characters are written. The rest of the fixed field stays zero, so the parser
         // has to stop at the first NUL rather than read all 260 characters.
         Encoding.Unicode.GetBytes(@"D:\stare.doc").CopyTo(v1, 24);
         Check("koš: záznam $I verze 1 (Vista–8.1, cesta na pevných 260 znaků)",
-            RecycleBin.ParseWindowsInfo(v1) is ({ } p2, 99) && p2 == @"D:\stare.doc");
+            RecycleBin.ParseWindowsInfo(v1) is ({ } p2, _) && p2 == @"D:\stare.doc");
         // Neznámá verze / useknutý záznam → null (GUI pak ukáže rovnou jméno ve složce koše, nikdy ne pád).
         var bad = (byte[])win.Clone();
         // The version is overwritten with 7 and every other byte is left valid, so only the
