@@ -1,4 +1,6 @@
+using System.Globalization;
 using Zalvoza.Cli;
+using Zalvoza.Core.Resources;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -10,10 +12,17 @@ internal static class CliRun
     public static (int Code, string Out) Run(params string[] args)
     {
         var oldOut = Console.Out;
+        var culture = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
         var sw = new StringWriter();
         Console.SetOut(sw);
         try { return (Program.Main(args), sw.ToString()); }
-        finally { Console.SetOut(oldOut); }
+        finally
+        {
+            Console.SetOut(oldOut);
+            // The start applies the user's language to the whole process; the tests go on in theirs.
+            Localization.Apply(culture.CurrentCulture);
+            CultureInfo.CurrentUICulture = culture.CurrentUICulture;
+        }
     }
 }
 

@@ -6,18 +6,21 @@ namespace Zalvoza.Tests;
 
 public class PhraseTests
 {
+    public static TheoryData<string> Languages => new(Localization.AllLanguages);
+
     /// <summary>
-    /// Every phrase member of Strings, in the neutral (English) resources: none may fall back to
+    /// Every phrase member of Strings, in each language the menu offers: none may fall back to
     /// "[Key]", and no Format phrase may use a slot its accessor does not fill. Each member runs
     /// with ints 1..QuipCount so Quip covers every pin and int-chosen keys (DataDiskAiling) both
     /// forms; enums cycle through their values.
     /// </summary>
-    [Fact]
-    public void EveryPhraseExistsAndFillsOnlyItsSlots()
+    [Theory]
+    [MemberData(nameof(Languages))]
+    public void EveryPhraseExistsAndFillsOnlyItsSlots(string language)
     {
         string[] skip = ["Get", "Format", "GetOrNull", "KeysFor", "RuleName", "RuleWhySafe", "DiskMapNote"];
         var old = CultureInfo.CurrentUICulture;
-        CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
+        CultureInfo.CurrentUICulture = language == "en" ? CultureInfo.InvariantCulture : new CultureInfo(language);
         try
         {
             var members = typeof(Strings).GetMethods(BindingFlags.Public | BindingFlags.Static)
@@ -35,6 +38,27 @@ public class PhraseTests
                 }
         }
         finally { CultureInfo.CurrentUICulture = old; }
+    }
+
+    /// <summary>
+    /// Each translation holds every neutral key, with the same {n} slots as the English phrase.
+    /// </summary>
+    [Theory]
+    [MemberData(nameof(Languages))]
+    public void TranslationsHoldEveryKeyWithItsSlots(string language)
+    {
+        if (language == "en") return;
+        var rm = new System.Resources.ResourceManager("Zalvoza.Core.Resources.Strings", typeof(Strings).Assembly);
+        var neutral = rm.GetResourceSet(CultureInfo.InvariantCulture, true, false)!;
+        var own = Strings.KeysFor(new CultureInfo(language))!;
+        static string Slots(string? s) => string.Join(",", System.Text.RegularExpressions.Regex
+            .Matches(s ?? "", @"\{(\d+)").Select(m => m.Groups[1].Value).Distinct().Order());
+        foreach (System.Collections.DictionaryEntry e in neutral)
+        {
+            var key = (string)e.Key;
+            Assert.Contains(key, own);
+            Assert.True(Slots((string?)e.Value) == Slots(rm.GetString(key, new CultureInfo(language))), $"{language}: {key}");
+        }
     }
 
     private static object Arg(Type t, int n) =>
