@@ -86,4 +86,85 @@ public sealed class GuiTests : IDisposable
         Assert.Equal(1, await choose);
         owner.Close();
     });
+
+    [Fact]
+    public void CleanWindowScansAndMovesTheChosenRowIntoTheQuarantine() => Ui(async () =>
+    {
+        // The user's own overlay rule is the only row picked, so nothing else on the machine is touched.
+        var junk = Write(Path.Combine(_root, "junk", "a.tmp"), 3000);
+        Write(Path.Combine(Home, ".local/share/Zalvoza/rules.json"), 0);
+        File.WriteAllText(Path.Combine(Home, ".local/share/Zalvoza/rules.json"),
+            $$"""{ "Rules": [ { "Id": "gui-junk", "Category": "Temp", "Reversible": true, "Paths": [ "{{Path.GetDirectoryName(junk)}}" ] } ] }""");
+        var w = new CleanWindow(false);
+        w.Show();
+        var rows = w.FindControl<ItemsControl>("Rows")!;
+        await Until(() => rows.ItemsSource is not null);
+        var list = ((IEnumerable<CleanRowVm>)rows.ItemsSource!).ToList();
+        Assert.Equal(3000, list.Single(r => r.RuleId == "gui-junk").Bytes);
+        foreach (var r in list) r.IsSelected = r.RuleId == "gui-junk";
+        var clean = w.FindControl<Button>("CleanBtn")!;
+        Click(clean);
+        await Until(() => !clean.IsVisible);
+        Assert.False(File.Exists(junk));
+        Assert.Equal(junk, Assert.Single(new Zalvoza.Core.Cleaning.QuarantineStore().List()).OriginalPath);
+        w.Close();
+    });
+
+    [Fact]
+    public void QuarantineWindowRestoresOneThenAll() => Ui(async () =>
+    {
+        var store = new Zalvoza.Core.Cleaning.QuarantineStore();
+        var files = new[] { "a.txt", "b.txt", "c.txt" }.Select(n => Write(Path.Combine(_root, "docs", n), 10)).ToList();
+        foreach (var f in files) store.Append(store.MoveFileToQuarantine(f));
+        var w = new QuarantineWindow();
+        w.Show();
+        w.UpdateLayout();
+        var restore = w.FindControl<ItemsControl>("Rows")!.GetVisualDescendants().OfType<Button>().First();
+        var first = ((QuarantineRowVm)restore.DataContext!).Id;
+        Click(restore);
+        Assert.Single(files, File.Exists);
+        Assert.DoesNotContain(store.List(), e => e.Id == first);
+        Click(w.FindControl<Button>("RestoreAllBtn")!);
+        Assert.All(files, f => Assert.True(File.Exists(f)));
+        Assert.Empty(store.List());
+        w.Close();
+    });
+
+    [Fact]
+    public void StartupWindowDisablesTheTickedAutostartEntry() => Ui(async () =>
+    {
+        var entry = Path.Combine(Home, ".config/autostart/myapp.desktop");
+        Write(entry, 0);
+        File.WriteAllText(entry, "[Desktop Entry]\nType=Application\nName=My App\nExec=myapp\n");
+        var w = new StartupWindow(false);
+        w.Show();
+        var rows = w.FindControl<ItemsControl>("Rows")!;
+        await Until(() => rows.ItemsSource is not null);
+        var list = ((IEnumerable<StartupRowVm>)rows.ItemsSource!).ToList();
+        foreach (var r in list) r.IsSelected = r.Name == "My App";
+        Click(w.FindControl<Button>("DisableBtn")!);
+        var result = w.FindControl<TextBlock>("ResultText")!;
+        await Until(() => result.Text?.StartsWith(Strings.GuiStartupDoneHead) == true);
+        Assert.True(new Zalvoza.Core.Cleaning.StartupManager().List().Single(e => e.Name == "My App").Disabled);
+        w.Close();
+    });
+
+    [Fact]
+    public void DiskMapScansAFolderShowsItsFindingsAndExportsAWorkbook() => Ui(async () =>
+    {
+        var dir = Path.Combine(_root, "map");
+        Write(Path.Combine(dir, "web/node_modules/lib/x.js"), 5000);
+        var w = new DiskMapWindow(dir);
+        w.Show();
+        var export = w.FindControl<Button>("ExportBtn")!;
+        await Until(() => export.IsEnabled);
+        var texts = w.FindControl<StackPanel>("Results")!.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
+        Assert.Contains(Path.Combine("web", "node_modules"), texts);
+        Click(export);
+        await Until(() => w.OwnedWindows.Count == 1);
+        var book = Assert.Single(Directory.GetFiles(Home, "*.xlsx"));
+        Assert.Equal("PK"u8.ToArray(), File.ReadAllBytes(book)[..2]);
+        w.OwnedWindows.Single().Close();
+        w.Close();
+    });
 }

@@ -155,7 +155,7 @@ public partial class CleanWindow : Window
                 // The rules are loaded again on the worker thread; only ids cross over from the
                 // scan.
                 var rules = RuleProvider.Load();
-                var quarantine = new QuarantineStore();
+                var quarantine = new QuarantineStore(DevArgs.QuarRoot);
                 // Expired quarantine is purged before cleaning, so old items are gone before new
                 // ones arrive.
                 quarantine.PurgeOlderThan(); // co přesáhlo retenci, raději vyprázdni

@@ -214,7 +214,7 @@ public partial class StartupWindow : Window
                 // One store is shared by the whole batch. An entry whose Disable returns false
                 // only lowers the success count. An exception stops the loop, and entries already
                 // disabled by then stay disabled.
-                var quarantine = new QuarantineStore();
+                var quarantine = new QuarantineStore(DevArgs.QuarRoot);
                 int done = 0;
                 foreach (var entry in selected)
                     if (_mgr.Disable(entry, quarantine)) done++;
