@@ -17,7 +17,8 @@ public sealed class GuiTests : IDisposable
     // One headless session for every GUI test; each dispatch gets a fresh App with the program's resources.
     static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(App)));
 
-    static readonly string[] Vars = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_CONFIG_DIRS", "XDG_CURRENT_DESKTOP"];
+    static readonly string[] Vars = ["HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_CONFIG_DIRS", "XDG_CURRENT_DESKTOP",
+        "ZALVOZA_UPDATE_BASE", "ZALVOZA_FEEDBACK_URL"];
     readonly Dictionary<string, string?> _saved = Vars.ToDictionary(v => v, Environment.GetEnvironmentVariable);
     readonly string _root = Directory.CreateTempSubdirectory("zalvoza-gui-").FullName;
     string Home => Path.Combine(_root, "home");
@@ -70,6 +71,37 @@ public sealed class GuiTests : IDisposable
         var cards = w.GetVisualDescendants().OfType<ContentPresenter>().Select(p => p.DataContext).OfType<HealthCardVm>();
         Assert.Contains(cards, c => c.Source.Id == "disk-space");
         w.Close();
+    });
+
+    [Fact]
+    public void ScheduledUpdateCheckOffersTheNewerVersionTheServerHolds() => Ui(async () =>
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "updates")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, UpdateInstaller.LocalFileName("99.0.0")), [1, 2, 3]);
+        using var server = new Zalvoza.Stubs.UpdateServer(folder);
+        Environment.SetEnvironmentVariable("ZALVOZA_UPDATE_BASE", server.BaseUrl);
+        new UserSettings { UpdateCheck = UpdateCheck.ModeKey(UpdateCheckMode.Daily) }.Save();
+        var w = new MainWindow();
+        w.Show();
+        var link = w.FindControl<Button>("UpdateLinkBtn")!;
+        await Until(() => link.IsVisible);
+        Assert.Equal(Strings.GuiUpdateAvailable("99.0.0"), link.Content);
+        Assert.NotNull(UserSettings.Load().LastUpdateCheckUtc);
+        w.Close();
+    });
+
+    [Fact]
+    public void FeedbackIsPostedToTheEndpointWhichStoresIt() => Ui(async () =>
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "feedback")).FullName;
+        using var server = new Zalvoza.Stubs.FeedbackServer(folder);
+        Environment.SetEnvironmentVariable("ZALVOZA_FEEDBACK_URL", server.BaseUrl + "/zpetna-vazba.php");
+        var w = new FeedbackWindow("bug");
+        w.Show();
+        w.GetVisualDescendants().OfType<TextBox>().First().Text = "The scan missed a cache.";
+        Click(w.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, Strings.GuiFeedbackSend)));
+        await Until(() => w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == Strings.GuiFeedbackSent));
+        Assert.Contains("The scan missed a cache.", File.ReadAllText(Assert.Single(Directory.GetFiles(folder))));
     });
 
     [Fact]
