@@ -190,7 +190,7 @@ public partial class MainWindow : Window
         {
             // A copy per iteration, so each menu item's handler stores its own mode.
             var pick = mode;
-            var item = new MenuItem { Header = ModeName(mode), IsChecked = mode == current };
+            var item = new MenuItem { Header = ModeName(mode), ToggleType = MenuItemToggleType.Radio, IsChecked = mode == current };
             item.Click += (_, _) =>
             {
                 // Settings are reloaded at click time rather than reusing an earlier copy, so
