@@ -9,6 +9,8 @@ public class HealthTests
     public void DefaultOnLinuxRunsTheLinuxChecksForReal()
     {
         if (OperatingSystem.IsWindows()) return;
+        // The quarantine the expiry check opens is this home's, not the user's.
+        using var home = new TempHome();
         string[] linux = ["disk-space", "data-disk-space", "memory-pressure", "linux-failed-units", "linux-leftovers", "startup-bloat", "quarantine-expiry"];
         Assert.Equal(linux, HealthChecker.Default().Select(c => c.Id));
         var report = new HealthChecker().Run();
