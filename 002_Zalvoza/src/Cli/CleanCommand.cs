@@ -94,7 +94,7 @@ internal static class CleanCommand
         store.PurgeOlderThan();
         // The progress line overwrites itself with "\r", so only a live console gets it.
         bool live = !Console.IsOutputRedirected;
-        var progress = live ? new SyncProgress(p =>
+        var progress = live ? new SyncProgress<CleanProgress>(p =>
             Console.Write($"\r  • {Ui.Fit(p.CurrentRule, 40)} {Ui.Human(p.BytesProcessed),10}")) : null;
         var report = new Cleaner(rules, isAdmin, store).Clean(filter, progress);
         if (live) Console.Write($"\r{new string(' ', 60)}\r");
@@ -126,13 +126,4 @@ internal static class CleanCommand
 
     private static bool HasFlag(string[] args, string flag) =>
         args.Any(a => a.Equals(flag, StringComparison.OrdinalIgnoreCase));
-
-    /// <summary>
-    /// Prints on the cleaning thread at once; Progress&lt;T&gt; would post to the thread pool and
-    /// could print after the line was wiped.
-    /// </summary>
-    private sealed class SyncProgress(Action<CleanProgress> onReport) : IProgress<CleanProgress>
-    {
-        public void Report(CleanProgress value) => onReport(value);
-    }
 }

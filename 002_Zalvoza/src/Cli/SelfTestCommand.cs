@@ -223,15 +223,4 @@ internal static class SelfTestCommand
         }
         catch { return false; }
     }
-
-    /// <summary>
-    /// Calls the callback on the reporting thread at once, unlike Progress&lt;T&gt;, which posts to
-    /// a captured context.
-    /// </summary>
-    private sealed class SyncProgress<T> : IProgress<T>
-    {
-        private readonly Action<T> _onReport;
-        public SyncProgress(Action<T> onReport) => _onReport = onReport;
-        public void Report(T value) => _onReport(value);
-    }
 }
