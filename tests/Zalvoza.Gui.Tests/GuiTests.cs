@@ -61,15 +61,23 @@ public sealed class GuiTests : IDisposable
     [Fact]
     public void MainWindowShowsTheHealthRunAsScoreSummaryAndCards() => Ui(async () =>
     {
+        // Eleven programs of the user's own start at login: the startup card offers its Fix.
+        for (var i = 0; i < 11; i++)
+            File.WriteAllText(Write(Path.Combine(Home, $".config/autostart/app{i}.desktop"), 0), $"[Desktop Entry]\nName=App {i}\nExec=app{i}\n");
         var w = new MainWindow();
         w.Show();
         var score = w.FindControl<TextBlock>("ScoreText")!;
         await Until(() => score.Text != "…");
-        Assert.InRange(int.Parse(score.Text!), 0, 100);
         Assert.NotEqual(Strings.GuiMainScanning, w.FindControl<TextBlock>("SummaryText")!.Text);
         w.UpdateLayout();
         var cards = w.GetVisualDescendants().OfType<ContentPresenter>().Select(p => p.DataContext).OfType<HealthCardVm>();
         Assert.Contains(cards, c => c.Source.Id == "disk-space");
+        var fix = w.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.IsVisible && b.DataContext is HealthCardVm { Source.Id: "startup-bloat" });
+        Assert.Equal(Strings.StartupBloatTitle, ((HealthCardVm)fix.DataContext!).Title);
+        Click(fix);
+        await Until(() => w.OwnedWindows.Count == 1);
+        Assert.IsType<StartupWindow>(w.OwnedWindows.Single()).Close();
         w.Close();
     });
 

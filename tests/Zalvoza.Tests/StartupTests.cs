@@ -178,7 +178,7 @@ public sealed class StartupTests : IDisposable
 
         var r = new StartupBloatCheck(Mgr()).Run();
         Assert.False(r.IsUnknown);
-        Assert.Equal(HealthAction.UserMustDo, r.Action);
+        Assert.Equal(HealthAction.ZalvozaCanFix, r.Action);
         Assert.Equal(Strings.StartupBloatFindingLinux(2, "My App, Sys App"), r.Finding);
         Assert.Contains(Strings.StartupBloatAdviceProtectedLinux(2), r.Advice);
 

@@ -82,14 +82,6 @@ public static class Drives
     {
         try
         {
-            if (!OperatingSystem.IsWindows())
-            {
-                // A Linux path lives on the longest mount point that is a prefix of it.
-                var mount = DriveInfo.GetDrives()
-                    .Where(m => root == m.Name || root.StartsWith(m.Name.TrimEnd('/') + "/"))
-                    .MaxBy(m => m.Name.Length);
-                return mount is null ? Kind.Fixed : Classify(mount.Name, mount.DriveFormat);
-            }
             var letter = char.ToUpperInvariant(root.Length > 0 ? root[0] : ' ');
             // Only the first character counts, so "D:\Photos\a.jpg" is classified as D:.
             var d = new DriveInfo(letter + ":\\");

@@ -114,7 +114,7 @@ internal static class SelfTestCommand
         const string fam = "Zalvoza.SelfTest_8wekyb3d8bbwe", task = "ZalvozaSelfTestTask";
         try
         {
-            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(PkgTestBase + @"" + fam + @"" + task))
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(PkgTestBase + @"\" + fam + @"\" + task))
                 key.SetValue("State", 2, Microsoft.Win32.RegistryValueKind.DWord);
             var mgr = new StartupManager(PkgTestBase);
             var entry = mgr.List().FirstOrDefault(e => e.PackageFamily == fam);

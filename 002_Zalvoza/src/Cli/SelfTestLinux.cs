@@ -218,7 +218,7 @@ internal static class SelfTestLinux
         // The three counted entries are sysapp, myapp and syncthing. Sensitive entries such as the
         // SSH agent go only into the separate protected-items advice.
         Check("startup-bloat: počítá jen vlastní položky (3), součásti systému zmíní zvlášť",
-            boat != null && !boat.IsUnknown && boat.Action == HealthAction.UserMustDo
+            boat != null && !boat.IsUnknown && boat.Action == HealthAction.ZalvozaCanFix
             && boat.Finding.Contains('3') && !boat.Finding.Contains("SSH Key Agent")
             && boat.Advice.Contains(Strings.StartupBloatAdviceProtectedLinux(3)));
 

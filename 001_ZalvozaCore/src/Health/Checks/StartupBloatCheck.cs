@@ -65,14 +65,13 @@ public sealed class StartupBloatCheck : IHealthCheck
             if (policy > 0) advice += Strings.StartupBloatAdvicePolicy(policy);
 
             // Fixable needs at least one entry that is neither protected nor locked. The stronger
-            // title needs more than 10 entries, so 8 to 10 entries warn under the milder title. On
-            // Linux the user picks in the startup tool.
+            // title needs more than 10 entries, so 8 to 10 entries warn under the milder title.
             return new HealthResult
             {
                 Id = Id,
                 Area = Area,
                 Severity = severity,
-                Action = safeToDisable > 0 && !linux ? HealthAction.ZalvozaCanFix : HealthAction.UserMustDo,
+                Action = safeToDisable > 0 ? HealthAction.ZalvozaCanFix : HealthAction.UserMustDo,
                 Title = total > 10 ? Strings.StartupBloatTitle : Strings.StartupBloatTitleSome,
                 Finding = linux ? Strings.StartupBloatFindingLinux(total, preview) : Strings.StartupBloatFinding(total, preview),
                 Advice = advice.TrimEnd(),
