@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using Zalvoza.Core.Health.Checks;
 
 namespace Zalvoza.Core.Cleaning;
 
@@ -520,7 +521,7 @@ public sealed class StartupManager
         finally { if (shell is not null) { try { Marshal.ReleaseComObject(shell); } catch { } } }
     }
 
-    // ── XDG autostart and systemd user units ─────────────────────────────────
+    // ---------- XDG autostart and systemd user units ----------
 
     /// <summary>
     /// User autostart files first, then the system ones, then the systemd user units enabled in
@@ -564,7 +565,7 @@ public sealed class StartupManager
         // Another desktop's entry, or one whose program is no longer installed, never starts here
         // and is not listed at all.
         if (!ShownHere(d)) return;
-        if (d.TryGetValue("TryExec", out var tryExec) && !OnPath(tryExec)) return;
+        if (d.TryGetValue("TryExec", out var tryExec) && !Proc.OnPath(tryExec)) return;
         var name = d.GetValueOrDefault("Name") is { Length: > 0 } n ? n : Path.GetFileNameWithoutExtension(path);
         var cmd = d.TryGetValue("Exec", out var exec) ? FieldCodes.Replace(exec, m => m.Value == "%%" ? "%" : "").Trim() : null;
         into.Add(new StartupEntry
@@ -594,12 +595,6 @@ public sealed class StartupManager
             && v.Split(';', StringSplitOptions.RemoveEmptyEntries).Intersect(mine).Any();
         return (!d.ContainsKey("OnlyShowIn") || Listed("OnlyShowIn")) && !Listed("NotShowIn");
     }
-
-    /// <summary>TryExec: an absolute path, or a program name looked up in $PATH.</summary>
-    static bool OnPath(string program) => Path.IsPathRooted(program)
-        ? File.Exists(program)
-        : (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':', StringSplitOptions.RemoveEmptyEntries)
-            .Any(dir => File.Exists(Path.Combine(dir, program)));
 
     /// <summary>
     /// Units enabled in a default.target.wants folder. The system folders come first, so a unit

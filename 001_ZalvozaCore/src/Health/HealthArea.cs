@@ -1,14 +1,19 @@
 namespace Zalvoza.Core.Health;
 
-/// <summary>
-/// This is the area a health check reports under.
-/// </summary>
+/// <summary>Which part of the machine a health result is about.</summary>
 public enum HealthArea
 {
+    /// <summary>
+    /// HealthReport.ByArea groups results by these values, in first-seen order.
+    /// </summary>
     Disk,
     Memory,
-    Stability,
-    Firmware,
-    Startup,
-    System,
+    Processor,
+    GraphicsCard,
+    NetworkAdapter,
+    Battery,
+    StartupPrograms,
+    Temperature,
+    HumanTuning,
+    ApplyHistory
 }

@@ -51,7 +51,8 @@ public sealed class SpaceFinding
 
 public sealed class DiskMapOptions
 {
-    /// <summary>Folders where another volume is mounted; the scan does not enter them. Null takes the mounts the system lists.</summary>
+    /// <summary>Folders where another volume is mounted; the scan does not enter them. Null takes
+    /// the mounts the system lists.</summary>
     public IReadOnlyCollection<string>? MountPoints { get; init; }
     public int TopFolders { get; init; } = 12;
     public int LargestFiles { get; init; } = 15;

@@ -12,7 +12,8 @@ namespace Zalvoza.Core.Insight;
 /// </summary>
 public sealed class DiskMapScanner
 {
-    /// <summary>A folder a rule recognises: the last path segments, and optionally a file that must sit beside it.</summary>
+    /// <summary>A folder a rule recognises: the last path segments, and optionally a file that must
+    /// sit beside it.</summary>
     private sealed record Rule(string[] Tail, string? Marker, bool VerifyFirst, string NoteKey)
     {
         public readonly string Suffix = Path.DirectorySeparatorChar + string.Join(Path.DirectorySeparatorChar, Tail);
@@ -83,10 +84,12 @@ public sealed class DiskMapScanner
 
     public DiskMapScanner(DiskMapOptions? options = null) => _o = options ?? new DiskMapOptions();
 
-    /// <param name="cancel">Stops the scan between two folders or two files with an OperationCanceledException.</param>
+    /// <param name="cancel">Stops the scan between two folders or two files with an
+    /// OperationCanceledException.</param>
     /// <param name="skipVerify">Once set, the duplicate groups not yet read whole are reported as
     /// checked by sample only.</param>
-    /// <param name="dupProgress">(0, 0) when the sample check starts, then the bytes read whole out of the total.</param>
+    /// <param name="dupProgress">(0, 0) when the sample check starts, then the bytes read whole out
+    /// of the total.</param>
     public DiskMapReport Scan(string root, IProgress<string>? progress = null, CancellationToken cancel = default,
         CancellationToken skipVerify = default, IProgress<DupCheckProgress>? dupProgress = null)
     {
@@ -228,7 +231,8 @@ public sealed class DiskMapScanner
         }
         if (size >= _o.BigFileThreshold && lastWrite < _oldBefore)
             _report.Findings.Add(new SpaceFinding { Bucket = SpaceBucket.BigOld, Path = f.FullName, Bytes = size, LastWrite = lastWrite });
-        // Candidates are grouped by their logical length: only files of one length can hold the same bytes.
+        // Candidates are grouped by their logical length: only files of one length can hold the
+        // same bytes.
         if (_o.DetectDuplicates && logical >= _o.DupCandidateThreshold)
         {
             if (!_dupCandidates.TryGetValue(logical, out var same)) _dupCandidates[logical] = same = new List<Candidate>();
@@ -312,7 +316,8 @@ public sealed class DiskMapScanner
         _report.Findings.Add(finding);
     }
 
-    /// <summary>SHA-256 of the whole file, or of its first and last <see cref="SampleBytes"/>; null when it cannot be read.</summary>
+    /// <summary>SHA-256 of the whole file, or of its first and last <see cref="SampleBytes"/>; null
+    /// when it cannot be read.</summary>
     private static string? Hash(string path, bool sample)
     {
         try
@@ -346,7 +351,8 @@ public sealed class DiskMapScanner
                 var stored = ((long)high << 32) | low;
                 return _cluster > 0 ? (stored + _cluster - 1) / _cluster * _cluster : stored;
             }
-            // statx has one layout on every architecture: stx_mask at 0, stx_blocks (512-byte units) at 48.
+            // statx has one layout on every architecture: stx_mask at 0, stx_blocks (512-byte
+            // units) at 48.
             if (statx(AtFdCwd, path, AtSymlinkNoFollow, StatxBlocks, _statx) == 0
                 && (BitConverter.ToUInt32(_statx, 0) & StatxBlocks) != 0)
                 return (long)BitConverter.ToUInt64(_statx, 48) * 512;
@@ -355,7 +361,8 @@ public sealed class DiskMapScanner
         return length;
     }
 
-    /// <summary>At most one folder name every 100 ms: a drive has far more folders than a screen can show.</summary>
+    /// <summary>At most one folder name every 100 ms: a drive has far more folders than a screen
+    /// can show.</summary>
     private void Report(string path)
     {
         if (_progress is null || Environment.TickCount64 < _nextReport) return;

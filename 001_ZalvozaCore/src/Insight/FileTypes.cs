@@ -26,14 +26,16 @@ public static class FileTypes
         return map;
     }
 
-    /// <summary>The category of a file by its extension; Other when the extension is unknown or absent.</summary>
+    /// <summary>The category of a file by its extension; Other when the extension is unknown or
+    /// absent.</summary>
     public static FileCategory Of(string path)
     {
         var ext = Path.GetExtension(path);
         return ext.Length > 1 && ByExt.TryGetValue(ext[1..], out var c) ? c : FileCategory.Other;
     }
 
-    /// <summary>The glyph shown before a path. Every glyph is a two-column emoji, so the columns after it line up.</summary>
+    /// <summary>The glyph shown before a path. Every glyph is a two-column emoji, so the columns
+    /// after it line up.</summary>
     public static string Icon(FileCategory c) => c switch
     {
         FileCategory.Video => "🎬",

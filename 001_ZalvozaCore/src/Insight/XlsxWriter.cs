@@ -26,7 +26,8 @@ public sealed class XlsxWriter
         public string Name { get; }
         internal List<object?[]> Rows { get; } = new();
 
-        /// <summary>Numbers go in as numbers, anything else as its text; a null leaves the cell empty.</summary>
+        /// <summary>Numbers go in as numbers, anything else as its text; a null leaves the cell
+        /// empty.</summary>
         public void Add(params object?[] cells) => Rows.Add(cells);
     }
 
@@ -153,7 +154,8 @@ public sealed class XlsxWriter
         x.WriteEndElement();
     }
 
-    /// <summary>Writes one XML part; the root element opened by <paramref name="body"/> is closed by WriteEndDocument.</summary>
+    /// <summary>Writes one XML part; the root element opened by <paramref name="body"/> is closed
+    /// by WriteEndDocument.</summary>
     private static void Part(ZipArchive zip, string name, Action<XmlWriter> body)
     {
         using var stream = zip.CreateEntry(name, CompressionLevel.Optimal).Open();

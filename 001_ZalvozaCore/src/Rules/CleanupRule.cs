@@ -13,7 +13,8 @@ public sealed class CleanupRule
 
     public string Id { get; init; } = "";
 
-    /// <summary>In the user's language; a rule with no phrase keeps the name it was given, or its id.</summary>
+    /// <summary>In the user's language; a rule with no phrase keeps the name it was given, or its
+    /// id.</summary>
     public string Name
     {
         get => Strings.RuleName(Id, _name ?? Id);
@@ -22,7 +23,8 @@ public sealed class CleanupRule
 
     public CleanupCategory Category { get; init; }
 
-    /// <summary>True unless the rule says otherwise: an off rule runs only when the user picks it.</summary>
+    /// <summary>True unless the rule says otherwise: an off rule runs only when the user picks
+    /// it.</summary>
     public bool EnabledByDefault { get; init; } = true;
 
     public bool RequiresAdmin { get; init; }
@@ -33,10 +35,12 @@ public sealed class CleanupRule
     /// <summary>Files written within this many days are left alone; 0 = no age limit.</summary>
     public int MinAgeDays { get; init; }
 
-    /// <summary>Which files of a walked folder count; a path that names a file is taken as it is.</summary>
+    /// <summary>Which files of a walked folder count; a path that names a file is taken as it
+    /// is.</summary>
     public string FileMask { get; init; } = "*";
 
-    /// <summary>Patterns for <see cref="PathExpander.Expand"/>. The bin rule leaves it empty and finds its own.</summary>
+    /// <summary>Patterns for <see cref="PathExpander.Expand"/>. The bin rule leaves it empty and
+    /// finds its own.</summary>
     public List<string> Paths { get; } = [];
 
     public bool UsesWindowsHandlers { get; init; }

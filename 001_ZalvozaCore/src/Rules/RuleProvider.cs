@@ -16,7 +16,8 @@ public static class RuleProvider
         Converters = { new JsonStringEnumConverter() },
     };
 
-    /// <summary>The overlay read when none is named: <c>&lt;LocalAppData&gt;/Zalvoza/rules.json</c>.</summary>
+    /// <summary>The overlay read when none is named:
+    /// <c>&lt;LocalAppData&gt;/Zalvoza/rules.json</c>.</summary>
     public static string DefaultOverlayPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Zalvoza", "rules.json");
 

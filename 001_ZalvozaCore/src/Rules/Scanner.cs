@@ -26,7 +26,8 @@ public sealed class ScanReport
     /// <summary>Rules left unmeasured because they need admin rights this run does not have.</summary>
     public List<CleanupRule> SkippedNeedsAdmin { get; } = [];
 
-    /// <summary>What a clean without a choice would take: the default rules, report-only ones aside.</summary>
+    /// <summary>What a clean without a choice would take: the default rules, report-only ones
+    /// aside.</summary>
     public long TotalBytes => Results
         .Where(r => r.Rule.EnabledByDefault && r.Rule.Category != CleanupCategory.ReportOnly).Sum(r => r.Bytes);
 }

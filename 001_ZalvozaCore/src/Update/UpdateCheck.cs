@@ -22,7 +22,8 @@ public static class UpdateCheck
     public static IReadOnlyList<UpdateCheckMode> Modes { get; } =
         [UpdateCheckMode.Daily, UpdateCheckMode.Weekly, UpdateCheckMode.Monthly, UpdateCheckMode.Manual];
 
-    /// <summary>The stored setting back as a mode; nothing stored, or anything unknown, is weekly.</summary>
+    /// <summary>The stored setting back as a mode; nothing stored, or anything unknown, is
+    /// weekly.</summary>
     public static UpdateCheckMode ParseMode(string? stored) =>
         Enum.TryParse<UpdateCheckMode>(stored, ignoreCase: true, out var mode) && Enum.IsDefined(mode)
             ? mode : UpdateCheckMode.Weekly;
@@ -58,8 +59,8 @@ public static class UpdateCheck
         {
             // Compared on three parts, as the installers are named: 1.2.0.0 is the same as 1.2.0.
             var now = Version.Parse(current.ToString(3));
-            var url = $"{UpdateInstaller.BaseUrl}/latest.json?current={now}";
-            if (installId is not null) url += "&id=" + Uri.EscapeDataString(installId);
+            var url = $"{UpdateInstaller.BaseUrl}/latest.json";
+            if (installId is not null) url += "?id=" + Uri.EscapeDataString(installId);
 
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ZalvozaTheCleaner");

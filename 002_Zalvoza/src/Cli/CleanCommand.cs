@@ -92,12 +92,7 @@ internal static class CleanCommand
         var store = new QuarantineStore();
         // Expired items go first, as in the GUI, before this run adds new ones.
         store.PurgeOlderThan();
-        // The progress line overwrites itself with "\r", so only a live console gets it.
-        bool live = !Console.IsOutputRedirected;
-        var progress = live ? new SyncProgress<CleanProgress>(p =>
-            Console.Write($"\r  • {Ui.Fit(p.CurrentRule, 40)} {Ui.Human(p.BytesProcessed),10}")) : null;
-        var report = new Cleaner(rules, isAdmin, store).Clean(filter, progress);
-        if (live) Console.Write($"\r{new string(' ', 60)}\r");
+        var report = new Cleaner(rules, isAdmin, store).Clean(filter);
 
         var freed = Ui.Human(report.BytesFreed);
         Ui.Good("  " + (report.UsedWindowsTools

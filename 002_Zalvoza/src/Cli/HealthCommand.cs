@@ -93,8 +93,9 @@ internal static class HealthCommand
                 foreach (var meter in r.Meters) Meter(meter);
                 if (!string.IsNullOrWhiteSpace(r.Advice))
                 {
-                    // Only disk-space gets the "fix" tag under ZalvozaCanFix; other ZalvozaCanFix findings are
-                    // "tune". Any action besides ZalvozaCanFix or UserMustDo gets no tag prefix.
+                    // Only disk-space gets the "fix" tag under ZalvozaCanFix; other ZalvozaCanFix
+                    // findings are "tune". Any action besides ZalvozaCanFix or UserMustDo gets no
+                    // tag prefix.
                     string tag = r.Action switch
                     {
                         HealthAction.ZalvozaCanFix => r.Id == "disk-space" ? Strings.CliHealthTagFix : Strings.CliHealthTagTune,

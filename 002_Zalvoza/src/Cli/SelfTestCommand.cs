@@ -57,7 +57,8 @@ internal static class SelfTestCommand
         return failed == 0 ? 0 : 1;
     }
 
-    /// <summary>QR for the donation window, the health score, the board name and the disk map's workbook.</summary>
+    /// <summary>QR for the donation window, the health score, the board name and the disk map's
+    /// workbook.</summary>
     private static void RunOwn(string baseDir, Action<string, bool> Check)
     {
         // ── QR platba ────────────────────────────────────────────────────────────
@@ -222,5 +223,16 @@ internal static class SelfTestCommand
             return sheet.Contains(needle, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
+    }
+
+    /// <summary>
+    /// Calls the callback on the reporting thread at once, unlike Progress&lt;T&gt;, which posts to
+    /// a captured context.
+    /// </summary>
+    private sealed class SyncProgress<T> : IProgress<T>
+    {
+        private readonly Action<T> _onReport;
+        public SyncProgress(Action<T> onReport) => _onReport = onReport;
+        public void Report(T value) => _onReport(value);
     }
 }

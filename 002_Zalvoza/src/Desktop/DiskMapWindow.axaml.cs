@@ -58,7 +58,8 @@ public partial class DiskMapWindow : Window
         Closing += (_, _) => _cts?.Cancel();
     }
 
-    /// <summary>Fixed drives, removable ones and cloud folders when asked for, and the given root.</summary>
+    /// <summary>Fixed drives, removable ones and cloud folders when asked for, and the given
+    /// root.</summary>
     private void FillTargets(string? root)
     {
         var keep = (Targets.SelectedItem as Target)?.Root ?? root;
@@ -320,7 +321,8 @@ public partial class DiskMapWindow : Window
         return Card(grid);
     }
 
-    /// <summary>One duplicate group: how many copies and what all but one take, then each copy.</summary>
+    /// <summary>One duplicate group: how many copies and what all but one take, then each
+    /// copy.</summary>
     private Control DupRow(SpaceFinding f)
     {
         var stack = new StackPanel();

@@ -18,7 +18,8 @@ namespace Zalvoza.Desktop;
 /// </summary>
 internal sealed class FeedbackWindow : Window
 {
-    /// <summary>ZALVOZA_FEEDBACK_URL points the form at another address, such as the stand-in in stubs/.</summary>
+    /// <summary>ZALVOZA_FEEDBACK_URL points the form at another address, such as the stand-in in
+    /// stubs/.</summary>
     static readonly string Endpoint = Environment.GetEnvironmentVariable("ZALVOZA_FEEDBACK_URL") is { Length: > 0 } url
         ? url : "https://feedback.example/zpetna-vazba.php";
     const string Token = "YOUR_FEEDBACK_TOKEN";

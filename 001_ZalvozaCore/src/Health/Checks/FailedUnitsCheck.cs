@@ -12,12 +12,14 @@ public sealed class FailedUnitsCheck : IHealthCheck
     public string Id => "linux-failed-units";
     public HealthArea Area => HealthArea.System;
 
-    /// <summary>True = user scope. Returns the unit lines, "" when none failed, null when systemctl cannot answer.</summary>
+    /// <summary>True = user scope. Returns the unit lines, "" when none failed, null when systemctl
+    /// cannot answer.</summary>
     private readonly Func<bool, string?> _listFailed;
 
     public FailedUnitsCheck(Func<bool, string?> listFailed) => _listFailed = listFailed;
 
-    /// <summary>Asks the real systemctl; without systemd (or a user bus) that scope has no answer.</summary>
+    /// <summary>Asks the real systemctl; without systemd (or a user bus) that scope has no
+    /// answer.</summary>
     public FailedUnitsCheck() : this(user => Proc.OnPath("systemctl")
         ? (Proc.Run("systemctl", user ? ["--user", "--failed", "--no-legend", "--no-pager"] : ["--failed", "--no-legend", "--no-pager"])
             is { Ok: true } r ? r.Out : null)

@@ -13,7 +13,8 @@ public sealed class MemoryPressureCheck : IHealthCheck
     public string Id => "memory-pressure";
     public HealthArea Area => HealthArea.Memory;
 
-    /// <summary>Under this share available (memory, or swap/commit room) it counts as running short.</summary>
+    /// <summary>Under this share available (memory, or swap/commit room) it counts as running
+    /// short.</summary>
     private const double LowShare = 0.10;
 
     /// <summary>Null on Windows, which reads WMI instead of a meminfo file.</summary>

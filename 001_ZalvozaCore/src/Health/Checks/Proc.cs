@@ -15,7 +15,8 @@ internal static class Proc
     /// <summary>Ok is true only for exit code 0; Out is standard output ("" when nothing ran).</summary>
     public sealed record Result(bool Ok, string Out);
 
-    /// <summary>Whether <paramref name="exe"/> is found in a PATH folder (with ".exe" on Windows).</summary>
+    /// <summary>Whether <paramref name="exe"/> is found in a PATH folder (with ".exe" on
+    /// Windows).</summary>
     public static bool OnPath(string exe)
     {
         var name = OperatingSystem.IsWindows() && !exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? exe + ".exe" : exe;
@@ -27,7 +28,8 @@ internal static class Proc
         return false;
     }
 
-    /// <summary>Runs <paramref name="file"/> with <paramref name="args"/> and waits for it; never throws.</summary>
+    /// <summary>Runs <paramref name="file"/> with <paramref name="args"/> and waits for it; never
+    /// throws.</summary>
     public static Result Run(string file, params string[] args)
     {
         try

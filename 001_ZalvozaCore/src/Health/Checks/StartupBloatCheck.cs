@@ -15,7 +15,7 @@ namespace Zalvoza.Core.Health.Checks;
 /// </summary>
 public sealed class StartupBloatCheck : IHealthCheck
 {
-    readonly StartupManager? _mgr;
+    private readonly StartupManager? _mgr;
 
     /// <summary>A null manager reads this machine's startup entries; tests pass their own.</summary>
     public StartupBloatCheck(StartupManager? mgr = null) => _mgr = mgr;

@@ -1,0 +1,10 @@
+namespace Zalvoza.Core.Health;
+
+/// <summary>
+/// This sorts health findings into two groups, Health and Performance.
+/// </summary>
+public enum HealthGroup
+{
+    Health,
+    Performance,
+}
