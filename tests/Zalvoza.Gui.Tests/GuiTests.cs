@@ -1,8 +1,11 @@
+using System.Globalization;
+using System.Runtime.InteropServices;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Presenters;
 using Avalonia.Headless;
-using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using Zalvoza.Core.Resources;
 using Zalvoza.Core.Settings;
@@ -113,18 +116,55 @@ public sealed class GuiTests : IDisposable
     });
 
     [Fact]
-    public void DialogsAnswerByKeyAndByButton() => Ui(async () =>
+    public void LanguageMenuRebuildsTheMainWindowInTheChosenLanguage() => Ui(async () =>
     {
-        var owner = new Window();
-        owner.Show();
-        // A dangerous question leaves No on Enter.
-        var confirm = NoirDialog.ConfirmAsync(owner, "Empty it?", danger: true);
-        owner.OwnedWindows.Single().KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-        Assert.False(await confirm);
-        var choose = NoirDialog.ChooseAsync(owner, "Pick", null, ["a", "b", "c"]);
-        Click(owner.OwnedWindows.Single().GetVisualDescendants().OfType<Button>().ElementAt(1));
-        Assert.Equal(1, await choose);
-        owner.Close();
+        var culture = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture);
+        var opened = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => opened.Add((Window)s!));
+        try
+        {
+            var w = new MainWindow();
+            w.Show();
+            var english = ToolTip.GetTip(w.FindControl<Button>("LangBtn")!);
+            Click(w.FindControl<Button>("LangBtn")!);
+            w.GetVisualDescendants().OfType<MenuItem>().Single(m => Equals(m.Header, "Čeština"))
+                .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.Equal("cs", UserSettings.Load().Language);
+            Assert.False(w.IsVisible);
+            var fresh = Assert.IsType<MainWindow>(opened.Last());
+            Assert.NotSame(w, fresh);
+            var czech = ToolTip.GetTip(fresh.FindControl<Button>("LangBtn")!);
+            Assert.Equal(Strings.GuiTipLanguage, czech);
+            Assert.NotEqual(english, czech);
+            fresh.Close();
+        }
+        finally
+        {
+            Localization.Apply(culture.CurrentCulture);
+            CultureInfo.CurrentUICulture = culture.CurrentUICulture;
+        }
+    });
+
+    [Fact]
+    public void DonationQrChangesWithTheAmount() => Ui(async () =>
+    {
+        var w = new DonationWindow();
+        w.Show();
+        var qr = w.FindControl<Image>("QrImage")!;
+        byte[] Pixels()
+        {
+            using var fb = ((WriteableBitmap)qr.Source!).Lock();
+            var bytes = new byte[fb.RowBytes * fb.Size.Height];
+            Marshal.Copy(fb.Address, bytes, 0, bytes.Length);
+            return bytes;
+        }
+        Click(w.FindControl<ToggleButton>("Pill1")!);
+        var first = Pixels();
+        Click(w.FindControl<ToggleButton>("Pill2")!);
+        Assert.NotEqual(first, Pixels());
+        Click(w.FindControl<ToggleButton>("Pill1")!);
+        Assert.Equal(first, Pixels());
+        w.Close();
     });
 
     [Fact]

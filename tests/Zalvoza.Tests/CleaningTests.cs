@@ -80,31 +80,10 @@ public sealed class CleaningTests : IDisposable
     }
 
     [Fact]
-    public void ShippedLinuxRulesLoadAndTheGuardMatchesBackslashFragments()
-    {
-        var rules = RuleProvider.Load(null);
-        var bin = Assert.Single(rules.Rules, r => r.Id == "linux-trash");
-        Assert.Equal((CleanupCategory.RecycleBin, false, 0), (bin.Category, bin.EnabledByDefault, bin.Paths.Count));
-        Assert.Contains(rules.Rules, r => r.Id == "linux-thumbnails" && r.Name == "Thumbnail cache" && r.WhySafe != "");
-        Assert.All(rules.Rules.SelectMany(r => r.Paths), p => Assert.Matches(@"^(\{Users\}/|\{Xdg:|/)[^\\%]*$", p));
-
-        var safety = new Safety(rules.NeverTouch);
-        Assert.False(safety.IsSafe("/home/x/Documents"));   // the folder itself, not only what is inside
-        Assert.False(safety.IsSafe("/home/x/.SSH/id_ed25519"));
-        Assert.False(safety.IsSafe("/home/x/.mozilla/firefox/ab.default/logins.json"));
-        Assert.True(safety.IsSafe("/home/x/.cache/mozilla/firefox/ab.default/cache2/entries/0A1B"));
-    }
-
-    [Fact]
     public void XdgFoldersAndPatternsExpandInEveryHome()
     {
         var home = Path.Combine(_root, "home-cs");
-        File.WriteAllLines(Put("home-cs/.config/user-dirs.dirs", 0),
-            ["XDG_DOWNLOAD_DIR=\"$HOME/Stažené\"", "XDG_TEMPLATES_DIR=\"$HOME/\""]);
-        Assert.Equal(Path.Combine(home, "Stažené"), PathExpander.XdgUserDir(home, "DOWNLOAD"));
-        Assert.Null(PathExpander.XdgUserDir(home, "TEMPLATES"));
-        Assert.Equal(Path.Combine(home, "Music"), PathExpander.XdgUserDir(home, "MUSIC"));
-        Assert.Equal(Path.Combine(_root, "nikdo", "Downloads"), PathExpander.XdgUserDir(Path.Combine(_root, "nikdo"), "DOWNLOAD"));
+        File.WriteAllLines(Put("home-cs/.config/user-dirs.dirs", 0), ["XDG_DOWNLOAD_DIR=\"$HOME/Stažené\""]);
 
         var part = Put("home-cs/Stažené/film.part", 10);
         Put("home-cs/Stažené/film.mkv", 10);

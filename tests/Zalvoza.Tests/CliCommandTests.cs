@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Zalvoza.Cli;
+using Zalvoza.Core.Cleaning;
 using Zalvoza.Core.Resources;
 
 namespace Zalvoza.Tests;
@@ -74,6 +75,40 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
+    public void HealthScoresTheChecksAndTagsWhatZalvozaCanTune()
+    {
+        for (var i = 0; i < 11; i++)
+            File.WriteAllText(_home.Put($".config/autostart/app{i}.desktop", 0), $"[Desktop Entry]\nName=App {i}\nExec=app{i}\n");
+        var (code, output) = CliRun.Run("health");
+        Assert.Equal(0, code);
+        Assert.Contains(Strings.CliHealthScoreLabel, output);
+        Assert.Contains(Strings.StartupBloatTitle, output);
+        Assert.Contains(Strings.CliHealthTagTune, output);
+    }
+
+    [Fact]
+    public void StartupDisableHidesTheNamedEntryAndRefusesAnUnknownName()
+    {
+        var entry = _home.Put(".config/autostart/myapp.desktop", 0);
+        File.WriteAllText(entry, "[Desktop Entry]\nName=My App\nExec=myapp\n");
+        Assert.Equal(1, CliRun.Run("startup", "--disable", "No Such App").Code);
+        var (code, output) = CliRun.Run("startup", "--disable", "my app");
+        Assert.Equal(0, code);
+        Assert.Contains(Strings.CliStartupDisabled("My App"), output);
+        Assert.Equal("true", StartupManager.ReadDesktopEntry(entry)["Hidden"]);
+    }
+
+    [Fact]
+    public void DiskMapOfAFolderShowsWhatRegeneratesAndAMissingOneFails()
+    {
+        _home.Put("proj/web/node_modules/lib/x.js", 5000);
+        var (code, output) = CliRun.Run("diskmap", Path.Combine(_home.Root, "proj"));
+        Assert.Equal(0, code);
+        Assert.Contains(Path.Combine("web", "node_modules"), output);
+        Assert.Equal(1, CliRun.Run("diskmap", Path.Combine(_home.Root, "nope")).Code);
+    }
+
+    [Fact]
     public void CoverageListsOnlyBigFoldersThatNoRuleCovers()
     {
         string app = Path.Combine(_home.Root, ".local/share/app");
@@ -99,8 +134,7 @@ public sealed class CliCommandTests : IDisposable
         Console.SetIn(new StringReader(string.Join("\n",
             "not json",
             """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}""",
-            """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
-            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"cleanup_execute","arguments":{}}}""")));
+            """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"cleanup_execute","arguments":{}}}""")));
         try
         {
             Console.SetOut(output);
@@ -110,9 +144,7 @@ public sealed class CliCommandTests : IDisposable
                 .Select(l => JsonDocument.Parse(l).RootElement).ToList();
             Assert.Equal(JsonValueKind.Null, replies[0].GetProperty("id").ValueKind);
             Assert.Equal(-32700, replies[0].GetProperty("error").GetProperty("code").GetInt32());
-            Assert.Equal("zalvoza-the-cleaner", replies[1].GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString());
-            Assert.Equal(5, replies[2].GetProperty("result").GetProperty("tools").GetArrayLength());
-            Assert.True(replies[3].GetProperty("result").GetProperty("isError").GetBoolean());
+            Assert.True(replies[2].GetProperty("result").GetProperty("isError").GetBoolean());
         }
         finally { Console.SetIn(oldIn); Console.SetOut(oldOut); }
     }

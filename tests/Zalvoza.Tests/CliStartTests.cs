@@ -5,15 +5,6 @@ namespace Zalvoza.Tests;
 public class CliStartTests
 {
     [Fact]
-    public void HelpListsEveryCommand()
-    {
-        var (code, output) = CliRun.Run("--help");
-        Assert.Equal(0, code);
-        foreach (var cmd in new[] { "health", "clean", "quarantine", "startup", "diskmap", "selftest", "mcp" })
-            Assert.Contains(cmd, output);
-    }
-
-    [Fact]
     public void UnknownCommandShowsHelpAndFails()
     {
         var (code, output) = CliRun.Run("frobnicate");

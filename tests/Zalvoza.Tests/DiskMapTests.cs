@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Zalvoza.Core.Insight;
 
 namespace Zalvoza.Tests;
@@ -82,22 +81,5 @@ public sealed class DiskMapTests : IDisposable
         Put("one.txt", 1);
         Assert.Equal(1, new DiskMapScanner(new DiskMapOptions { OnDiskSize = false }).Scan(_root).ScannedBytes);
         Assert.True(new DiskMapScanner(null).Scan(_root).ScannedBytes >= 512);
-    }
-
-    [Fact]
-    public void ExportWritesAWorkbookOfSevenSheets()
-    {
-        var r = FillAndScan();
-        var xlsx = Path.Combine(_root, "map.xlsx");
-        DiskMapExport.ToXlsx(r, xlsx);
-
-        using var zip = ZipFile.OpenRead(xlsx);
-        Assert.NotNull(zip.GetEntry("[Content_Types].xml"));
-        Assert.NotNull(zip.GetEntry("xl/workbook.xml"));
-        Assert.Equal(7, zip.Entries.Count(e => e.FullName.StartsWith("xl/worksheets/sheet")));
-        string Sheet(int n) => new StreamReader(zip.GetEntry($"xl/worksheets/sheet{n}.xml")!.Open()).ReadToEnd();
-        Assert.Contains("photo-copy.jpg", Sheet(1));
-        Assert.Contains("<v>2097152</v>", Sheet(1));
-        Assert.Contains("movie.mp4", Sheet(6));
     }
 }

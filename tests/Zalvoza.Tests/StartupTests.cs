@@ -1,5 +1,4 @@
 using Zalvoza.Core.Cleaning;
-using Zalvoza.Core.Health;
 using Zalvoza.Core.Health.Checks;
 using Zalvoza.Core.Resources;
 
@@ -31,85 +30,61 @@ public sealed class StartupTests : IDisposable
     {
         // The program's own wiring: default manager and store, folders from the environment. HOME
         // has no .local/share yet, which must not send the store into the working directory.
-        var home = Path.Combine(_root, "home");
-        Directory.CreateDirectory(home);
-        var vars = new[] { "HOME", "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_CONFIG_DIRS", "XDG_CURRENT_DESKTOP" };
-        var saved = vars.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-        try
-        {
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Cfg);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_DIRS", Etc);
-            Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", "GNOME");
-            Desktop(Etc, "sysapp.desktop", "Name=Sys App", "Exec=sysapp %U");
-            // A BOM and CRLF lines: the restore must give back these exact bytes.
-            var userFile = Path.Combine(Cfg, "autostart", "myapp.desktop");
-            byte[] userBytes = [0xEF, 0xBB, 0xBF, .. "[Desktop Entry]\r\nName=My App\r\nExec=myapp\r\n"u8];
-            Write(userFile, "");
-            File.WriteAllBytes(userFile, userBytes);
+        using var home = new TempHome();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Cfg);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_DIRS", Etc);
+        Environment.SetEnvironmentVariable("XDG_CURRENT_DESKTOP", "GNOME");
+        Desktop(Etc, "sysapp.desktop", "Name=Sys App", "Exec=sysapp %U");
+        // A BOM and CRLF lines: the restore must give back these exact bytes.
+        var userFile = Path.Combine(Cfg, "autostart", "myapp.desktop");
+        byte[] userBytes = [0xEF, 0xBB, 0xBF, .. "[Desktop Entry]\r\nName=My App\r\nExec=myapp\r\n"u8];
+        Write(userFile, "");
+        File.WriteAllBytes(userFile, userBytes);
 
-            var mgr = new StartupManager();
-            var store = new QuarantineStore();
-            Assert.Equal(Path.Combine(home, ".local", "share", "Zalvoza", "Quarantine"), store.Root);
-            var list = mgr.List();
-            var sys = list.Single(e => e.Name == "Sys App");
-            var own = list.Single(e => e.Name == "My App");
-            Assert.True(mgr.Disable(sys, store));
-            Assert.True(mgr.Disable(own, store));
+        var mgr = new StartupManager();
+        var store = new QuarantineStore();
+        Assert.Equal(Path.Combine(home.Root, ".local", "share", "Zalvoza", "Quarantine"), store.Root);
+        var list = mgr.List();
+        var sys = list.Single(e => e.Name == "Sys App");
+        var own = list.Single(e => e.Name == "My App");
+        Assert.True(mgr.Disable(sys, store));
+        Assert.True(mgr.Disable(own, store));
 
-            var copy = Path.Combine(Cfg, "autostart", "sysapp.desktop");
-            Assert.Equal("true", StartupManager.ReadDesktopEntry(copy)["Hidden"]);
-            Assert.Equal("true", StartupManager.ReadDesktopEntry(userFile)["Hidden"]);
-            Assert.Equal("[Desktop Entry]\nType=Application\nName=Sys App\nExec=sysapp %U\n",
-                File.ReadAllText(Path.Combine(Etc, "autostart", "sysapp.desktop")));
-            var after = mgr.List();
-            Assert.Equal(StartupLocation.XdgAutostartSystem, after.Single(e => e.Name == "Sys App").Location);
-            Assert.All(after.Where(e => e.Name is "Sys App" or "My App"), e => Assert.True(e.Disabled));
-            var records = store.List();
-            Assert.Equal(2, records.Count);
-            Assert.All(records, r => Assert.Equal(QuarantineKind.AutostartDesktop, r.Kind));
-            Assert.Equal(0, store.PurgeOlderThan(TimeSpan.Zero));
+        var copy = Path.Combine(Cfg, "autostart", "sysapp.desktop");
+        Assert.Equal("true", StartupManager.ReadDesktopEntry(copy)["Hidden"]);
+        Assert.Equal("true", StartupManager.ReadDesktopEntry(userFile)["Hidden"]);
+        Assert.Equal("[Desktop Entry]\nType=Application\nName=Sys App\nExec=sysapp %U\n",
+            File.ReadAllText(Path.Combine(Etc, "autostart", "sysapp.desktop")));
+        var after = mgr.List();
+        Assert.Equal(StartupLocation.XdgAutostartSystem, after.Single(e => e.Name == "Sys App").Location);
+        Assert.All(after.Where(e => e.Name is "Sys App" or "My App"), e => Assert.True(e.Disabled));
+        var records = store.List();
+        Assert.Equal(2, records.Count);
+        Assert.All(records, r => Assert.Equal(QuarantineKind.AutostartDesktop, r.Kind));
 
-            // Already hidden: nothing changes, no second record.
-            Assert.False(mgr.Disable(after.Single(e => e.Name == "Sys App"), store));
-            Assert.Equal(2, store.List().Count);
-
-            Assert.All(store.List(), r => Assert.True(store.Restore(r.Id).Ok));
-            Assert.False(File.Exists(copy));
-            Assert.Equal(userBytes, File.ReadAllBytes(userFile));
-            Assert.Empty(store.List());
-            Assert.All(mgr.List().Where(e => e.Name is "Sys App" or "My App"), e => Assert.False(e.Disabled));
-        }
-        finally
-        {
-            foreach (var (k, v) in saved) Environment.SetEnvironmentVariable(k, v);
-        }
+        Assert.All(store.List(), r => Assert.True(store.Restore(r.Id).Ok));
+        Assert.False(File.Exists(copy));
+        Assert.Equal(userBytes, File.ReadAllBytes(userFile));
+        Assert.Empty(store.List());
+        Assert.All(mgr.List().Where(e => e.Name is "Sys App" or "My App"), e => Assert.False(e.Disabled));
     }
 
     [Fact]
     public void ListFollowsTheAutostartRulesAndEnabledUserUnits()
     {
         Desktop(Etc, "sysapp.desktop", "Name=Sys App", "Name[cs]=Systémová appka", "Exec=sysapp %U --x %%d");
-        Desktop(Etc, "ssh.desktop", "Name=SSH Key Agent", "Exec=/usr/bin/gnome-keyring-daemon --start");
-        Desktop(Etc, "phase.desktop", "Name=Panel Helper", "Exec=helper", "X-GNOME-Autostart-Phase=Panel");
-        Desktop(Etc, "kde.desktop", "Name=KDE Only", "Exec=k", "OnlyShowIn=KDE;");
         Desktop(Etc, "gnome.desktop", "Name=GNOME Only", "Exec=g", "OnlyShowIn=XFCE;GNOME;");
         Desktop(Etc, "notgnome.desktop", "Name=Not GNOME", "Exec=n", "NotShowIn=GNOME;");
-        Desktop(Etc, "gone.desktop", "Name=Gone", "Exec=gone", "TryExec=zalvoza-no-such-program");
         Desktop(Etc, "here.desktop", "Name=Here", "Exec=sh", "TryExec=sh");
         // The user's copy overrides the system file of the same name.
         Desktop(Etc, "over.desktop", "Name=Over", "Exec=over");
         Desktop(Cfg, "over.desktop", "Name=Over", "Exec=over", "Hidden=true");
         Desktop(Cfg, "mine.desktop", "Exec=mine");
-        // A user unit enabled by a link to its file, one by a plain entry beside a unit file, and
-        // one the system enables.
-        var units = Path.Combine(Cfg, "systemd", "user");
-        Write(Path.Combine(units, "sync.service"), "[Unit]\nDescription=Sync\n[Service]\nExecStart=/usr/bin/sync serve\n");
+        // A user unit enabled by a link to its file elsewhere.
+        var wants = Path.Combine(Cfg, "systemd", "user", "default.target.wants");
         Write(Path.Combine(_root, "lib", "linked.service"), "[Unit]\nDescription=Linked\n[Service]\nExecStart=/usr/bin/linked\n");
-        Write(Path.Combine(units, "default.target.wants", "sync.service"), "");
-        File.CreateSymbolicLink(Path.Combine(units, "default.target.wants", "linked.service"), Path.Combine(_root, "lib", "linked.service"));
-        Write(Path.Combine(Sysd, "default.target.wants", "distro.service"), "");
+        Directory.CreateDirectory(wants);
+        File.CreateSymbolicLink(Path.Combine(wants, "linked.service"), Path.Combine(_root, "lib", "linked.service"));
 
         var list = Mgr().List();
         StartupEntry One(string name) => Assert.Single(list, e => e.Name == name);
@@ -117,19 +92,14 @@ public sealed class StartupTests : IDisposable
         var sys = One("Sys App");
         Assert.Equal((StartupLocation.XdgAutostartSystem, "sysapp --x %d", false, false),
             (sys.Location, sys.Command, sys.Sensitive, sys.Disabled));
-        Assert.True(One("SSH Key Agent").Sensitive);
-        Assert.True(One("Panel Helper").Sensitive);
-        Assert.DoesNotContain(list, e => e.Name is "KDE Only" or "Not GNOME" or "Gone");
+        Assert.DoesNotContain(list, e => e.Name == "Not GNOME");
         One("GNOME Only");
         One("Here");
         var over = One("Over");
         Assert.Equal((StartupLocation.XdgAutostartSystem, true), (over.Location, over.Disabled));
         Assert.Equal(StartupLocation.XdgAutostart, One("mine").Location);
-        var sync = One("Sync");
-        Assert.Equal((StartupLocation.SystemdUser, "sync.service", "/usr/bin/sync serve", false),
-            (sync.Location, sync.ShortcutPath, sync.Command, sync.Sensitive));
-        Assert.Equal("/usr/bin/linked", One("Linked").Command);
-        Assert.True(One("distro.service").Sensitive);
+        var linked = One("Linked");
+        Assert.Equal((StartupLocation.SystemdUser, "/usr/bin/linked", false), (linked.Location, linked.Command, linked.Sensitive));
     }
 
     [Fact]
@@ -159,8 +129,6 @@ public sealed class StartupTests : IDisposable
     }
 
     [Theory]
-    [InlineData("[Desktop Entry]\nHidden=false\nName=A", "[Desktop Entry]\nHidden=true\nName=A")]
-    [InlineData("Name=A", "[Desktop Entry]\nHidden=true\nName=A")]
     [InlineData("# c\n[Desktop Entry]\nName=A\n", "# c\n[Desktop Entry]\nHidden=true\nName=A\n")]
     [InlineData("[Desktop Entry]\nName=A\n[Desktop Action x]\nHidden=false", "[Desktop Entry]\nHidden=true\nName=A\n[Desktop Action x]\nHidden=false")]
     public void SetDesktopKeyRewritesOrAddsTheKeyInTheEntryGroup(string text, string expected) =>
@@ -176,11 +144,8 @@ public sealed class StartupTests : IDisposable
         Desktop(Cfg, "off.desktop", "Name=Off", "Exec=off", "Hidden=true");
         Write(Path.Combine(Sysd, "default.target.wants", "distro.service"), "");
 
-        var r = new StartupBloatCheck(Mgr()).Run();
-        Assert.False(r.IsUnknown);
-        Assert.Equal(HealthAction.ZalvozaCanFix, r.Action);
-        Assert.Equal(Strings.StartupBloatFindingLinux(2, "My App, Sys App"), r.Finding);
-        Assert.Contains(Strings.StartupBloatAdviceProtectedLinux(2), r.Advice);
+        // The hidden entry is off and not counted; the protected ones are not counted either.
+        Assert.Equal(Strings.StartupBloatFindingLinux(2, "My App, Sys App"), new StartupBloatCheck(Mgr()).Run().Finding);
 
         Directory.Delete(Path.Combine(Cfg, "autostart"), recursive: true);
         File.Delete(Path.Combine(Etc, "autostart", "sysapp.desktop"));

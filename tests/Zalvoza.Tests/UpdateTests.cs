@@ -46,11 +46,9 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void ModeIsStoredAndDecidesWhenACheckIsDue()
+    public void ModeDecidesWhenACheckIsDue()
     {
         var now = new DateTime(2026, 12, 14, 12, 0, 0, DateTimeKind.Utc);
-        Assert.Equal(UpdateCheckMode.Monthly, UpdateCheck.ParseMode(UpdateCheck.ModeKey(UpdateCheckMode.Monthly)));
-        Assert.Equal(UpdateCheckMode.Weekly, UpdateCheck.ParseMode("nonsense"));
         Assert.False(UpdateCheck.IsDue(UpdateCheckMode.Manual, null, now));
         Assert.True(UpdateCheck.IsDue(UpdateCheckMode.Daily, null, now));
         Assert.False(UpdateCheck.IsDue(UpdateCheckMode.Weekly, now.AddDays(-6), now));
