@@ -7,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
+using Zalvoza.Core.Donation;
 using Zalvoza.Core.Resources;
 using Zalvoza.Core.Settings;
 using Zalvoza.Core.Update;
@@ -165,6 +166,8 @@ public sealed class GuiTests : IDisposable
         Click(w.FindControl<ToggleButton>("Pill1")!);
         Assert.Equal(first, Pixels());
         w.Close();
+        // A character beyond the Basic Multilingual Plane is four bytes, so two fit version 1 (21 modules).
+        Assert.Equal(21, QrEncoder.Encode("😀😀").Length);
     });
 
     [Fact]

@@ -110,10 +110,19 @@ public static class QrEncoder
     private static byte[] ToParsedData(string text)
     {
         List<byte> bytes = new(text.Length + 3);
-        // Each char is encoded separately. For example, "Kč" gives 4B, then C4 8D.
-        foreach (char c in text)
+        // Each character is encoded separately; a surrogate pair is one character of four bytes.
+        // For example, "Kč" gives 4B, then C4 8D.
+        foreach (Rune r in text.EnumerateRunes())
         {
-            if (c >= 0x800)
+            int c = r.Value;
+            if (c >= 0x10000)
+            {
+                bytes.Add((byte)(0xf0 | (c >> 18)));
+                bytes.Add((byte)(0x80 | ((c & 0x3f000) >> 12)));
+                bytes.Add((byte)(0x80 | ((c & 0x0fc0) >> 6)));
+                bytes.Add((byte)(0x80 | (c & 0x3f)));
+            }
+            else if (c >= 0x800)
             {
                 bytes.Add((byte)(0xe0 | ((c & 0xf000) >> 12)));
                 bytes.Add((byte)(0x80 | ((c & 0x0fc0) >> 6)));

@@ -92,7 +92,7 @@ public static class Drives
                  : physical.Count > 0 && !physical.Contains(letter) ? Kind.Virtual
                  : Kind.Fixed;
         }
-        catch { return Kind.Fixed; }
+        catch { return Kind.Other; }
     }
 
     /// <summary>

@@ -14,9 +14,11 @@ internal static class Wmi
     public static List<ManagementBaseObject> Query(string wql, string scope = @"root\cimv2")
     {
         var rows = new List<ManagementBaseObject>();
-        // The whole result set is copied into the list before the searcher is disposed at return.
+        // The whole result set is copied into the list before the collection and the searcher are
+        // disposed at return.
         using var searcher = new ManagementObjectSearcher(scope, wql);
-        foreach (var obj in searcher.Get()) rows.Add(obj);
+        using var results = searcher.Get();
+        foreach (var obj in results) rows.Add(obj);
         return rows;
     }
 

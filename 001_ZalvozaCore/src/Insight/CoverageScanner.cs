@@ -129,7 +129,7 @@ public sealed class CoverageScanner
             found.Add((dir, measured));
     }
 
-    /// <summary>Size of a folder's contents, never crossing into a covered folder.</summary>
+    /// <summary>Size of a folder's contents, never crossing into a covered or protected folder.</summary>
     private long Measure(string dir)
     {
         long total = 0;
@@ -143,7 +143,7 @@ public sealed class CoverageScanner
         // SubDirs skips reparse points, so junctions and links are not followed and cannot loop or
         // count twice.
         foreach (var sub in SubDirs(dir))
-            if (!IsCovered(sub)) total += Measure(sub);
+            if (!IsCovered(sub) && _safety.IsSafe(sub)) total += Measure(sub);
         return total;
     }
 

@@ -67,11 +67,12 @@ public sealed class CpuSpeedCheck : IHealthCheck
             // Output is read to the end before waiting, so a full pipe cannot block the child. The
             // wait is bounded at 5 s.
             pc.WaitForExit(5000);
-            // The pattern is the literal English label. Output without it yields null, which the
-            // caller treats as not throttled.
-            var m = Regex.Match(output, @"AC Power Setting Index:\s*0x([0-9a-fA-F]+)");
+            // The labels are in the system's language, so the values are found by position: the AC
+            // index is the next-to-last hex value, the DC index the last. Output without them yields
+            // null, which the caller treats as not throttled.
+            var m = Regex.Matches(output, @"0x([0-9a-fA-F]+)");
             // Hex value. Example: 0x00000064 → 100.
-            return m.Success ? Convert.ToInt32(m.Groups[1].Value, 16) : null;
+            return m.Count >= 2 ? Convert.ToInt32(m[^2].Groups[1].Value, 16) : null;
         }
         catch { return null; }
     }

@@ -169,11 +169,10 @@ public sealed class DiskLedger
     /// A disk matches by serial, falling back to model + exact size where the
     /// adapter reported no serial.
     public static Disk? MatchToday(List<Disk> today, Disk identity) =>
-        (identity.Serial.Length > 0
+        identity.Serial.Length > 0
             ? today.FirstOrDefault(d => string.Equals(d.Serial, identity.Serial, StringComparison.OrdinalIgnoreCase))
-            : null)
-        ?? today.FirstOrDefault(d => d.Model == identity.Model
-                                  && d.SizeBytes == identity.SizeBytes);
+            : today.FirstOrDefault(d => d.Model == identity.Model
+                                     && d.SizeBytes == identity.SizeBytes);
 
     /// <summary>
     /// A null id counts as not virtual.
