@@ -165,6 +165,11 @@ public sealed class GuiTests : IDisposable
         Assert.NotEqual(first, Pixels());
         Click(w.FindControl<ToggleButton>("Pill1")!);
         Assert.Equal(first, Pixels());
+        // EUR and USD share the default amount, so the text stays the same while the currency changes.
+        Click(w.FindControl<ToggleButton>("CurEur")!);
+        var eur = Pixels();
+        Click(w.FindControl<ToggleButton>("CurUsd")!);
+        Assert.NotEqual(eur, Pixels());
         w.Close();
         // A character beyond the Basic Multilingual Plane is four bytes, so two fit version 1 (21 modules).
         Assert.Equal(21, QrEncoder.Encode("😀😀").Length);
@@ -176,6 +181,14 @@ public sealed class GuiTests : IDisposable
         // The user's own overlay rule is the only row picked, so nothing else on the machine is touched.
         var junk = Write(Path.Combine(_root, "junk", "a.tmp"), 3000);
         Write(Path.Combine(Home, ".local/share/Zalvoza/rules.json"), 0);
+        // A rules file that is not JSON ends the loading screen with the failure shown.
+        File.WriteAllText(Path.Combine(Home, ".local/share/Zalvoza/rules.json"), "{");
+        var broken = new CleanWindow(false);
+        broken.Show();
+        var total = broken.FindControl<TextBlock>("TotalText")!;
+        await Until(() => total.Text?.StartsWith(Strings.GuiCleanFailed("")) == true);
+        Assert.False(broken.FindControl<NoirLoadingView>("LoadingView")!.IsVisible);
+        broken.Close();
         File.WriteAllText(Path.Combine(Home, ".local/share/Zalvoza/rules.json"),
             $$"""{ "Rules": [ { "Id": "gui-junk", "Category": "Temp", "Reversible": true, "Paths": [ "{{Path.GetDirectoryName(junk)}}" ] } ] }""");
         var w = new CleanWindow(false);

@@ -134,7 +134,10 @@ public sealed class CliCommandTests : IDisposable
         Console.SetIn(new StringReader(string.Join("\n",
             "not json",
             """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{}}""",
-            """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"cleanup_execute","arguments":{}}}""")));
+            """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"cleanup_execute","arguments":{}}}""",
+            // A batch and an id of the wrong type are answered, and the server goes on.
+            "[1,2]",
+            """{"jsonrpc":"2.0","id":true,"method":"ping"}""")));
         try
         {
             Console.SetOut(output);
@@ -145,6 +148,8 @@ public sealed class CliCommandTests : IDisposable
             Assert.Equal(JsonValueKind.Null, replies[0].GetProperty("id").ValueKind);
             Assert.Equal(-32700, replies[0].GetProperty("error").GetProperty("code").GetInt32());
             Assert.True(replies[2].GetProperty("result").GetProperty("isError").GetBoolean());
+            Assert.Equal(JsonValueKind.Null, replies[3].GetProperty("id").ValueKind);
+            Assert.True(replies[4].GetProperty("id").GetBoolean());
         }
         finally { Console.SetIn(oldIn); Console.SetOut(oldOut); }
     }

@@ -22,7 +22,12 @@ public partial class CleanWindow
     {
         _isAdmin = isAdmin;
         InitializeComponent();
-        Loaded += async (_, _) => await ScanAsync();
+        // A rule file that cannot be read, or a failed scan, ends the loading screen and is shown.
+        Loaded += async (_, _) =>
+        {
+            try { await ScanAsync(); }
+            catch (Exception ex) { LoadingView.Finish(); TotalText.Text = Strings.GuiCleanFailed(ex.Message); }
+        };
     }
 
     private async Task ScanAsync()

@@ -54,9 +54,10 @@ public partial class DonationWindow : Window
         }
 
         UnitLabel.Text = _currency.Code;
-        // This raises CustomAmount_TextChanged, which parses the default and draws the QR; the
-        // constructor gets its first QR this way.
+        // A changed text raises CustomAmount_TextChanged, which parses the default. The QR is drawn
+        // here as well, since the same text (EUR and USD share 40) raises nothing.
         CustomAmount.Text = _currency.DefaultCustom.ToString(CultureInfo.InvariantCulture);
+        RenderQr();
     }
 
     private void Currency_Click(object sender, RoutedEventArgs e)

@@ -52,7 +52,7 @@ public partial class QuarantineWindow : Window
     {
         // The permanent kinds (the start-up ones) wait on nothing and expire nowhere — only a
         // user-overridden item ever has an undo clock on it.
-        var detail = e.Kind is QuarantineKind.TaskPermanent or QuarantineKind.ServicePermanent or QuarantineKind.UserManual
+        var detail = e.Kind is QuarantineKind.TaskPermanent or QuarantineKind.ServicePermanent
             ? Strings.GuiQuarRowStartupPermanent
             : Strings.GuiQuarRowDetail(MainWindow.HumanSize(e.SizeBytes),
                 Math.Max(0, (int)Math.Ceiling((QuarantineStore.UndoWindow - (DateTimeOffset.Now - e.QuarantinedAt)).TotalDays)));
@@ -70,7 +70,7 @@ public partial class QuarantineWindow : Window
         // Refresh before any dialog, so the list already reflects what was restored while the
         // modal message is up.
         Refresh();
-        if (!result.Ok) OznamNeuspech(1, 1, result.Reason == RestoreFailure.NeedsElevation);
+        if (!result.Ok) OznamNeuspech(0, 1, result.Reason == RestoreFailure.NeedsElevation);
     }
 
     private void RestoreAll_Click(object sender, RoutedEventArgs e)

@@ -87,7 +87,8 @@ internal static class McpCommand
 
             object? reply;
             try { reply = Handle(msg); }
-            catch (Exception ex) { reply = Error(msg["id"], -32603, "Internal error: " + ex.Message); }
+            // A batch array or a bare value has no id to read; it is answered with id null.
+            catch (Exception ex) { reply = Error((msg as JsonObject)?["id"], -32603, "Internal error: " + ex.Message); }
 
             // A null reply means a notification, and per JSON-RPC nothing is written.
             if (reply is not null) Send(reply);
@@ -354,13 +355,13 @@ internal static class McpCommand
         new Dictionary<string, object?> { ["jsonrpc"] = "2.0", ["id"] = IdValue(id), ["error"] = new { code, message } };
 
     /// <summary>
-    /// A numeric id is echoed as a number and any other id as a string, so the client gets back the
-    /// same JSON type it sent.
+    /// A string id is echoed as a string and any other id (a number, or a boolean or object that a
+    /// client wrongly sends) as the same JSON, so the client gets back the same JSON type it sent.
     /// </summary>
     private static object? IdValue(JsonNode? id) =>
         id is null ? null
-        : id.GetValueKind() == JsonValueKind.Number ? id.GetValue<long>()
-        : id.GetValue<string>();
+        : id.GetValueKind() == JsonValueKind.String ? id.GetValue<string>()
+        : id;
 
     private static void Send(object message)
     {

@@ -22,7 +22,12 @@ public partial class CleanWindow : Window
     {
         _isAdmin = isAdmin;
         InitializeComponent();
-        Opened += async (_, _) => await ScanAsync();
+        // A rule file that cannot be read, or a failed scan, ends the loading screen and is shown.
+        Opened += async (_, _) =>
+        {
+            try { await ScanAsync(); }
+            catch (Exception ex) { LoadingView.Finish(); TotalText.Text = Zalvoza.Core.Resources.Strings.GuiCleanFailed(ex.Message); }
+        };
         // Closing does not wait for the clean; it only signals cancellation, and the worker stops
         // at its next check of the token.
         Closing += (_, _) => { if (_running) _cts?.Cancel(); };

@@ -51,9 +51,10 @@ public partial class DonationWindow : Window
             AmountPills[i].IsChecked = false;
         }
         UnitLabel.Text = _currency.Code;
-        // Setting the text fires CustomAmount_TextChanged, which sets _amount and renders the QR;
-        // the constructor relies on this for the first render.
+        // A changed text fires CustomAmount_TextChanged, which sets _amount. The QR is rendered here
+        // as well, since the same text (EUR and USD share 40) fires nothing.
         CustomAmount.Text = _currency.DefaultCustom.ToString(CultureInfo.InvariantCulture);
+        RenderQr();
     }
 
     private void Currency_Click(object? sender, RoutedEventArgs e)

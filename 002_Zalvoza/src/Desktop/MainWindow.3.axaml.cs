@@ -43,7 +43,7 @@ namespace Zalvoza.Desktop
             MinHeight = 522;
             MinWidth = 926;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Zalvoza/Assets/icon_256.png")));
+            using (var icon = AssetLoader.Open(new Uri("avares://Zalvoza/Assets/icon_256.png"))) Icon = new WindowIcon(icon);
 
             DataTemplates.Add(new FuncDataTemplate<GroupHeaderVm>((_, _) => CreateGroupHeaderView()));
             DataTemplates.Add(new FuncDataTemplate<HealthCardVm>((_, _) => CreateHealthCardView()));
