@@ -54,10 +54,12 @@ public partial class DonationWindow : Window
         }
 
         UnitLabel.Text = _currency.Code;
-        // A changed text raises CustomAmount_TextChanged, which parses the default. The QR is drawn
-        // here as well, since the same text (EUR and USD share 40) raises nothing.
-        CustomAmount.Text = _currency.DefaultCustom.ToString(CultureInfo.InvariantCulture);
-        RenderQr();
+        // A changed text raises CustomAmount_TextChanged, which parses the default and draws the QR;
+        // the constructor gets its first QR this way. The same text (EUR and USD share 40) raises
+        // nothing, so the QR is drawn here for the new currency.
+        var text = _currency.DefaultCustom.ToString(CultureInfo.InvariantCulture);
+        if (CustomAmount.Text == text) RenderQr();
+        else CustomAmount.Text = text;
     }
 
     private void Currency_Click(object sender, RoutedEventArgs e)

@@ -51,10 +51,12 @@ public partial class DonationWindow : Window
             AmountPills[i].IsChecked = false;
         }
         UnitLabel.Text = _currency.Code;
-        // A changed text fires CustomAmount_TextChanged, which sets _amount. The QR is rendered here
-        // as well, since the same text (EUR and USD share 40) fires nothing.
-        CustomAmount.Text = _currency.DefaultCustom.ToString(CultureInfo.InvariantCulture);
-        RenderQr();
+        // A changed text fires CustomAmount_TextChanged, which sets _amount and renders the QR; the
+        // constructor relies on this for the first render. The same text (EUR and USD share 40)
+        // fires nothing, so the QR is rendered here for the new currency.
+        var text = _currency.DefaultCustom.ToString(CultureInfo.InvariantCulture);
+        if (CustomAmount.Text == text) RenderQr();
+        else CustomAmount.Text = text;
     }
 
     private void Currency_Click(object? sender, RoutedEventArgs e)
