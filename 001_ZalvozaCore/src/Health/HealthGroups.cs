@@ -15,8 +15,7 @@ public static class HealthGroups
 {
     // Order is the order the evidence reads in: what slowed the machine, what fills it,
     // then the one-tap levers, then how they are set. Being told which doors unlock next
-    // — not which cards sort first — is how the interface directs the reader
-    // (docs/accessibility-before-esthetics.md). Kept beside `Of` so a card added here
+    // — not which cards sort first — is how the interface directs the reader. Kept beside `Of` so a card added here
     // sorts by intent, not by its place in the check list.
     private static readonly string[] PerformanceOrder =
     [

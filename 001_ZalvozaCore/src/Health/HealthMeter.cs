@@ -9,7 +9,7 @@ namespace Zalvoza.Core.Health;
 /// <para>
 /// <see cref="Fraction"/> is the same number twice — as the bar's length and in
 /// <see cref="Detail"/> — so nobody who cannot see the fill, or none at all, is robbed
-/// of the reading (docs/accessibility-before-esthetics.md rule 5).
+/// of the reading.
 /// </para>
 /// </summary>
 /// <param name="Label">What is being measured, in the fewest useful words.</param>

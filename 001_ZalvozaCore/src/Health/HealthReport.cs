@@ -21,7 +21,7 @@ public sealed class HealthReport
             foreach (var result in Results)
             {
                 // Unknown probes are not findings, and a pass that could not take a
-                // reading cannot count against the machine for it (game-plan rule 10).
+                // reading cannot count against the machine for it.
                 if (result.IsUnknown || result.ExcludeFromScore) continue;
                 // Performance is advice the user takes or leaves, not a grade against the machine.
                 if (HealthGroups.Of(result.Id) == HealthGroup.Performance) continue;

@@ -30,10 +30,9 @@ public sealed class HealthResult
     public string Advice { get; init; } = "";
 
     /// <summary>
-    /// The simple-meter picture behind this issue — one bar per thing you can put a
+    /// The simple-meter picture — one bar per thing you can put a
     /// fraction on (how full a drive is, what share of memory is in use...). Shown by
-    /// name AND number, so colour never carries the whole message
-    /// (docs/accessibility-before-esthetics.md); empty when nothing is quantifiable. The
+    /// name AND number, so colour never carries the whole message; empty when nothing is quantifiable. The
     /// same bars are read aloud and drawn field by field, so the TUI carries them too.
     /// </summary>
     public IReadOnlyList<HealthMeter> Meters { get; init; } = [];
@@ -54,8 +53,7 @@ public sealed class HealthResult
     /// drivers", "Optimize" — or null when there is no such button. A message promising
     /// an action without supplying one is the worst dead end the panel can have, so a
     /// check that can offer the button must say so rather than leave the sentence
-    /// hanging. The button is the tab the message points at, never a modal
-    /// (docs/game-plan.md rule 6).
+    /// hanging. The button is the tab the message points at, never a modal.
     /// </summary>
     public string? LaunchLabel { get; init; }
 

@@ -63,10 +63,9 @@ public static class MemoryBreakdown
             }
         }
 
-        var measured = byName.Select(kv => new MemorySlice(kv.Key, kv.Value.bytes, kv.Value.count))
+        return byName.Select(kv => new MemorySlice(kv.Key, kv.Value.bytes, kv.Value.count))
             .OrderByDescending(s => s.Bytes)
             .ToList();
-        return measured;
     }
     /// <summary>
     /// Cuts a rest out of a measured moment: the programs that fit inside the reported amount

@@ -6,7 +6,7 @@ namespace Zalvoza.Core.Health;
 /// The colour of a meter bar for a 0–100 utilisation of something with no traffic-light logic
 /// of its own — CPU, RAM and the GPU load share one ramp so the three read as the same kind
 /// of reading. The ramp resolves to a plain colour rather than a brush.
-/// A pure value function: unit tests never touch WinForms.
+/// A pure value function: unit tests never touch the GUI.
 /// </summary>
 public static class MeterRamp
 {

@@ -13,7 +13,7 @@ namespace Zalvoza.Core.Health.Checks;
 public static class AilingDisks
 {
     /// <summary>
-    /// One year of look-back, in days. Line 44 turns it into milliseconds: 365 × 86,400,000 =
+    /// One year of look-back, in days. The query turns it into milliseconds: 365 × 86,400,000 =
     /// 31,536,000,000, which exceeds int, so the product is built as long.
     /// </summary>
     private const int Days = 365; // 365 × 86 400 000 ms

@@ -54,8 +54,7 @@ public sealed class DiskErrorsCheck : IHealthCheck
                     // A record without a timestamp counts as just now. DateTime.Now is local, so
                     // ToUniversalTime below converts it properly, and such a record always falls
                     // inside the 30-day window.
-                    var windowsUtc = rec.TimeCreated ?? DateTime.Now;
-                    var ts = windowsUtc.ToUniversalTime();
+                    var ts = (rec.TimeCreated ?? DateTime.Now).ToUniversalTime();
 
                     // Księga dostaje KAŻDE zdarzenie 7 z horyzontu; werdykt liczy
                     // niżej tylko świeże (≤30 dni).
@@ -78,7 +77,7 @@ public sealed class DiskErrorsCheck : IHealthCheck
             DiskLedger ledger = DiskLedger.LoadAndUpdate();
             var diskCount = new Dictionary<string, (string name, int count)>();
             var marods = new Dictionary<string, DiskLedger.Marod>(StringComparer.OrdinalIgnoreCase);
-            int recentBadDisks = 0; // okno 30 dni — decyduje o alercie
+            int recentBadBlocks = 0; // okno 30 dni — decyduje o alercie
 
             foreach ((int dn, DateTime ts) in bad)
             {
@@ -86,7 +85,7 @@ public sealed class DiskErrorsCheck : IHealthCheck
 
                 if (ts >= cutoff)
                 {
-                    recentBadDisks++;
+                    recentBadBlocks++;
                     string name = a.Known ? $"{a.Model}{DiskUnits.Describe(a.Letters, a.SizeBytes)}" : Strings.DiskErrorsDiskUnknown;
                     // All unattributed disks share the key "?" and are reported as one unknown
                     // disk. Known disks are grouped by model and size, not serial, so two
@@ -118,7 +117,7 @@ public sealed class DiskErrorsCheck : IHealthCheck
             // The checks run in order of severity. Fresh bad blocks win over the ledger's "today"
             // check, which in turn wins over the I/O warning. Reordering them changes which
             // verdict is reported.
-            if (recentBadDisks > 0)
+            if (recentBadBlocks > 0)
             {
                 var perDisk = diskCount.Values
                     .OrderByDescending(v => v.count)
@@ -131,7 +130,7 @@ public sealed class DiskErrorsCheck : IHealthCheck
                     Severity = HealthSeverity.Critical,
                     Action = HealthAction.UserMustDo,
                     Title = Strings.DiskErrorsTitleBadBlocks,
-                    Finding = Strings.DiskErrorsFindingBadBlocks(Days, recentBadDisks, string.Join(", ", perDisk)),
+                    Finding = Strings.DiskErrorsFindingBadBlocks(Days, recentBadBlocks, string.Join(", ", perDisk)),
                     Advice = Strings.DiskErrorsAdviceBadBlocks,
                 };
             }

@@ -191,7 +191,7 @@ public sealed class SystemLeftoversCheck : IHealthCheck
         var r = Proc.Run("du", "-s", "-B1", dir);
         // du prints the byte count first, then the path.
         var first = r.Out.Split('\t', ' ', '\n').FirstOrDefault();
-        return r.Ok && long.TryParse(first, out var b) ? b : (long?)null;
+        return r.Ok && long.TryParse(first, out var b) ? b : null;
     }
 
     private string ReadRunningKernel()

@@ -31,10 +31,10 @@ public sealed class UnexpectedShutdownCheck : IHealthCheck
         {
             // The window is in milliseconds, the unit timediff compares in: 14 × 86,400,000 =
             // 1,209,600,000.
-            long hours = Days * 24L * 60 * 60 * 1000;
+            long windowMs = Days * 24L * 60 * 60 * 1000;
             string query =
                 $"*[System[(EventID=41 or EventID=6008 or EventID=1001) " +
-                $"and TimeCreated[timediff(@SystemTime) <= {hours}]]]";
+                $"and TimeCreated[timediff(@SystemTime) <= {windowMs}]]]";
             using var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName, query));
 
             var moments = new List<DateTime>();
@@ -91,14 +91,14 @@ public sealed class UnexpectedShutdownCheck : IHealthCheck
             }
 
             // Any blue screen raises the severity, not just the heavy restart counts.
-            bool warn = bsod > 0 || restarts >= 6;
+            bool critical = bsod > 0 || restarts >= 6;
             // This branch is never Ok. 1 to 5 resets without a blue screen give Warning. 6 or more
             // restarts, or any blue screen, give Critical.
             return new HealthResult
             {
                 Id = Id,
                 Area = Area,
-                Severity = warn ? HealthSeverity.Critical : HealthSeverity.Warning,
+                Severity = critical ? HealthSeverity.Critical : HealthSeverity.Warning,
                 Action = HealthAction.UserMustDo,
                 Title = Strings.ShutdownTitleUnexpected,
                 Finding = Strings.ShutdownFinding(Days, string.Join(", ", parts)),

@@ -27,10 +27,10 @@ public sealed class WheaCheck : IHealthCheck
         {
             // Milliseconds, as timediff expects: 30 × 86,400,000 = 2,592,000,000. This exceeds int
             // range, which is why 24L forces long arithmetic.
-            long hours = Days * 24L * 60 * 60 * 1000;
+            long windowMs = Days * 24L * 60 * 60 * 1000;
             string query =
                 "*[System[Provider[@Name='Microsoft-Windows-WHEA-Logger'] " +
-                $"and TimeCreated[timediff(@SystemTime) <= {hours}]]]";
+                $"and TimeCreated[timediff(@SystemTime) <= {windowMs}]]]";
             using var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName, query));
 
             int serious = 0, corrected = 0;
