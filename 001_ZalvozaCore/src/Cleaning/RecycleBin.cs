@@ -193,7 +193,7 @@ public static class RecycleBin
         int start, chars;
         if (version == 1) { start = 24; chars = 260; }                // UTF-16 MAX_PATH, NUL-padded
         else if (version == 2 && b.Length >= 28)
-        { start = 28; chars = (int)BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(24)); }
+        { start = 28; chars = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(24)); }
         else return null;
         if (chars <= 0) return null;
 
@@ -382,8 +382,8 @@ public static class RecycleBin
     private static bool IconShowsEmpty()
     {
         using var k = Registry.CurrentUser.OpenSubKey(IconKey);
-        var full = k?.GetValue("Empty") as string;                        // absent ⇒ shows empty
-        return full is null || string.Equals(k!.GetValue(null) as string, full,
+        var emptyIcon = k?.GetValue("Empty") as string;                   // absent ⇒ shows empty
+        return emptyIcon is null || string.Equals(k!.GetValue(null) as string, emptyIcon,
             StringComparison.OrdinalIgnoreCase);                          // equal ⇒ Explorer chose empty
     }
 }
