@@ -9,7 +9,7 @@ using Zalvoza.Core.Health;
 namespace Zalvoza.Desktop;
 
 /// <summary>
-/// Main shell window. Its chrome is built in code (MainWindow.3).
+/// Main shell window. Its chrome is built in code (MainWindow.Layout.cs).
 /// </summary>
 public partial class MainWindow : Window
 {
