@@ -67,7 +67,7 @@ internal static class HealthCommand
         // separate loop below.
         var health = visible.Where(r => !HealthGroups.IsOperational(r.Id)).ToList();
         // Operational findings with Ok severity are left out entirely, not just moved.
-        var perf = visible.Where(r => HealthGroups.IsOperational(r.Id) && r.Severity != HealthSeverity.Ok).ToList();
+        var operational = visible.Where(r => HealthGroups.IsOperational(r.Id) && r.Severity != HealthSeverity.Ok).ToList();
         foreach (var group in new[] { HealthGroup.Health, HealthGroup.Performance })
         {
             var shown = health.Where(r => HealthGroups.Of(r.Id) == group);
@@ -108,7 +108,7 @@ internal static class HealthCommand
             Console.WriteLine();
         }
         // Provozní nálezy, které nejsou v pořádku.
-        foreach (var r in perf)
+        foreach (var r in operational)
         {
             System.Console.ForegroundColor = SeverityColor(r.Severity);
             Console.Write("  " + SeverityGlyph(r.Severity) + " ");

@@ -194,7 +194,7 @@ internal static class SelfTestCommand
     internal static int? ReadPkgState(string fam, string task)
     {
         using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
-            @"Software\ZalvozaSelfTest\SystemAppData\" + fam + @"\" + task);
+            PkgTestBase + @"\" + fam + @"\" + task);
         // Only a DWord State comes back; a missing key, missing value or other kind gives null.
         return key?.GetValue("State") as int?;
     }
@@ -202,7 +202,7 @@ internal static class SelfTestCommand
     internal static bool HasRecentDisableTime(string fam, string task)
     {
         using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
-            @"Software\ZalvozaSelfTest\SystemAppData\" + fam + @"\" + task);
+            PkgTestBase + @"\" + fam + @"\" + task);
         // The value must be a QWord holding Unix seconds within 600 seconds of now, either
         // direction; a DWord or a stale time counts as absent.
         return key?.GetValue("LastDisabledTime") is long t

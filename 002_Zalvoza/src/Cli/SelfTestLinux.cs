@@ -7,7 +7,7 @@ using Zalvoza.Core.Resources;
 namespace Zalvoza.Cli;
 
 /// <summary>
-/// Samotest CESTY LINUX (1.2.1): Zalvoza na stroji s Linuxem — pravidla se čtou pro linux,
+/// Samotest CESTY LINUX: Zalvoza na stroji s Linuxem — pravidla se čtou pro linux,
 /// nebezpečný soubor se nesmaže, domov a XDG složky (čtené z ~/.config/user-dirs.dirs),
 /// zvoleny jsou jen skutečné disky, autostart aplikací (~/.config/autostart + /etc/xdg/autostart,
 /// OnlyShowIn/TryExec, přesuny přes Díru) a systemd služby (zapnuté uživatelem = jde vypnout,
@@ -151,11 +151,11 @@ internal static class SelfTestLinux
             && list.Any(e => e.Name == "Panel Helper" && e.Sensitive));
         Check("autostart: položka jen pro KDE se v GNOME neukazuje, odinstalovaný program (TryExec) taky ne",
             !list.Any(e => e.Name is "KDE Only" or "Gone"));
-        var units = list.FirstOrDefault(e => e.Location == StartupLocation.SystemdUser && e.ShortcutPath == "syncthing.service");
+        var userUnit = list.FirstOrDefault(e => e.Location == StartupLocation.SystemdUser && e.ShortcutPath == "syncthing.service");
         var distroUnit = list.FirstOrDefault(e => e.Location == StartupLocation.SystemdUser && e.ShortcutPath == "distro-helper.service");
         Check("systemd: služba zapnutá uživatelem jde vypnout, zapnutá distribucí je citlivá",
-            units != null && units.Name == "Syncthing" && !units.Sensitive
-            && units.Command == "/usr/bin/syncthing serve" && distroUnit != null && distroUnit.Sensitive);
+            userUnit != null && userUnit.Name == "Syncthing" && !userUnit.Sensitive
+            && userUnit.Command == "/usr/bin/syncthing serve" && distroUnit != null && distroUnit.Sensitive);
         Check("opatrně: nastavení grafiky (NVIDIA, CoreCtrl) a synchronizace souborů (Synology, Nextcloud, Syncthing)",
             StartupManager.IsCaution("NVIDIA X Server Settings", null)
             && StartupManager.IsCaution("CoreCtrl", null)
@@ -214,13 +214,13 @@ internal static class SelfTestLinux
                   == "[Desktop Entry]\nHidden=true\nName=A");
 
         // ── Startup bloat: jen vlastní položky, součásti systému zmíní zvlášť ─────
-        var boat = new StartupBloatCheck(Mgr()).Run();
+        var bloat = new StartupBloatCheck(Mgr()).Run();
         // The three counted entries are sysapp, myapp and syncthing. Sensitive entries such as the
         // SSH agent go only into the separate protected-items advice.
         Check("startup-bloat: počítá jen vlastní položky (3), součásti systému zmíní zvlášť",
-            boat != null && !boat.IsUnknown && boat.Action == HealthAction.ZalvozaCanFix
-            && boat.Finding.Contains('3') && !boat.Finding.Contains("SSH Key Agent")
-            && boat.Advice.Contains(Strings.StartupBloatAdviceProtectedLinux(3)));
+            bloat != null && !bloat.IsUnknown && bloat.Action == HealthAction.ZalvozaCanFix
+            && bloat.Finding.Contains('3') && !bloat.Finding.Contains("SSH Key Agent")
+            && bloat.Advice.Contains(Strings.StartupBloatAdviceProtectedLinux(3)));
 
         RunHealth(baseDir, Check);
     }

@@ -8,7 +8,7 @@ using Zalvoza.Core.Resources;
 
 namespace Zalvoza.Cli;
 
-/// <summary>Autotesty koše (self-test, Disk §5): INFO2/$I parser, fixture koše na disku, volitelná pravidla. Zvlášť, aby SelfTest.cs zůstal v limitu délky souboru.</summary>
+/// <summary>Autotesty koše (self-test): INFO2/$I parser, fixture koše na disku, volitelná pravidla. Zvlášť, aby SelfTestCommand.cs zůstal v limitu délky souboru.</summary>
 internal static class SelfTestRecycleBin
 {
     public static void Run(string baseDir, Action<string, bool> Check)
@@ -266,17 +266,17 @@ internal static class SelfTestRecycleBin
     /// <summary>Postaví záznam $I verze 2: verze, velikost, čas smazání (FILETIME), od 24. bajtu délka cesty v UTF-16 jednotkách i se závěrečnou NUL, pak cesta.</summary>
     private static byte[] WinInfo2(string path, long size)
     {
-        var narrow = Encoding.Unicode.GetBytes(path + "\0");
+        var pathBytes = Encoding.Unicode.GetBytes(path + "\0");
         // There are 28 header bytes: 8 for version, 8 for size, 8 for FILETIME and 4 for length.
-        // For "C:\a", narrow is (4 + 1) × 2 = 10 bytes, so the array is 38 bytes.
-        var win = new byte[28 + narrow.Length];
+        // For "C:\a", pathBytes is (4 + 1) × 2 = 10 bytes, so the array is 38 bytes.
+        var win = new byte[28 + pathBytes.Length];
         BinaryPrimitives.WriteInt64LittleEndian(win, 2);
         BinaryPrimitives.WriteInt64LittleEndian(win.AsSpan(8), size);
         BinaryPrimitives.WriteInt64LittleEndian(win.AsSpan(16), DateTime.UtcNow.ToFileTimeUtc());
         // The length is in UTF-16 code units including the terminating NUL, so "C:\a" gives 5, not
         // the byte count 10.
         BinaryPrimitives.WriteInt32LittleEndian(win.AsSpan(24), path.Length + 1);
-        narrow.CopyTo(win, 28);
+        pathBytes.CopyTo(win, 28);
         return win;
     }
 
