@@ -22,7 +22,7 @@ internal static class Program
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>()
             .UsePlatformDetect()
-            .With(new X11PlatformOptions // G-V108 universal close buttons
+            .With(new X11PlatformOptions // universal close buttons
             {
                 // Force our own minimise/maximise/close
                 // instead of the WM's bare X-only decorations (experimental in Avalonia 12.1).
@@ -42,13 +42,13 @@ internal static class StartArgs
 
     public static bool OpenClean { get; private set; }
 
-    /// <summary>Reads the launch args (G-V075). Call from Program.Main.</summary>
+    /// <summary>Reads the launch args. Call from Program.Main.</summary>
     public static void Parse(string[] a) =>
         OpenClean = Array.IndexOf(a, OpenCleanArg) >= 0;
 }
 
 /// <summary>
-/// Dev/verification flags (G-F004), read from the launch args.
+/// Dev/verification flags, read from the launch args.
 /// </summary>
 internal static class DevArgs
 {
@@ -124,7 +124,7 @@ internal static class DevArgs
     }
 }
 
-// One Quarantine row (G-V082), named for the folder view.
+// One Quarantine row, named for the folder view.
 public sealed class QuarantineRowVm
 {
     public required string Id { get; init; }
