@@ -37,7 +37,7 @@ public partial class CleanWindow : Window
     {
         TotalText.Text = Zalvoza.Core.Resources.Strings.GuiCleanCountingMore;
         LoadingView.Begin(NoirScene.Chalk);
-        var (rows, unsortedBytes, protectedCount, denied) = await Task.Run(() =>
+        var (rows, reportOnlyBytes, protectedCount, denied) = await Task.Run(() =>
         {
             var report = new Scanner(RuleProvider.Load(), _isAdmin).Scan(null);
             var rows = report.Results
@@ -68,9 +68,9 @@ public partial class CleanWindow : Window
                 })
                 .ToList();
             // ReportOnly bytes never become rows; they appear only in the note as report-only.
-            long unsorted = report.Results.Where(static r => r.Rule.Category == CleanupCategory.ReportOnly).Sum(static r => r.Bytes);
+            long reportOnlyBytes = report.Results.Where(static r => r.Rule.Category == CleanupCategory.ReportOnly).Sum(static r => r.Bytes);
             int protectedCount = report.Results.Sum(static r => r.BlockedBySafety.Count);
-            return (rows, unsorted, protectedCount, report.SkippedNeedsAdmin.Count);
+            return (rows, reportOnlyBytes, protectedCount, report.SkippedNeedsAdmin.Count);
         });
         LoadingView.Finish();
         // The restart offer appears only on Windows, without admin rights, and only when some item
@@ -81,16 +81,16 @@ public partial class CleanWindow : Window
         UpdateTotal();
 
         string note = Zalvoza.Core.Resources.Strings.GuiCleanNote(protectedCount);
-        if (unsortedBytes > 0)
-            note = Zalvoza.Core.Resources.Strings.GuiCleanNoteReportOnly(MainWindow.HumanSize(unsortedBytes)) + note;
+        if (reportOnlyBytes > 0)
+            note = Zalvoza.Core.Resources.Strings.GuiCleanNoteReportOnly(MainWindow.HumanSize(reportOnlyBytes)) + note;
         SubText.Text = note;
     }
 
     private void Row_Toggled(object sender, RoutedEventArgs e)
     {
         // Přepnutí položky upraví součet *a* popisek tlačítka.
-        if (sender is CheckBox { DataContext: CleanRowVm row })
-            row.IsSelected = ((CheckBox)sender).IsChecked == true;
+        if (sender is CheckBox { DataContext: CleanRowVm row } box)
+            row.IsSelected = box.IsChecked == true;
         UpdateTotal();
     }
 
@@ -210,11 +210,11 @@ public partial class CleanWindow : Window
     {
         // A restart starts a new process, which would abandon a clean that is still running.
         if (_running) return;   // během úklidu se nerestartuje
-        if (!MainWindow.RestartAsAdmin("--open-clean"))
+        if (!MainWindow.RestartAsAdmin(StartArgs.OpenCleanArg))
             await NoirDialog.InfoAsync(this, Zalvoza.Core.Resources.Strings.GuiCleanAdminRestartFailed, Zalvoza.Core.Resources.Strings.GuiTitleClean);
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
-    private void Help_Click(object sender, RoutedEventArgs e) => Help.Open("co-zalvoza-cisti");
+    private void Help_Click(object sender, RoutedEventArgs e) => Help.Open(Help.Cleaning);
 }

@@ -134,5 +134,5 @@ public partial class QuarantineWindow : Window
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
-    private void Help_Click(object sender, RoutedEventArgs e) => Help.Open("karantena");
+    private void Help_Click(object sender, RoutedEventArgs e) => Help.Open(Help.Quarantine);
 }

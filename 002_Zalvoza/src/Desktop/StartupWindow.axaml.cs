@@ -86,16 +86,16 @@ public partial class StartupWindow : Window
         // standard session.
         var needsAdmin = e.RequiresAdmin && !_isAdmin;
         // Risky to disable, so it is shown with a warning and left unticked.
-        var sync = !held && StartupManager.IsCaution(e.Name, d.Publisher);
+        var caution = !held && StartupManager.IsCaution(e.Name, d.Publisher);
         // The stronger form of the warning above.
-        var shield = sync && StartupManager.IsSync(e.Name, d.Publisher);
+        var sync = caution && StartupManager.IsSync(e.Name, d.Publisher);
         // Policy prevents this entry from being disabled.
         var blocked = e.ZalvozaCannotDisable && !e.Sensitive;
         // Held, policy-blocked and needs-admin rows all lose the checkbox. A sync or caution row
         // stays changeable, so a user can still tick it by hand.
         var canToggle = !held && !needsAdmin && !blocked;
         // Only a plain changeable entry is ticked by default.
-        var plain = canToggle && !sync;
+        var plain = canToggle && !caution;
 
         string tag, why, accentBrush;
         // The order of the branches sets which label wins when several states apply. A held row
@@ -119,13 +119,13 @@ public partial class StartupWindow : Window
             why = Strings.GuiStartupWhyAdmin;
             accentBrush = "AmberBrush";
         }
-        else if (shield)
+        else if (sync)
         {
             tag = Strings.GuiStartupTagSync;
             why = Strings.GuiStartupWhySync;
             accentBrush = "AmberBrush";
         }
-        else if (sync)
+        else if (caution)
         {
             tag = Strings.GuiStartupTagCaution;
             why = Strings.GuiStartupWhyCaution;
@@ -258,5 +258,5 @@ public partial class StartupWindow : Window
 
     private void Close_Click(object? sender, RoutedEventArgs e) => Close();
 
-    private void Help_Click(object? sender, RoutedEventArgs e) => Help.Open("startup");
+    private void Help_Click(object? sender, RoutedEventArgs e) => Help.Open(Help.Startup);
 }
