@@ -202,8 +202,8 @@ internal sealed class FeedbackWindow : Window
             _coverageText = report;
             // Counts lines by the trailing '\n' on each one, e.g. "a\nb\n" splits into three
             // parts, giving 2.
-            var games = report.Split('\n').Length - 1;   // každý řádek končí '\n'
-            _coverageStatus.Text = Zalvoza.Core.Resources.Strings.GuiFeedbackCoverageReady(games);
+            var lines = report.Split('\n').Length - 1;   // každý řádek končí '\n'
+            _coverageStatus.Text = Zalvoza.Core.Resources.Strings.GuiFeedbackCoverageReady(lines);
             _coveragePreview.Text = report;
             // The toggle appears only if the box is still checked; unchecking during the scan
             // keeps it hidden until checked again.

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            using var bitmap = DevRender(w, out var root);
+            using var bitmap = DevRender(w, out _);
             bitmap.Save(path, new PngBitmapEncoderOptions());
         }
         finally { Shutdown(); }
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
     /// šablony: první pozadí, které nese některý Border nebo ContentPresenter uvnitř.
     /// </summary>
     private static string VykreslenePozadi(Control c) => Hex(c.GetVisualDescendants()
-        .Select(v => (IBrush?)((v as Border)?.Background ?? (v as ContentPresenter)?.Background))
+        .Select(v => (v as Border)?.Background ?? (v as ContentPresenter)?.Background)
         .FirstOrDefault(b => b is not null));
 
     /// <summary>

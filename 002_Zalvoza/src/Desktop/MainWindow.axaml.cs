@@ -412,11 +412,7 @@ public partial class MainWindow : Window
         SummaryText.Text = Strings.GuiMainScanning;
         LoadingView.Begin();
 
-        var report = await Task.Run(() =>
-        {
-            var checker = new HealthChecker();
-            return checker.Run();
-        });
+        var report = await Task.Run(() => new HealthChecker().Run());
         LoadingView.Finish();
 
         Render(report);
@@ -598,7 +594,7 @@ public partial class MainWindow : Window
 
     // ---- Ostatní přepínače -------------------------------------------------
 
-    private void Help_Click(object? sender, RoutedEventArgs e) => Help.Open("");
+    private void Help_Click(object? sender, RoutedEventArgs e) => Help.Open(Help.Index);
 
     /// Vstup k přispění — nikdy ne automaticky, jen ruční klik.
     private async void Donate_Click(object? sender, RoutedEventArgs e)

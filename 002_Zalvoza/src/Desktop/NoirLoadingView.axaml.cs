@@ -478,12 +478,12 @@ public partial class NoirLoadingView : UserControl
             Data = Geometry.Parse("M0 -26 L22 -19 L0 -12 Z"),
             Fill = Rng.Next(4) == 0 ? FlagRed : FlagAmber,
         });
-        var sat = new Canvas
+        var planted = new Canvas
         {
             RenderTransform = new TranslateTransform(at.X, at.Y),
         };
-        sat.Children.Add(flag);
-        LensFlags.Children.Add(sat);
+        planted.Children.Add(flag);
+        LensFlags.Children.Add(planted);
         _flagPops.Add((pop, now));
     }
 
@@ -565,7 +565,7 @@ public partial class NoirLoadingView : UserControl
     {
         int id;
         // Picks ids 1 to 25 and never the same as the previous one.
-        do { id = Rng.Next(1, 26); }  // no immediate repeats
+        do { id = Rng.Next(1, Strings.QuipCount + 1); }  // no immediate repeats
         while (id == _last);
         _last = id;
         return Strings.Quip(id);
@@ -575,7 +575,6 @@ public partial class NoirLoadingView : UserControl
     private void SwapQuip()
     {
         if (_quip is not { } quip) return;
-        var fade = _quipFade;
         quip.Opacity = 0;
         // Waits one fade duration so the fade-out finishes before the text changes. If Finish ran
         // in the meantime, the text is left alone.
@@ -584,6 +583,6 @@ public partial class NoirLoadingView : UserControl
             if (!_running) return;
             quip.Text = NextQuip();
             quip.Opacity = 1;
-        }, fade);
+        }, _quipFade);
     }
 }
